@@ -1,0 +1,20 @@
+namespace BeldeVex.Storage;
+
+/// <summary>
+/// Login / signup news site URLs per locale (not transport hosts).
+/// Lives beside other <c>user://client</c> persistence key helpers.
+/// </summary>
+public static class LoginNewsUrls
+{
+    private const string NewsPage = "index2.php";
+
+    /// <summary>Login-page site root for a locale.</summary>
+    public static string GetSiteBaseUrl(string locale) => locale switch
+    {
+        "en" => "https://game-site-en.example/",
+        "uk" => "https://game-site-ua.example/",
+        _ => "https://game-site-ru.example/",
+    };
+
+    public static string GetNewsPageUrl(string locale) => GetSiteBaseUrl(locale) + NewsPage;
+}

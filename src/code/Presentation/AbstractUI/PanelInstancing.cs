@@ -1,0 +1,13 @@
+using Godot;
+
+namespace BeldeVex.UI;
+
+public interface IUiResizeAware
+{
+	void OnUiResize();
+}
+
+public interface IConsumesPanelClose
+{
+	bool TryConsumeClose();
+}

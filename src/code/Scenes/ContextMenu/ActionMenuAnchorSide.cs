@@ -1,0 +1,7 @@
+namespace BeldeVex.Scenes.ContextMenu;
+
+public enum ActionMenuAnchorSide
+{
+	Below,
+	Above,
+}

@@ -1,0 +1,8 @@
+namespace BeldeVex.Scenes;
+
+public enum EntityListView
+{
+	Nearby,
+	Group,
+	Both,
+}

@@ -1,0 +1,8 @@
+namespace BeldeVex.Scenes.Radial;
+
+public enum RadialLayoutKind
+{
+	FullCircle,
+	SemiCircleRight,
+	SemiCircleLeft,
+}
