@@ -1,5 +1,5 @@
 using BeldeVex.Autoload;
-using BeldeVex.Domain.PlayerFlowers;
+using static BeldeVex.Domain.PlayerFlowers;
 using BeldeVex.Images;
 using Godot;
 

@@ -1,5 +1,4 @@
 using BeldeVex.Autoload;
-using BeldeVex.Core;
 using BeldeVex.Domain;
 using BeldeVex.Scenes;
 using Godot;

@@ -10,5 +10,4 @@ public partial class ShopPanel : Control, IUiResizeAware, ITradeSlotHost, IItemS
 	private double _lastTapSec = -999;
 	private int _lastTapIndex = -1;
 	private int _singleTapPendingIndex = -1;
-	private int _loadedCatalogRevision = -1;
 }

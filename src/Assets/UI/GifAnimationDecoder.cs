@@ -19,7 +19,7 @@ public static class GifAnimationDecoder
         try
         {
             using MemoryStream stream = new(fileBytes, writable: false);
-            using Image<Rgba32> image = GifDecoder.Instance.Decode<Rgba32>(new DecoderOptions(), stream);
+            using Image<Rgba32> image = SixLabors.ImageSharp.Image.Load<Rgba32>(stream, new GifDecoder());
             if (image.Frames.Count == 0)
             {
                 return null;

@@ -10,14 +10,14 @@ public sealed class ChatLog
 
     public int Revision { get; private set; }
 
-    public void Append(ChatMessageKind kind, string text, string destinationNick = "", string sourceNick = "", byte colorCode = ChatColors.White)
+    public void Append(ChatMessageKind kind, string text, string destinationNick = "", string sourceNick = "", byte colorCode = 48)
     {
         if (string.IsNullOrEmpty(text))
         {
             return;
         }
 
-        _lines.Add(new ChatLine(kind, text, destinationNick, sourceNick, colorCode));
+        _lines.Add(new ChatLine(kind, text, sourceNick, destinationNick, colorCode, DateTime.Now));
         Revision++;
         TrimOverflow();
     }

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 
 namespace BeldeVex.UI;
 
-public abstract record LoginNewsSegment;
 
 public sealed record LoginNewsParagraphSegment(string BbCode) : LoginNewsSegment;
 

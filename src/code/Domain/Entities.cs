@@ -56,11 +56,3 @@ public enum QuickAccessEntryKind
 	SkillMacro,
 	ItemMacro,
 }
-
-public enum ShopBagPriceKind
-{
-	None,
-	Sale,
-	Purchase,
-	Dash,
-}

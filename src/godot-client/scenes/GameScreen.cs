@@ -1,9 +1,7 @@
 using Godot;
-using BeldeVex.Application;
 using BeldeVex.Autoload;
 using BeldeVex.Domain;
 using BeldeVex.Network;
-using BeldeVex.Presentation;
 using BeldeVex.UI;
 
 namespace BeldeVex.Scenes

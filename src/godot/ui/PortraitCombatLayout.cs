@@ -1,5 +1,3 @@
-using BeldeVex.Controllers.CombatWindow;
-using BeldeVex.Models;
 using Godot;
 
 namespace BeldeVex.UI;

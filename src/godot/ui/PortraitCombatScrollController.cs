@@ -1,4 +1,3 @@
-using BeldeVex.Controllers.CombatWindow;
 using Godot;
 
 namespace BeldeVex.UI;

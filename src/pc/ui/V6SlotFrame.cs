@@ -1,4 +1,3 @@
-using BeldeVex.Sim;
 using Godot;
 
 namespace BeldeVex.UI;

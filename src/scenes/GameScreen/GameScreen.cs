@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using BeldeVex.Autoload;
 using BeldeVex.Domain;
-using BeldeVex.Networking;
 using BeldeVex.Protocol;
 using BeldeVex.Scenes.ContextMenu;
-using BeldeVex.Scenes.ContextMenu.Entries;
-using BeldeVex.Security;
 using BeldeVex.Storage;
 using BeldeVex.UI;
 using Godot;
@@ -190,14 +187,6 @@ public partial class GameScreen : Control
     private ReconnectOverlay _reconnectOverlay = null!;
 
     private bool _shopUiBound;
-    private readonly Button[] _bottomActionButtons = new Button[6];
-    private readonly ActionButtonReplaceHint[] _bottomActionReplaceHints =
-        new ActionButtonReplaceHint[6];
-
-    private ActionButtonBindings _actionButtonBindings = new();
-    private string _actionButtonCharacterKey = "";
-    private string _actionButtonDragPanelId = "";
-    private int _actionButtonDropHighlightSlot = -1;
 
     private void BindBottomActionButtons()
     {

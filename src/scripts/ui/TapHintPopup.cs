@@ -1,5 +1,3 @@
-using BeldeVex.Core;
-using BeldeVex.Utils;
 using Godot;
 
 namespace BeldeVex.UI;

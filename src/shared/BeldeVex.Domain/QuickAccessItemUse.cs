@@ -1,6 +1,4 @@
-using BeldeVex.Features.Shortcuts;
 using BeldeVex.Protocol;
-using BeldeVex.Runtime;
 
 namespace BeldeVex.Domain;
 

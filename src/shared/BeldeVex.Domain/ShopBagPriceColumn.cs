@@ -6,6 +6,7 @@ public enum ShopBagPriceKind
     Dash,
     Locked,
     Amount,
+    Sale, Purchase, Buy, SellAsVisitor, SellAsOwner, Negative,
 }
 
 public readonly struct ShopBagPrice

@@ -3,6 +3,7 @@
 using System;
 using BeldeVex.Domain;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace BeldeVex.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using BeldeVex.Autoload;
-using BeldeVex.Models;
 using Godot;
 
 namespace BeldeVex.UI

@@ -52,15 +52,15 @@ public static class ImagePixelDecoder
             stream.Position = 0;
             return extension switch
             {
-                ".png" => PngDecoder.Instance.Decode<Rgba32>(new DecoderOptions(), stream),
-                ".gif" => GifDecoder.Instance.Decode<Rgba32>(new DecoderOptions(), stream),
-                _ => JpegDecoder.Instance.Decode<Rgba32>(new DecoderOptions(), stream),
+                ".png" => Image.Load<Rgba32>(stream, new PngDecoder()),
+                ".gif" => Image.Load<Rgba32>(stream, new GifDecoder()),
+                _ => Image.Load<Rgba32>(stream, new JpegDecoder()),
             };
         }
         catch (Exception) when (extension is ".jpg" or ".jpeg")
         {
             stream.Position = 0;
-            return GifDecoder.Instance.Decode<Rgba32>(new DecoderOptions(), stream);
+            return Image.Load<Rgba32>(stream, new GifDecoder());
         }
     }
 }

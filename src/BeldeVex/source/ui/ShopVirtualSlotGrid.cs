@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BeldeVex.Core;
 using Godot;
 
 namespace BeldeVex.UI;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BeldeVex.Domain;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace BeldeVex.UI;
 

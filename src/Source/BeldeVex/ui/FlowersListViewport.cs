@@ -1,5 +1,5 @@
 using Godot;
-using BeldeVex.Domain.PlayerFlowers;
+using static BeldeVex.Domain.PlayerFlowers;
 
 namespace BeldeVex.UI;
 

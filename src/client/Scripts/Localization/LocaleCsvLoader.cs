@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace BeldeVex.Localization;
 

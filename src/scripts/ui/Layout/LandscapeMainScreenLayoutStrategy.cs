@@ -1,5 +1,4 @@
 using BeldeVex.Scenes;
-using BeldeVex.Scripts.Domains.CombatWorld;
 using Godot;
 
 namespace BeldeVex.UI;
