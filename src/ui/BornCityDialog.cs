@@ -176,19 +176,19 @@ public partial class BornCityDialog : Window
         _frameShell = FramedPopupWindow.Mount(this, "");
 
         var page = new Control();
-        page.SetAnchorsPreset(LayoutPreset.FullRect);
+        page.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         page.MouseFilter = Control.MouseFilterEnum.Pass;
         _frameShell.SetContent(page);
 
         var outerCenter = new MarginContainer();
-        outerCenter.SetAnchorsPreset(LayoutPreset.FullRect);
+        outerCenter.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         outerCenter.AddThemeConstantOverride("margin_top", 4);
         outerCenter.AddThemeConstantOverride("margin_bottom", 6);
         outerCenter.MouseFilter = Control.MouseFilterEnum.Pass;
         page.AddChild(outerCenter);
 
         var hCenter = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Begin };
-        hCenter.SetAnchorsPreset(LayoutPreset.FullRect);
+        hCenter.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         hCenter.MouseFilter = Control.MouseFilterEnum.Pass;
         outerCenter.AddChild(hCenter);
         hCenter.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore });
@@ -689,7 +689,7 @@ public partial class BornCityDialog : Window
 
             var column = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
             column.AddThemeConstantOverride("separation", 4);
-            column.SetAnchorsPreset(LayoutPreset.TopLeft);
+            column.SetAnchorsPreset(Control.LayoutPreset.TopLeft);
             AddChild(column);
 
             var frame = new Panel

@@ -94,8 +94,8 @@ public partial class ShopPutItemDialog : Window
 
 		var mainBox = new VBoxContainer
 		{
-			SizeFlagsHorizontal = SizeFlags.ExpandFill,
-			SizeFlagsVertical = SizeFlags.ExpandFill,
+			SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+			SizeFlagsVertical = Control.SizeFlags.ExpandFill,
 		};
 		mainBox.AddThemeConstantOverride("separation", GridHGap);
 		contentMargin.AddChild(mainBox);
@@ -103,13 +103,13 @@ public partial class ShopPutItemDialog : Window
 		// 内容区过低时表单区可滚动，避免标签与对勾被边框压住；按钮组保持贴底。
 		var formScroll = new ScrollContainer
 		{
-			SizeFlagsHorizontal = SizeFlags.ExpandFill,
-			SizeFlagsVertical = SizeFlags.ExpandFill,
+			SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+			SizeFlagsVertical = Control.SizeFlags.ExpandFill,
 			HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
 		};
 		mainBox.AddChild(formScroll);
 
-		var grid = new GridContainer { Columns = 2, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+		var grid = new GridContainer { Columns = 2, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		grid.AddThemeConstantOverride("h_separation", GridHGap);
 		grid.AddThemeConstantOverride("v_separation", GridVGap);
 		formScroll.AddChild(grid);
@@ -137,8 +137,8 @@ public partial class ShopPutItemDialog : Window
 		var buttonRow = new HBoxContainer
 		{
 			Alignment = BoxContainer.AlignmentMode.Center,
-			SizeFlagsHorizontal = SizeFlags.ExpandFill,
-			SizeFlagsVertical = SizeFlags.ShrinkEnd,
+			SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+			SizeFlagsVertical = Control.SizeFlags.ShrinkEnd,
 		};
 		buttonRow.AddThemeConstantOverride("separation", ButtonRowGap);
 		mainBox.AddChild(buttonRow);
@@ -170,7 +170,7 @@ public partial class ShopPutItemDialog : Window
 		grid.AddChild(CreateFieldLabel(labelText));
 		var row = new HBoxContainer
 		{
-			SizeFlagsHorizontal = SizeFlags.ExpandFill,
+			SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
 		};
 		row.AddThemeConstantOverride("separation", FieldRowGap);
 		grid.AddChild(row);
@@ -179,7 +179,7 @@ public partial class ShopPutItemDialog : Window
 			DigitsOnly = true,
 			FieldHeight = FieldHeight,
 			FontSize = FieldFontSize,
-			SizeFlagsHorizontal = SizeFlags.ExpandFill,
+			SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
 		};
 		row.AddChild(input);
 		configureRow?.Invoke(row);
@@ -193,7 +193,7 @@ public partial class ShopPutItemDialog : Window
 			HorizontalAlignment = HorizontalAlignment.Left,
 			VerticalAlignment = VerticalAlignment.Center,
 			CustomMinimumSize = new Vector2(132f, FieldHeight),
-			SizeFlagsVertical = SizeFlags.ShrinkCenter,
+			SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
 		};
 		lbl.AddThemeFontSizeOverride("font_size", LabelFontSize);
 		lbl.AddThemeColorOverride("font_color", LabelColor);

@@ -24,7 +24,19 @@ namespace Godot
 		}
 		public delegate void ToggledEventHandler(bool toggledOn);
 		public event Action ButtonDown;
-		public bool ButtonPressed { get; set; }
+		private bool _buttonPressed;
+		public bool ButtonPressed
+		{
+			get => _buttonPressed;
+			set
+			{
+				if (_buttonPressed == value)
+					return;
+				_buttonPressed = value;
+				if (ToggleMode)
+					Toggled?.Invoke(value);
+			}
+		}
 		public event Action ButtonUp;
 		public bool Disabled { get; set; }
 		public BaseButton.DrawMode GetDrawMode() => default!;
@@ -130,8 +142,8 @@ namespace Godot
 		public int GetLineHeight(int line = -1) => default!;
 		public HorizontalAlignment HorizontalAlignment { get; set; }
 		public LabelSettings LabelSettings { get; set; }
-		public int MaxLinesVisible { get; set; }
-		public string Text { get; set; }
+		public int MaxLinesVisible { get; set; } = -1;
+		public string Text { get; set; } = "";
 		public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
 		public VerticalAlignment VerticalAlignment { get; set; }
 	}
@@ -150,17 +162,17 @@ namespace Godot
 		public HorizontalAlignment Alignment { get; set; }
 		public bool CaretBlink { get; set; }
 		public int CaretColumn { get; set; }
-		public void Clear() { }
+		public void Clear() => Text = "";
 		public void Deselect() { }
 		public void Edit() { }
 		public bool Editable { get; set; }
 		public bool KeepEditingOnTextSubmit { get; set; }
 		public int MaxLength { get; set; }
-		public string PlaceholderText { get; set; }
+		public string PlaceholderText { get; set; } = "";
 		public bool Secret { get; set; }
-		public string SecretCharacter { get; set; }
+		public string SecretCharacter { get; set; } = "•";
 		public void SelectAll() { }
-		public string Text { get; set; }
+		public string Text { get; set; } = "";
 		public event LineEdit.TextChangedEventHandler TextChanged;
 		public event LineEdit.TextSubmittedEventHandler TextSubmitted;
 		public LineEdit.VirtualKeyboardTypeEnum VirtualKeyboardType { get; set; }
@@ -199,15 +211,25 @@ namespace Godot
 		public new class SignalName : Button.SignalName { }
 		public new class PropertyName : Button.PropertyName { }
 		public delegate void ItemSelectedEventHandler(long index);
+		private readonly List<(string Label, int Id, Variant Meta)> _items = new();
 		public OptionButton() { }
-		public void AddItem(string label, int id = -1) { }
-		public void Clear() { }
-		public Variant GetItemMetadata(int idx) => default!;
-		public int ItemCount { get; set; }
+		public void AddItem(string label, int id = -1) => _items.Add((label, id < 0 ? _items.Count : id, default));
+		public void Clear()
+		{
+			_items.Clear();
+			Selected = -1;
+		}
+		public Variant GetItemMetadata(int idx) => _items[idx].Meta;
+		public string GetItemText(int idx) => _items[idx].Label;
+		public int ItemCount => _items.Count;
 		public event OptionButton.ItemSelectedEventHandler ItemSelected;
-		public void Select(int idx) { }
-		public int Selected { get; set; }
-		public void SetItemMetadata(int idx, Variant metadata) { }
+		public void Select(int idx)
+		{
+			Selected = idx;
+			Text = idx >= 0 && idx < _items.Count ? _items[idx].Label : "";
+		}
+		public int Selected { get; private set; } = -1;
+		public void SetItemMetadata(int idx, Variant metadata) => _items[idx] = (_items[idx].Label, _items[idx].Id, metadata);
 	}
 	public class Panel : Control
 	{
@@ -236,18 +258,19 @@ namespace Godot
 		public new class SignalName : Popup.SignalName { }
 		public new class PropertyName : Popup.PropertyName { }
 		public delegate void IdPressedEventHandler(long id);
-		public PopupMenu() { }
-		public void AddIconItem(Texture2D texture, string label, int id = -1, Key accel = Key.None) { }
-		public void AddItem(string label, int id = -1, Key accel = Key.None) { }
-		public void AddSeparator(string label = "", int id = -1) { }
-		public void Clear() { }
-		public int GetItemId(int index) => default!;
-		public string GetItemText(int index) => default!;
+		private readonly List<(string Text, int Id)> _items = new();
+		public PopupMenu() => Visible = false;
+		public void AddIconItem(Texture2D texture, string label, int id = -1, Key accel = Key.None) => AddItem(label, id, accel);
+		public void AddItem(string label, int id = -1, Key accel = Key.None) => _items.Add((label, id < 0 ? _items.Count : id));
+		public void AddSeparator(string label = "", int id = -1) => _items.Add((label, id));
+		public void Clear() => _items.Clear();
+		public int GetItemId(int index) => _items[index].Id;
+		public string GetItemText(int index) => _items[index].Text;
 		public event PopupMenu.IdPressedEventHandler IdPressed;
-		public int ItemCount { get; set; }
+		public int ItemCount => _items.Count;
 		public void SetItemDisabled(int index, bool disabled) { }
 		public void SetItemIcon(int index, Texture2D icon) { }
-		public void SetItemText(int index, string text) { }
+		public void SetItemText(int index, string text) => _items[index] = (text, _items[index].Id);
 	}
 	public class ProgressBar : Range
 	{
@@ -265,8 +288,23 @@ namespace Godot
 		{
 			public static readonly StringName ValueChanged = "ValueChanged";
 		}
-		public double MaxValue { get; set; }
-		public double Value { get; set; }
+		public event Action<double> ValueChanged;
+		private double _value;
+		public double MinValue { get; set; }
+		public double MaxValue { get; set; } = 100;
+		public double Value
+		{
+			get => _value;
+			set
+			{
+				double clamped = Math.Clamp(value, MinValue, Math.Max(MinValue, MaxValue));
+				if (clamped == _value)
+					return;
+				_value = clamped;
+				ValueChanged?.Invoke(clamped);
+				RaiseConnected(SignalName.ValueChanged, clamped);
+			}
+		}
 	}
 	public class RichTextLabel : Control
 	{
@@ -283,11 +321,12 @@ namespace Godot
 		public delegate void MetaHoverStartedEventHandler(Variant meta);
 		public RichTextLabel() { }
 		public void AddImage(Texture2D image, int width = 0, int height = 0, Color? color = null, InlineAlignment inlineAlign = InlineAlignment.Center, Rect2? region = null, Variant key = default, bool pad = false, string tooltip = "", bool sizeInPercent = false) { }
-		public void AddText(string text) { }
-		public void AppendText(string bbcode) { }
+		private readonly System.Text.StringBuilder _text = new();
+		public void AddText(string text) => _text.Append(text);
+		public void AppendText(string bbcode) => _text.Append(bbcode);
 		public TextServer.AutowrapMode AutowrapMode { get; set; }
 		public bool BbcodeEnabled { get; set; }
-		public void Clear() { }
+		public void Clear() => _text.Clear();
 		public bool ContextMenuEnabled { get; set; }
 		public bool FitContent { get; set; }
 		public int GetContentHeight() => default!;
@@ -297,7 +336,9 @@ namespace Godot
 		public event RichTextLabel.MetaHoverEndedEventHandler MetaHoverEnded;
 		public event RichTextLabel.MetaHoverStartedEventHandler MetaHoverStarted;
 		public bool MetaUnderlined { get; set; }
-		public void Newline() { }
+		public void Newline() => _text.Append('\n');
+		/// <summary>The text without its BBCode tags, as Godot's get_parsed_text gives it.</summary>
+		public string GetParsedText() => System.Text.RegularExpressions.Regex.Replace(_text.ToString(), @"\[/?[a-z_]+(=[^\]]*)?[^\]]*\]", "");
 		public void Pop() { }
 		public void PushBold() { }
 		public void PushColor(Color color) { }
@@ -310,7 +351,15 @@ namespace Godot
 		public bool ScrollActive { get; set; }
 		public bool SelectionEnabled { get; set; }
 		public bool ShortcutKeysEnabled { get; set; }
-		public string Text { get; set; }
+		public string Text
+		{
+			get => _text.ToString();
+			set
+			{
+				_text.Clear();
+				_text.Append(value);
+			}
+		}
 		public VerticalAlignment VerticalAlignment { get; set; }
 	}
 	public class ScrollContainer : Container

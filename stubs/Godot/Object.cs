@@ -72,8 +72,28 @@ namespace Godot
 			for (int i = 0; i < args.Length; i++)
 				native[i] = new NativeInterop.godot_variant(args[i].Obj);
 			RaiseGodotClassSignalCallbacks(new NativeInterop.godot_string_name(signal), new NativeInterop.NativeVariantPtrArgs(native));
+			RaiseBuiltinEvent(signal, args);
 			RaiseConnected(signal, args);
 			return Error.Ok;
+		}
+
+		// The engine's own signals are C# events of the stand-in's classes: raise the one of that name.
+		private void RaiseBuiltinEvent(string signal, Variant[] args)
+		{
+			for (var t = GetType(); t != null; t = t.BaseType)
+			{
+				if (t.Assembly != typeof(GodotObject).Assembly)
+					continue;
+				var field = t.GetField(signal, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+				if (field?.GetValue(this) is not Delegate handler)
+					continue;
+				var ps = handler.Method.GetParameters();
+				var values = new object[ps.Length];
+				for (int i = 0; i < ps.Length && i < args.Length; i++)
+					values[i] = args[i].ConvertTo(ps[i].ParameterType);
+				handler.DynamicInvoke(values);
+				return;
+			}
 		}
 
 		internal void RaiseConnected(StringName signal, params Variant[] args)

@@ -137,27 +137,48 @@ namespace Godot
 	{
 		private readonly GodotObject _target;
 		private readonly System.Reflection.PropertyInfo _property;
+		private readonly string _component;
 		private readonly Variant _final;
 		private object _from;
 		internal PropertyTweener(GodotObject target, string property, Variant final, double duration)
 		{
 			_target = target;
-			_property = target.GetType().GetProperty(GodotObject.ToPascal(property.Split(':')[0]));
+			string[] parts = property.Split(':');
+			_property = target.GetType().GetProperty(GodotObject.ToPascal(parts[0]));
+			_component = parts.Length > 1 ? parts[1] : null;
 			_final = final;
 			Duration = duration;
 		}
 		public PropertyTweener SetEase(Tween.EaseType ease) => this;
 		public PropertyTweener SetTrans(Tween.TransitionType trans) => this;
-		public PropertyTweener SetDelay(double delay) => this;
-		public PropertyTweener From(Variant value) { _from = value.ConvertTo(_property?.PropertyType ?? typeof(object)); return this; }
 
 		internal override void Apply(double t)
 		{
 			if (_property == null || !GodotObject.IsInstanceValid(_target))
 				return;
-			_from ??= _property.GetValue(_target);
-			_property.SetValue(_target, Tween.Interpolate(_from, _final.ConvertTo(_property.PropertyType), t));
+			if (_component == null)
+			{
+				_from ??= _property.GetValue(_target);
+				_property.SetValue(_target, Tween.Interpolate(_from, _final.ConvertTo(_property.PropertyType), t));
+				return;
+			}
+			object whole = _property.GetValue(_target);
+			_from ??= Component(whole);
+			float value = (float)Tween.Interpolate(_from, _final.AsSingle(), t);
+			_property.SetValue(_target, whole switch
+			{
+				Color c => _component switch { "r" => new Color(value, c.G, c.B, c.A), "g" => new Color(c.R, value, c.B, c.A), "b" => new Color(c.R, c.G, value, c.A), _ => new Color(c.R, c.G, c.B, value) },
+				Vector2 v => _component == "x" ? new Vector2(value, v.Y) : new Vector2(v.X, value),
+				_ => whole,
+			});
 		}
+
+		private object Component(object whole) => whole switch
+		{
+			Color c => _component switch { "r" => c.R, "g" => c.G, "b" => c.B, _ => c.A },
+			Vector2 v => _component == "x" ? v.X : v.Y,
+			_ => 0f,
+		};
 	}
 
 	public class MethodTweener : Tweener

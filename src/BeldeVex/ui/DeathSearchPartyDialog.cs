@@ -103,8 +103,8 @@ public partial class DeathSearchPartyDialog : Window
 
         var layout = new VBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         layout.AddThemeConstantOverride("separation", SectionGap);
         margin.AddChild(layout);
@@ -125,7 +125,7 @@ public partial class DeathSearchPartyDialog : Window
 
         layout.AddChild(CenterButton(out _routeButton, OnRoutePressed));
 
-        var spacer = new Control { SizeFlagsVertical = SizeFlags.ExpandFill };
+        var spacer = new Control { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         layout.AddChild(spacer);
 
         _optionsHintLabel = CreateBodyLabel();
@@ -140,7 +140,7 @@ public partial class DeathSearchPartyDialog : Window
 
     private static CenterContainer CenterButton(out StandardButton button, Action onPressed)
     {
-        var centered = new CenterContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var centered = new CenterContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         button = CreateActionButton();
         button.Pressed += onPressed;
         centered.AddChild(button);
@@ -163,7 +163,7 @@ public partial class DeathSearchPartyDialog : Window
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         label.AddThemeFontSizeOverride("font_size", 14);
         return label;
@@ -175,7 +175,7 @@ public partial class DeathSearchPartyDialog : Window
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         label.AddThemeFontSizeOverride("font_size", 14);
         label.AddThemeColorOverride("font_color", RedStatColor);

@@ -199,15 +199,15 @@ public partial class FishCaptchaWindow : Window
 
 		// Host covers the content area; the 700x700 stage is scaled to fit
 		// and re-fitted whenever the host resizes.
-		_host = new Control { ClipContents = true, MouseFilter = MouseFilterEnum.Stop };
-		_host.SetAnchorsPreset(LayoutPreset.FullRect);
+		_host = new Control { ClipContents = true, MouseFilter = Control.MouseFilterEnum.Stop };
+		_host.SetAnchorsPreset(Control.LayoutPreset.FullRect);
 		_host.Resized += FitStage;
 		content.AddChild(_host);
 
-		_stage = new Control { Size = new Vector2(700, 700), ClipContents = true, MouseFilter = MouseFilterEnum.Ignore };
+		_stage = new Control { Size = new Vector2(700, 700), ClipContents = true, MouseFilter = Control.MouseFilterEnum.Ignore };
 		_host.AddChild(_stage);
 
-		var background = new ColorRect { Color = FormColor, Size = _stage.Size, MouseFilter = MouseFilterEnum.Ignore };
+		var background = new ColorRect { Color = FormColor, Size = _stage.Size, MouseFilter = Control.MouseFilterEnum.Ignore };
 		_stage.AddChild(background);
 
 		// Sky fills the top 275px.
@@ -217,7 +217,7 @@ public partial class FishCaptchaWindow : Window
 			Size = new Vector2(700, 275),
 			StretchMode = TextureRect.StretchModeEnum.Scale,
 			ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-			MouseFilter = MouseFilterEnum.Ignore,
+			MouseFilter = Control.MouseFilterEnum.Ignore,
 		};
 		_stage.AddChild(_sky);
 
@@ -285,7 +285,7 @@ public partial class FishCaptchaWindow : Window
 			HorizontalAlignment = HorizontalAlignment.Center,
 			VerticalAlignment = VerticalAlignment.Center,
 			AutowrapMode = TextServer.AutowrapMode.WordSmart,
-			MouseFilter = MouseFilterEnum.Ignore,
+			MouseFilter = Control.MouseFilterEnum.Ignore,
 		};
 		_prompt.AddThemeFontSizeOverride("font_size", 16);
 		_prompt.AddThemeColorOverride("font_color", Colors.White);
@@ -327,7 +327,7 @@ public partial class FishCaptchaWindow : Window
 			Size = size,
 			StretchMode = TextureRect.StretchModeEnum.Scale,
 			ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-			MouseFilter = MouseFilterEnum.Ignore,
+			MouseFilter = Control.MouseFilterEnum.Ignore,
 		};
 		_stage.AddChild(art);
 		return art;

@@ -108,8 +108,8 @@ public partial class ShopItemCountDialog : Window
 
         var root = new VBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         root.AddThemeConstantOverride("separation", Mathf.RoundToInt(PortraitUi.Px(SectionGap)));
         margin.AddChild(root);
@@ -119,7 +119,7 @@ public partial class ShopItemCountDialog : Window
             Text = request.Prompt,
             HorizontalAlignment = HorizontalAlignment.Center,
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         _promptLabel.AddThemeFontSizeOverride("font_size", PortraitUi.Font(PromptFontSize));
         _promptLabel.AddThemeColorOverride("font_color", PromptColor);
@@ -128,12 +128,12 @@ public partial class ShopItemCountDialog : Window
         _promptLabel.AddThemeConstantOverride("shadow_offset_y", 1);
         root.AddChild(_promptLabel);
 
-        _slider = new FormQuantitySlider { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _slider = new FormQuantitySlider { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         root.AddChild(_slider);
 
         var optionsRow = new HBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         optionsRow.AddThemeConstantOverride("separation", Mathf.RoundToInt(PortraitUi.Px(ButtonRowGap)));
         root.AddChild(optionsRow);
@@ -143,8 +143,8 @@ public partial class ShopItemCountDialog : Window
         {
             CustomMinimumSize = new Vector2(iconPx, iconPx),
             Size = new Vector2(iconPx, iconPx),
-            SizeFlagsHorizontal = SizeFlags.ShrinkBegin,
-            SizeFlagsVertical = SizeFlags.ShrinkBegin,
+            SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkBegin,
             MouseFilter = Control.MouseFilterEnum.Stop,
             ClipContents = true,
         };
@@ -187,8 +187,8 @@ public partial class ShopItemCountDialog : Window
 
         var controls = new VBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ShrinkCenter,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
         };
         controls.AddThemeConstantOverride("separation", 8);
         optionsRow.AddChild(controls);
@@ -196,7 +196,7 @@ public partial class ShopItemCountDialog : Window
         _countInput = new FormTextInput
         {
             DigitsOnly = true,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         controls.AddChild(_countInput);
 
@@ -216,7 +216,7 @@ public partial class ShopItemCountDialog : Window
         var actions = new HBoxContainer
         {
             Alignment = BoxContainer.AlignmentMode.Center,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         actions.AddThemeConstantOverride("separation", Mathf.RoundToInt(PortraitUi.Px(ButtonRowGap)));
         root.AddChild(actions);

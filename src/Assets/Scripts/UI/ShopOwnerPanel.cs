@@ -34,15 +34,15 @@ public partial class ShopOwnerPanel : Window
 
         ScrollContainer scroll = new()
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
         frame.SetContent(scroll);
 
         VBoxContainer column = new()
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         column.AddThemeConstantOverride("separation", 8);
         scroll.AddChild(column);
@@ -80,7 +80,7 @@ public partial class ShopOwnerPanel : Window
         column.AddChild(MakeCaption(GameLocale.Tr("SHOP_OWNER_MOTD")));
         _motdInput = new LineEdit
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         column.AddChild(_motdInput);
         column.AddChild(MakeButton(GameLocale.Tr("SHOP_OWNER_SET"), SendMotd));
@@ -205,7 +205,7 @@ public partial class ShopOwnerPanel : Window
         {
             Text = text,
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         label.AddThemeFontSizeOverride("font_size", 14);
         return label;
@@ -230,7 +230,7 @@ public partial class ShopOwnerPanel : Window
             DigitsOnly = true,
             FieldHeight = 36,
             FontSize = 15,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
     }
 
