@@ -3,6 +3,7 @@ using BeldeVex.UI;
 using BeldeVex.Mobile;
 using BeldeVex.Update;
 using BeldeVex.Network;
+using BeldeVex.Storage;
 using Godot;
 using System;
 using System.Collections.Generic;

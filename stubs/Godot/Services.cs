@@ -73,6 +73,7 @@ namespace Godot
 			return new((ScreenWidth - size.X) / 2, (ScreenHeight - size.Y) / 2);
 		}
 		public static void WindowMoveToForeground(int windowId = 0) { }
+		public static void WindowRequestAttention(int windowId = 0) { }
 		public static void WindowSetFlag(DisplayServer.WindowFlags flag, bool enabled, int windowId = 0) { }
 	}
 

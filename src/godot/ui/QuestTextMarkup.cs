@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using BeldeVex.Scenes;
+using BeldeVex.Storage;
 
 namespace BeldeVex.UI;
 

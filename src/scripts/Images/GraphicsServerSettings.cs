@@ -42,6 +42,9 @@ public static class GraphicsServerSettings
 
     public static string GetBaseUrl()
     {
+        // BELDEVEX_HTTP_BASE (e.g. http://127.0.0.1:8080) replaces https://host.
+        if (System.Environment.GetEnvironmentVariable("BELDEVEX_HTTP_BASE") is { Length: > 0 } local)
+            return local + "/media/";
         var host = ResolveHost();
         return "https://" + host + "/media/";
     }

@@ -8,8 +8,8 @@ public static class LoginNewsUrls
 {
     private const string NewsPage = "index2.php";
 
-    /// <summary>Login-page site root for a locale.</summary>
-    public static string GetSiteBaseUrl(string locale) => locale switch
+    /// <summary>Login-page site root for a locale; <c>BELDEVEX_HTTP_BASE</c> (e.g. <c>http://127.0.0.1:8080</c>) replaces it.</summary>
+    public static string GetSiteBaseUrl(string locale) => Environment.GetEnvironmentVariable("BELDEVEX_HTTP_BASE") is { Length: > 0 } local ? local + "/" : locale switch
     {
         "en" => "https://game-site-en.example/",
         "uk" => "https://game-site-ua.example/",

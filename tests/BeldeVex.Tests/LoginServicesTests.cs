@@ -1,0 +1,86 @@
+using System.Net.Http;
+using BeldeVex.Storage;
+using BeldeVex.Stubs;
+using BeldeVex.UI;
+using BeldeVex.Update;
+
+namespace BeldeVex.Tests;
+
+/// <summary>Login news and the client update against the stand-in web server, reached through BELDEVEX_HTTP_BASE.</summary>
+[Collection("engine")]
+public sealed class LoginServicesTests : IDisposable
+{
+    private const int LocalVersion = 0x05000006;
+    private readonly Engine _engine = new();
+    private readonly WebServer _web = new();
+
+    public LoginServicesTests() => Environment.SetEnvironmentVariable("BELDEVEX_HTTP_BASE", _web.BaseUrl);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("BELDEVEX_HTTP_BASE", null);
+        _web.Dispose();
+        _engine.Dispose();
+    }
+
+    [Fact]
+    public async Task News_page_is_parsed_and_its_image_cached_then_read_from_the_cache()
+    {
+        using var http = new HttpClient();
+        string url = LoginNewsUrls.GetNewsPageUrl("en");
+        LoginNewsDocument news = LoginNewsHtmlParser.Parse(await http.GetStringAsync(url), new Uri(url).GetLeftPart(UriPartial.Authority) + "/");
+
+        Assert.Contains(news.Segments, s => s is LoginNewsHeadlineSegment { Date: "2025-03-01" } h && h.TitleBbCode.Contains("Spring update"));
+        Assert.Contains(news.Segments, s => s is LoginNewsTextSegment t && t.BbCode.Contains("restarts at 10:00"));
+        LoginNewsImageSegment image = Assert.Single(news.Segments.OfType<LoginNewsImageSegment>());
+
+        LoginNewsImageLoader.EnsureCacheDirectory();
+        string cacheDir = ClientDataPaths.Globalize(ClientDataPaths.LoginNewsCache);
+        using var loader = new LoginNewsImageLoader(http);
+        LoginNewsImageCacheRef cached = await loader.EnsureCachedAsync(image.Url, cacheDir, default);
+        Assert.Equal(new Godot.Vector2(240, 120), LoginNewsImagePayload.LoadFromFile(cached.GlobalPath, cached.Extension).StaticTexture.GetSize());
+
+        _web.Dispose();
+        Assert.Equal(cached, await loader.EnsureCachedAsync(image.Url, cacheDir, default));
+    }
+
+    [Fact]
+    public async Task Update_check_finds_the_newer_package_and_its_download_is_verified_by_sha256()
+    {
+        ClientUpdatePackage package = await ClientUpdateChecker.TryFindNewerAsync(ClientUpdateUrls.Manifest("en"), "linux", LocalVersion);
+        Assert.Equal(("5.0.0.7", _web.PackageFileName), (package.VersionText, package.FileName));
+        string changes = await ClientUpdateChecker.TryDownloadChangeListAsync(ClientUpdateUrls.ChangeList("en"));
+        Assert.Equal("Version 5.0.0.7", ClientUpdateChangeList.TryParse(changes).VersionTitle);
+
+        string workRoot = ClientUpdateInstaller.PrepareWorkRoot();
+        string archive = Path.Combine(workRoot, package.FileName);
+        var progress = new LastProgress();
+        await ClientUpdateTransfer.DownloadAsync(ClientUpdateUrls.Package("en", package.FileName), archive, progress, default);
+        Assert.Equal(new ClientUpdateProgress(_web.Package.Length, _web.Package.Length), progress.Value);
+        Assert.True(ClientUpdateTransfer.Sha256Matches(archive, package.Sha256Hex));
+
+        string staging = Path.Combine(workRoot, "staging");
+        ClientUpdateInstaller.ExtractArchive(archive, staging);
+        Assert.Equal("5.0.0.7", File.ReadAllText(Path.Combine(staging, "version.txt")));
+
+        File.AppendAllText(archive, "x");
+        Assert.False(ClientUpdateTransfer.Sha256Matches(archive, package.Sha256Hex));
+    }
+
+    [Fact]
+    public async Task An_older_or_malformed_manifest_means_no_update()
+    {
+        _web.UpdateVersion = "5.0.0.5";
+        Assert.Null(await ClientUpdateChecker.TryFindNewerAsync(ClientUpdateUrls.Manifest("ru"), "windows", LocalVersion));
+
+        Assert.Null(ClientUpdateManifest.TryReadNewer("""{"version":"5.0.0.7","packages":""", "windows", LocalVersion));
+        string unsafeName = "{\"version\":\"5.0.0.7\",\"packages\":{\"windows\":{\"file\":\"../x.zip\",\"sha256\":\"" + new string('a', 64) + "\"}}}";
+        Assert.Null(ClientUpdateManifest.TryReadNewer(unsafeName, "windows", LocalVersion));
+    }
+
+    private sealed class LastProgress : IProgress<ClientUpdateProgress>
+    {
+        public ClientUpdateProgress Value { get; private set; }
+        public void Report(ClientUpdateProgress value) => Value = value;
+    }
+}
