@@ -510,7 +510,7 @@ public partial class LoginScreen : Control
 
     private void RefreshVersionLabels()
     {
-        _versionLabel.Text = AppVersionInfo.VersionLine;
+        _versionLabel.Text = ClientVersionInfo.DisplayText;
     }
 
     private void ApplyLoginChrome()

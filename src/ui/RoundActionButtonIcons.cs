@@ -21,16 +21,16 @@ public static class RoundActionButtonIcons
     {
         return panelId switch
         {
-            StubUi.PanelInventory => Inventory,
-            StubUi.PanelSkills => Skills,
-            StubUi.PanelWorldMap => Map,
-            StubUi.PanelBank => Bank,
-            StubUi.PanelStats => Stats,
-            StubUi.PanelQuests => Quests,
-            StubUi.PanelGroup => Group,
-            StubUi.PanelPets => Pets,
-            StubUi.PanelChat => Chat,
-            StubUi.ActionExitGame => Exit,
+            SlidePanelIds.Inventory => Inventory,
+            SlidePanelIds.Skills => Skills,
+            SlidePanelIds.WorldMap => Map,
+            SlidePanelIds.Bank => Bank,
+            SlidePanelIds.Stats => Stats,
+            SlidePanelIds.Quests => Quests,
+            SlidePanelIds.Group => Group,
+            SlidePanelIds.Pets => Pets,
+            SlidePanelIds.Chat => Chat,
+            ActionButtonIds.ExitGame => Exit,
             _ => null
         };
     }

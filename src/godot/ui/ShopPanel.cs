@@ -79,7 +79,7 @@ public partial class ShopPanel : Control, IUiResizeAware, ITradeSlotHost, IItemS
     private Timer? _infoLoadTimer;
     private Timer? _imageLoadTimer;
     private Timer? _bagBuildTimer;
-    private readonly UiResizeCoalescer _refreshCoalescer = new();
+    private UiResizeCoalescer? _refreshCoalescer;
 
     private bool _catalogReady;
     private bool _bagGridReady;
