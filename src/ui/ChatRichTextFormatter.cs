@@ -34,8 +34,9 @@ public static class ChatRichTextFormatter
         string playerName,
         int lineGlobalIndex,
         bool highlight = false,
-        bool showTime = true,
-        ClanRegistry? clans = null)
+        bool showPmDirectionPrefix = false,
+        ClanRegistry? clans = null,
+        bool showTime = true)
     {
         if (string.IsNullOrEmpty(line.Text) && string.IsNullOrEmpty(line.SourceNick))
         {
@@ -57,6 +58,11 @@ public static class ChatRichTextFormatter
             AppendLineUrlOpen(label, lineGlobalIndex);
             AppendTime(label, line.ReceivedAt);
             AppendLineUrlClose(label);
+        }
+
+        if (showPmDirectionPrefix && line.Kind == ChatMessageKind.Private)
+        {
+            AppendPmDirectionPrefix(label, line, playerName, lineGlobalIndex, messageColor);
         }
 
         if (!string.IsNullOrEmpty(line.SourceNick))
@@ -91,11 +97,20 @@ public static class ChatRichTextFormatter
         label.AppendText("[/url]");
     }
 
+    /// <summary>Arrow before a private line: the player received it or sent it.</summary>
+    private static void AppendPmDirectionPrefix(RichTextLabel label, ChatLine line, string playerName, int lineGlobalIndex, string messageColor)
+    {
+        string arrow = line.IsAddressedToPlayer(playerName) ? "\u2190 "
+            : string.Equals(line.SourceNick, playerName, StringComparison.OrdinalIgnoreCase) ? "\u2192 "
+            : "";
+        AppendPlainLineSegment(label, arrow, messageColor, lineGlobalIndex);
+    }
+
     /// <summary>Body text shown in chat.</summary>
     public static string GetMessageBodyText(ChatLine line) => line.Text ?? "";
 
     /// <summary>Plain-text variant of a chat line (no BBCode).</summary>
-    public static string GetPlainTextLine(ChatLine line, bool showTime = true)
+    public static string GetPlainTextLine(ChatLine line, bool showTime = true, bool stripSpeaker = false)
     {
         StringBuilder sb = new(); 
         if (showTime)
@@ -104,12 +119,12 @@ public static class ChatRichTextFormatter
             sb.Append(' ');
         }
 
-        if (!string.IsNullOrEmpty(line.SourceNick))
+        if (!stripSpeaker && !string.IsNullOrEmpty(line.SourceNick))
         {
             sb.Append('[').Append(line.SourceNick).Append("]: ");
         }
 
-        if (!string.IsNullOrEmpty(line.DestinationNick))
+        if (!stripSpeaker && !string.IsNullOrEmpty(line.DestinationNick))
         {
             sb.Append('[').Append(line.DestinationNick).Append("]: ");
         }

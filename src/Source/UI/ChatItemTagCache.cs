@@ -132,7 +132,7 @@ public static class ChatItemTagCache
 
     public static void RetryForItem(uint itemId, int modif, ItemCatalog items)
     {
-        foreach (var key in _pendingTags)
+        foreach (var key in _pendingTags.ToArray())
         {
             if (key.ItemId == itemId && key.Modif == modif)
                 EnsureLoaded(key.ItemId, key.Modif, key.Durability, items);
@@ -144,7 +144,7 @@ public static class ChatItemTagCache
         if (imageId == 0)
             return;
 
-        foreach (var key in _pendingTags)
+        foreach (var key in _pendingTags.ToArray())
         {
             if (items.TryGet(key.ItemId, key.Modif, out var info)
                 && !info.IsEmpty

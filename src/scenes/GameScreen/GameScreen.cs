@@ -67,7 +67,7 @@ public partial class GameScreen : Control
     private bool _playerListSortPrefsBound;
     private PlayerListSortMode _playerListSortMode = PlayerListSortMode.ByLevel;
 
-    private static readonly string[] ChatTabKeys =
+    internal static readonly string[] ChatTabKeys =
     [
         "global", "trade", "nation", "group", "guild"
     ];
