@@ -112,7 +112,7 @@ public static class OnlinePlayerListParser
         if (withName)
         {
             entry.Name = buffer[index + 1];
-            entry.Mode = entry.Id == ownPlayerId ? OnlinePlayerUserMode.Own : OnlinePlayerUserMode.Normal;
+            entry.Mode = entry.Id == ownPlayerId ? OnlinePlayerUserMode.Own : OnlinePlayerUserMode.None;
             if (entry.Name.Length >= 3 && entry.Name[2] == 0xE5)
                 entry.Special = 0;
             else if (buffer.Length > index + 6 && int.TryParse(buffer[index + 6], NumberStyles.Integer, CultureInfo.InvariantCulture, out var special))

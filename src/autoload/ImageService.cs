@@ -235,7 +235,7 @@ namespace BeldeVex.Autoload
                         var done = new TaskCompletionSource<CachedImagePayload?>(
                             TaskCreationOptions.RunContinuationsAsynchronously);
                         _loader.RequestImageBytes(category, imageId, serverUpdateTime,
-                            result => done.TrySetResult(result), priority, bypassCache: false);
+                            result => done.TrySetResult(result), priority);
                         payload = await done.Task
                             .WaitAsync(TimeSpan.FromSeconds(45))
                             .ConfigureAwait(false);

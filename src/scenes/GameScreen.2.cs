@@ -487,7 +487,7 @@ namespace BeldeVex.Scenes
             _quickAccessPanel.OffsetTop = 0f;
             _quickAccessPanel.OffsetRight = 0f;
             _quickAccessPanel.OffsetBottom = 0f;
-            _quickAccessPanel.ApplyRegionLayout(0f, 0f, panelWidth, panelHeight, quickHostSlot: true);
+            _quickAccessPanel.ApplyRegionLayout(0f, 0f, panelWidth, panelHeight, portraitRow: true);
             RefreshQuickAccessEnterOverlay();
         }
 
@@ -526,7 +526,7 @@ namespace BeldeVex.Scenes
                 && _actionLaunchMenu.IsOpen
                 && GodotObject.IsInstanceValid(_btnMenu))
             {
-                _actionLaunchMenu.ShowMenu(_mainLayout, fromPortraitGrid: false, fromPortraitSlot: true);
+                _actionLaunchMenu.ShowMenu(_mainLayout, alignBelow: false, portraitChrome: true);
             }
         }
 
@@ -696,7 +696,7 @@ namespace BeldeVex.Scenes
             var pad = 24f;
             var panelWidth = host.Size.X - pad * 2f;
             var panelHeight = host.Size.Y - pad * 2f;
-            _quickAccessPanel.ApplyRegionLayout(pad, pad, panelWidth, panelHeight, quickHostSlot: false);
+            _quickAccessPanel.ApplyRegionLayout(pad, pad, panelWidth, panelHeight, portraitRow: false);
             RefreshQuickAccessEnterOverlay();
         }
 

@@ -110,10 +110,10 @@ public partial class GameScreen : Control
             _playerListView.NickPressed -= OnPlayerListNickPressed;
         }
 
-        _slidePanels?.Hide(animated: false, notifyChange: true);
+        _slidePanels?.Hide(immediate: true, notifyStateChanged: true);
         CloseInventoryItemRadialMenu();
         CloseEntityRadialMenu();
-        CloseChatRadialMenu(closeSlidePanel: true);
+        CloseChatRadialMenu();
         UnsubscribeFromImageService();
         UnbindGroundUi();
         UnbindReconnectUi();
@@ -393,7 +393,7 @@ public partial class GameScreen : Control
     {
         CloseActionLaunchMenu();
         CloseEntityRadialMenu();
-        CloseChatRadialMenu(closeSlidePanel: true);
+        CloseChatRadialMenu();
         CloseInventoryItemRadialMenu();
         FramedConfirmDialog.ShowChoices(
             this,
@@ -409,9 +409,8 @@ public partial class GameScreen : Control
                     GameLocale.Tr("ACTION_EXIT_CHANGE_CHARACTER"),
                     StandardButtonVariant.Gray,
                     ConfirmChangeCharacter),
-                new FramedConfirmDialog.Choice(GameLocale.Tr("UI_CANCEL"), StandardButtonVariant.Green),
-            },
-            confirmWidth: 356);
+                new FramedConfirmDialog.Choice(GameLocale.Tr("UI_CANCEL"), StandardButtonVariant.Green, null),
+            });
     }
 
     private void ConfirmCloseGame()
@@ -542,7 +541,7 @@ public partial class GameScreen : Control
     private void OnGroundOpenPressed()
     {
         CloseEntityRadialMenu();
-        CloseChatRadialMenu(closeSlidePanel: true);
+        CloseChatRadialMenu();
         CloseInventoryItemRadialMenu();
         LocationGround ground = GameSession.Instance.World.LocationGround;
         if (!ground.HasEntries)

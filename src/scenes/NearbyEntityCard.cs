@@ -298,7 +298,7 @@ public partial class NearbyEntityCard : Control,
         if (session == null)
             return;
         var mode = session.World.ResolveEntityMode(entity);
-        if (mode == OnlinePlayerUserMode.Normal)
+        if (mode == OnlinePlayerUserMode.None)
         {
             _nameLabel.AddThemeColorOverride("font_color", V6Ui.NameColor);
             return;

@@ -406,9 +406,9 @@ public partial class AffectGridView : Control
         string name = ResolveName(world, affect.Id);
         string hint = AffectHintFormatter.BuildHint(affect, name);
         slot.Visible = true;
-        slot.Bind(affect.Id, hint, loadIcon: false, overlay: AffectHintFormatter.BuildOverlay(affect),
+        slot.Bind(affect.Id, hint, loadIcon: false, overlayText: AffectHintFormatter.BuildOverlay(affect),
             overlayColor: AffectHintFormatter.OverlayColor(affect.RemainingSeconds),
-            affectElapsedRatio: AffectHintFormatter.ElapsedRatio(affect));
+            elapsedRatio: AffectHintFormatter.ElapsedRatio(affect));
     }
 
     private void BindEmpty(int index, bool instant = false)
@@ -416,7 +416,7 @@ public partial class AffectGridView : Control
         AffectIconView slot = _slots[index];
         if (instant)
             slot.CancelDespawn();
-        slot.Bind(0, null, loadIcon: false, overlay: null, overlayColor: null);
+        slot.Bind(0, null, loadIcon: false, overlayText: null, overlayColor: null);
         slot.Visible = true;
         if (_hintSlotIndex == index)
             HideHint();
@@ -521,12 +521,12 @@ public partial class AffectGridView : Control
 
         HintDocument document = new();
         if (icon != null)
-            document.AddIconText(icon, 48f, 48f, 8f, title, fontSize: 16, bold: true,
-                align: HintAlign.Left, expandIcon: true);
+            document.AddIconText(icon, 48f, 48f, 8f, title, fontPx: 16, bold: true,
+                align: HintAlign.Left);
         else
-            document.AddText(title, fontSize: 16, bold: true, autoWrap: true);
+            document.AddText(title, fontPx: 16, bold: true, wrap: true);
         if (body.Length > 0)
-            document.AddText(body, HintPalette.Description, 16, autoWrap: true);
+            document.AddText(body, HintPalette.Description, 16, wrap: true);
         document.Seal();
         return document;
     }

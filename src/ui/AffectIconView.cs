@@ -24,6 +24,7 @@ public partial class AffectIconView : PanelContainer
     private uint _affectId;
     private uint _bindGeneration;
     private bool _grayscale;
+    private bool _loadIcon = true;
     private string _hint = "";
     private string _overlayText = "";
     private Color _overlayColor = new Color(0.78f, 0.79f, 0.79f, 1f);
@@ -132,7 +133,8 @@ public partial class AffectIconView : PanelContainer
         bool grayscale = false,
         string overlayText = null,
         Color? overlayColor = null,
-        float elapsedRatio = 0f)
+        float elapsedRatio = 0f,
+        bool loadIcon = true)
     {
         if (affectId == 0 && _despawning)
         {
@@ -147,6 +149,7 @@ public partial class AffectIconView : PanelContainer
         var sameAffect = _affectId == affectId && IsNodeReady();
         _affectId = affectId;
         _grayscale = grayscale;
+        _loadIcon = loadIcon;
         _hint = hint ?? "";
         _overlayText = overlayText ?? "";
         _overlayColor = overlayColor ?? new Color(0.78f, 0.79f, 0.79f, 1f);
@@ -295,6 +298,13 @@ public partial class AffectIconView : PanelContainer
 
         if (TryApplyCachedTexture(images))
         {
+            return;
+        }
+
+        // Without loadIcon the picture comes from the world's own request (AffectTextureAvailable).
+        if (!_loadIcon)
+        {
+            ClearIconTexture();
             return;
         }
 

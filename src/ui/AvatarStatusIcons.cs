@@ -115,8 +115,8 @@ public readonly struct AvatarMarks
             return false;
         if (avatarId == 0 || avatarId == DoppelgangerAvatarId)
             return false;
-        return mode is OnlinePlayerUserMode.Age or OnlinePlayerUserMode.Story
-            or OnlinePlayerUserMode.StoryFinished or OnlinePlayerUserMode.StoryMonster;
+        return mode is OnlinePlayerUserMode.Friend or OnlinePlayerUserMode.Enemy
+            or OnlinePlayerUserMode.Ignored or OnlinePlayerUserMode.Student;
     }
 
     static EntityBrief FindSelf(WorldState world)

@@ -95,7 +95,7 @@ public static class ChatRichTextFormatter
     public static string GetMessageBodyText(ChatLine line) => line.Text ?? "";
 
     /// <summary>Plain-text variant of a chat line (no BBCode).</summary>
-    public static string GetPlainTextLine(ChatLine line, bool showTime = true)
+    public static string GetPlainTextLine(ChatLine line, bool showTime = true, bool stripSpeaker = false)
     {
         StringBuilder sb = new(); 
         if (showTime)
@@ -104,7 +104,7 @@ public static class ChatRichTextFormatter
             sb.Append(' ');
         }
 
-        if (!string.IsNullOrEmpty(line.SourceNick))
+        if (!stripSpeaker && !string.IsNullOrEmpty(line.SourceNick))
         {
             sb.Append('[').Append(line.SourceNick).Append("]: ");
         }

@@ -90,7 +90,7 @@ namespace BeldeVex.UI
             _enterGame = enterGame;
 
             Unresizable = true;
-            FramedPopupWindow.ApplyModal(this, exclusive: true);
+            FramedPopupWindow.ApplyModal(this, true);
             int width = _changeListLayout ? ChangeListWidth : DialogWidth;
             int height = _changeListLayout ? ChangeListHeight : DialogHeight;
             MinSize = new Vector2I(width, height);

@@ -110,7 +110,7 @@ namespace BeldeVex.UI
             SetValue(_value, false);
         }
 
-        public void SetValue(uint value, bool emit = true)
+        public void SetValue(uint value, bool emit = true, bool animate = false)
         {
             var nextValue = ClampValue(value);
             if (nextValue == _value && !emit)

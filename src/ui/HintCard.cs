@@ -192,8 +192,28 @@ public partial class HintCard : Control
             FontPx(piece), piece.Color);
         var rightWidth = font.GetStringSize(piece.Right, HorizontalAlignment.Left, -1, FontPx(piece)).X;
         var right = S(16f) + _innerWidth - rightWidth;
+        if (PairWraps(piece))
+        {
+            // Hanging pair: the value goes on the next line, under its label.
+            right = left + S(piece.Hanging);
+            baseline += font.GetHeight(FontPx(piece));
+        }
         DrawString(font, new Vector2(right, baseline), piece.Right, HorizontalAlignment.Left, -1,
             FontPx(piece), piece.RightColor);
+    }
+
+    /// A hanging pair wraps when its label, a 12pt gap and its value overrun the inner width.
+    private bool PairWraps(HintPiece piece)
+    {
+        if (piece.Hanging <= 0f || piece.Right.Length == 0 || piece.StarFilled > 0)
+            return false;
+        var font = FontOf(piece.Bold);
+        var left = S(16f) + S(piece.Indent);
+        if (piece.Text.IndexOf("+ ", StringComparison.Ordinal) < 0)
+            left += font.GetStringSize("+ ", HorizontalAlignment.Left, -1, FontPx(piece)).X;
+        var labelEnd = left + font.GetStringSize(piece.Text, HorizontalAlignment.Left, -1, FontPx(piece)).X;
+        var rightWidth = font.GetStringSize(piece.Right, HorizontalAlignment.Left, -1, FontPx(piece)).X;
+        return labelEnd + S(12f) + rightWidth > S(16f) + _innerWidth;
     }
 
     private void DrawStars(HintPiece piece, float y)
@@ -295,6 +315,8 @@ public partial class HintCard : Control
             && piece.Icon == null && piece.Right.Length == 0)
             return S(piece.Gap);
         var line = LineHeight(piece);
+        if (PairWraps(piece))
+            return line * 2f;
         if (piece.Icon != null)
             return Mathf.Max(line, S(piece.IconHeight));
         return line;

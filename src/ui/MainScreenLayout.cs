@@ -577,7 +577,7 @@ public partial class MainScreenLayout : Control
     {
         if (_currentMode != MainScreenLayoutMode.Portrait)
             return size.ToOverlayRegion();
-        return size == SlidePanelSize.SemiScreen
+        return size == SlidePanelSize.Bottom
             ? OverlayRegion.Bottom
             : OverlayRegion.LeftColumn;
     }

@@ -89,7 +89,7 @@ public partial class QuickAccessSlotView : PanelContainer
         ApplyPanelStyle();
     }
 
-    public void ApplySlotSize(float slotSize, bool clipContents = true)
+    public void ApplySlotSize(float slotSize, bool clipContents = true, bool locked = false)
     {
         _lastSlotSize = slotSize;
 

@@ -63,7 +63,7 @@ public partial class SkillsPanel
         var showAdd = !_magics.IsAllSpellsSelected;
         for (var i = 0; i < _spellEntryBuffer.Count; i++)
         {
-            _spellRows[i].Bind(_spellEntryBuffer[i], _magics, false);
+            _spellRows[i].Bind(_spellEntryBuffer[i], _magics, false, false);
             _spellRows[i].SetAddVisible(showAdd);
         }
     }

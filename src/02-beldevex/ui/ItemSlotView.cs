@@ -33,6 +33,7 @@ public partial class ItemSlotView : PanelContainer, IItemSlotGestureSource
     private LongPressProgressRing? _holdRing;
     private ItemStack? _stack;
     private bool _locked;
+    private bool _refreshItemImage = true;
     private uint _bindGeneration;
     private InventoryPanel? _inventoryHost;
     private int _bagSlotIndex = -1;
@@ -121,7 +122,7 @@ public partial class ItemSlotView : PanelContainer, IItemSlotGestureSource
 
         _favoriteStar = new ItemFavoriteStar();
         _content.AddChild(_favoriteStar);
-        _favoriteStar.ApplyLayout(itemSize, uiScale: 1f);
+        _favoriteStar.ApplyLayout(itemSize, scale: 1f);
 
         _holdRing = new LongPressProgressRing { Visible = false };
         _content.AddChild(_holdRing);
@@ -280,10 +281,11 @@ public partial class ItemSlotView : PanelContainer, IItemSlotGestureSource
     public bool MatchesItem(uint itemId, int modif)
         => _stack != null && !_stack.IsEmpty && _stack.Id == itemId && _stack.Modif == modif;
 
-    public void Bind(ItemStack stack, bool locked = false)
+    public void Bind(ItemStack stack, bool locked = false, bool refreshItemImage = true)
     {
         _stack = stack;
         _locked = locked;
+        _refreshItemImage = refreshItemImage;
         _bindGeneration++;
         if (IsNodeReady())
         {
@@ -409,6 +411,13 @@ public partial class ItemSlotView : PanelContainer, IItemSlotGestureSource
                 return;
             }
 
+            // Without refreshItemImage the slot starts no request; the world's request fills it (ItemTextureAvailable).
+            if (!_refreshItemImage)
+            {
+                ApplyTexture(null, generation, _stack.CustomImageId);
+                return;
+            }
+
             _loadingSpinner?.SetActive(true);
             imageService.RequestItem(_stack.CustomImageId, 0, tex =>
             {
@@ -429,6 +438,12 @@ public partial class ItemSlotView : PanelContainer, IItemSlotGestureSource
             && cached != null)
         {
             ApplyTexture(cached, generation, info.ImageId);
+            return;
+        }
+
+        if (!_refreshItemImage)
+        {
+            ApplyTexture(null, generation, info.ImageId);
             return;
         }
 

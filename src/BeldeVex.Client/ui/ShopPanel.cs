@@ -269,7 +269,8 @@ namespace BeldeVex.UI
 
             if (index >= _visibleCatalogBuffer.Count)
             {
-                slot.BindShopCard(null, false, ShopLayout.CardHeight(_shop.CatalogPriceLineCount, this), []);
+                slot.BindShopCard(null, false, ShopLayout.CardHeight(_shop.CatalogPriceLineCount, this), [],
+                    ShopCurrencyIcon.Get(_world, _shop.CurrencyId, this));
                 return;
             }
 
@@ -609,7 +610,7 @@ namespace BeldeVex.UI
 
             if (_shop.IsOwner)
             {
-                ShopPutItemDialog.Show(this, _shop, stack, bagIndex);
+                ShopPutItemDialog.Show(this, _shop, stack, bagIndex, -1);
                 return;
             }
 

@@ -13,14 +13,14 @@ public static class ChatReport
 
     public static string TypeLabel(byte colorCode) => colorCode switch
     {
-        ChatColors.White => "<Main> ",
-        ChatColors.FireBrick => "<Private> ",
-        ChatColors.Cyan or ChatColors.Orange => "<System> ",
-        ChatColors.RoyalBlue => "<Auto> ",
-        ChatColors.CornFlower => "<Group> ",
-        ChatColors.Gold => "<Clan> ",
-        ChatColors.Salmon => "<Trade> ",
-        ChatColors.Green => "<Ally> ",
+        (byte)ServerChatMessageType.Say => "<Main> ",
+        (byte)ServerChatMessageType.Private => "<Private> ",
+        (byte)ServerChatMessageType.System or (byte)ServerChatMessageType.Social => "<System> ",
+        (byte)ServerChatMessageType.Auto => "<Auto> ",
+        (byte)ServerChatMessageType.Group => "<Group> ",
+        (byte)ServerChatMessageType.Clan => "<Clan> ",
+        (byte)ServerChatMessageType.TorgSay => "<Trade> ",
+        (byte)ServerChatMessageType.Ally => "<Ally> ",
         Say18 => "<18+> ",
         _ => "<Unknown> "
     };

@@ -88,7 +88,7 @@ public partial class DeathSearchPartyDialog : Window
     private void BuildUi()
     {
         Unresizable = true;
-        FramedPopupWindow.ApplyModal(this, blocksLowerLayers: true);
+        FramedPopupWindow.ApplyModal(this, true);
         MinSize = new Vector2I(DialogWidth, DialogHeight);
         Size = MinSize;
 

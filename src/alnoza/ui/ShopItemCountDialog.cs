@@ -312,7 +312,7 @@ public partial class ShopItemCountDialog : Window
         _quantity = q;
         _countInput.Text = q.ToString();
         if (!fromSlider)
-            _slider.SetValue(q, emitEvent: false);
+            _slider.SetValue(q, emit: false);
         _syncing = false;
     }
 

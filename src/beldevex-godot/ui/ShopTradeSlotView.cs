@@ -449,9 +449,9 @@ namespace BeldeVex.UI
         public void Bind(
             ItemStack stack,
             bool disabled,
-            string buyPriceText,
-            string sellPriceText,
-            string limitText)
+            string buyPriceText = "",
+            string sellPriceText = "",
+            string limitText = "")
         {
             _stack = stack;
             _disabled = disabled;
@@ -774,7 +774,7 @@ namespace BeldeVex.UI
                 _loadingSpinner.ApplyLoadResult(texture,
                     imageSvc.IsPermanentlyMissing(ImageCategory.Items, imageId));
             else
-                _loadingSpinner.ApplyLoadResult(texture, isMissing: false);
+                _loadingSpinner.ApplyLoadResult(texture, permanentlyMissing: false);
 
             _icon.Texture = texture;
             UpdateMagOverlay(_stack?.CustomImageId == 0 ? _stack?.MagLevel ?? 0 : 0,

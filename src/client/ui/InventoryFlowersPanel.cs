@@ -21,7 +21,7 @@ public partial class InventoryFlowersPanel : Control
         _world = world;
     }
 
-    public void SetPortraitChrome(bool enabled, bool horizontal)
+    public void SetPortraitChrome(bool enabled, bool horizontal = false)
     {
         _portraitMode = enabled;
         _portraitHorizontal = horizontal;

@@ -990,7 +990,7 @@ public partial class InnPanel : Control, IUiResizeAware, ITradeSlotHost, IItemSl
         if (_dragSession is not null)
             return;
 
-        _dragSession = new ItemSlotDragSession(this, inputPriority: 250);
+        _dragSession = new ItemSlotDragSession(this, canvasLayer: 250);
     }
 
     public void OnSlotDoubleClick(ItemSlotGestureContext context)

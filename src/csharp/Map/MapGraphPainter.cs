@@ -384,7 +384,7 @@ public sealed class MapGraphPainter
         {
             Texture2D pl = MapLocIcons.GetPlayer30();
             if (pl != null)
-                canvas.DrawTextureRect(pl, r);
+                canvas.DrawTextureRect(pl, r, false);
         }
     }
 
@@ -396,7 +396,7 @@ public sealed class MapGraphPainter
         Rect2 iconR = MapLocIcons.GetIconRect(cellRect);
         if (iconR.Size.X <= 0f || iconR.Size.Y <= 0f)
             return;
-        canvas.DrawTextureRect(marker, iconR);
+        canvas.DrawTextureRect(marker, iconR, false);
     }
 
     private static void DrawKeyMarker(Control canvas, Rect2 cellRect, Color modulate)
@@ -437,7 +437,7 @@ public sealed class MapGraphPainter
         if (pl == null)
             return;
         Vector2 tl = center - new Vector2(cellW, cellW) * 0.5f;
-        canvas.DrawTextureRect(pl, new Rect2(tl, new Vector2(cellW, cellW)));
+        canvas.DrawTextureRect(pl, new Rect2(tl, new Vector2(cellW, cellW)), false);
     }
 
     /// <summary>Попадание в ячейку центровой раскладки (anchor — ячейка в центре, mapCenter — её экранный центр).</summary>

@@ -45,12 +45,13 @@ public partial class FramedConfirmDialog : Godot.Window
 		string message,
 		Action onConfirmed,
 		Action onCanceled = null,
-		int dialogHeight = DefaultDialogHeight)
+		int dialogHeight = DefaultDialogHeight,
+		int minPanelWidth = 0)
 	{
 		var dialog = new FramedConfirmDialog();
 		host.AddChild(dialog);
 		dialog.Initialize(title, message, onConfirmed, onCanceled, dialogHeight, infoOnly: false);
-		QueueCenteredPopup(dialog, dialogHeight);
+		QueueCenteredPopup(dialog, dialogHeight, Math.Max(DialogWidth, minPanelWidth));
 	}
 
 	public static void ShowInfo(
@@ -86,7 +87,7 @@ public partial class FramedConfirmDialog : Godot.Window
 		return new Vector2I(DialogWidth, dialogHeight);
 	}
 
-	private static void QueueCenteredPopup(Godot.Window dialog, int dialogHeight)
+	private static void QueueCenteredPopup(Godot.Window dialog, int dialogHeight, int dialogWidth = DialogWidth)
 	{
 		Callable.From(() =>
 		{
@@ -94,7 +95,7 @@ public partial class FramedConfirmDialog : Godot.Window
 			{
 				return;
 			}
-			FramedPopupWindow.PopupCenteredClamped(dialog, DialogWidth, dialogHeight);
+			FramedPopupWindow.PopupCenteredClamped(dialog, dialogWidth, dialogHeight);
 		}).CallDeferred();
 	}
 

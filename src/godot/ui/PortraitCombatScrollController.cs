@@ -41,7 +41,7 @@ public sealed class PortraitCombatScrollController
     {
     }
 
-    public void SyncImmediate(float offset, bool inCombat)
+    public void SyncImmediate(float offset, bool inCombat = false, bool animate = false)
     {
         ResetScrollContent();
         ApplyOverlayOffset();

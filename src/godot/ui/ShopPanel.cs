@@ -64,12 +64,12 @@ public partial class ShopPanel : Control, IUiResizeAware, ITradeSlotHost, IItemS
     private Texture2D? _dragIconTexture;
     private ShopItemEntry? _dragCatalogEntry;
 
-    private ItemSlotGestureZone _lastTapZone = ItemSlotGestureZone.Body;
+    private ItemSlotGestureZone _lastTapZone = ItemSlotGestureZone.Equipment;
     private const float SingleTapMenuDelaySec = 0.3f;
     private Timer? _singleTapTimer;
     private ulong _singleTapGen;
     private ulong _singleTapScheduledGen;
-    private ItemSlotGestureZone _singleTapPendingZone = ItemSlotGestureZone.Body;
+    private ItemSlotGestureZone _singleTapPendingZone = ItemSlotGestureZone.Equipment;
     private Vector2 _singleTapPendingCenter;
 
     private const int InfoLoadBatchSize = 10;
@@ -79,7 +79,7 @@ public partial class ShopPanel : Control, IUiResizeAware, ITradeSlotHost, IItemS
     private Timer? _infoLoadTimer;
     private Timer? _imageLoadTimer;
     private Timer? _bagBuildTimer;
-    private readonly UiResizeCoalescer _refreshCoalescer = new();
+    private UiResizeCoalescer? _refreshCoalescer;
 
     private bool _catalogReady;
     private bool _bagGridReady;

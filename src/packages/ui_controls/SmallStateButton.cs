@@ -184,7 +184,7 @@ public partial class SmallStateButton : Control
         _iconSlot.PivotOffset = new Vector2(half, half);
     }
 
-    public void SetIcon(Texture2D icon, float rotationDegrees)
+    public void SetIcon(Texture2D icon, float rotationDegrees = 0f)
     {
         _pendingIcon = icon;
         _pendingIconRotation = rotationDegrees;
@@ -268,7 +268,7 @@ public partial class SmallStateButton : Control
         else if (_pressedInside || (toggleChecked && !showFrame))
             face = GameButtonFace.Pressed;
         else
-            face = _hovered ? GameButtonFace.Hover : GameButtonFace.Idle;
+            face = _hovered ? GameButtonFace.Hover : GameButtonFace.Normal;
         _plate.AddThemeStyleboxOverride("panel", GameButtonTheme.FaceStyle("BtnSquare", face));
         if (GodotObject.IsInstanceValid(_icon))
         {

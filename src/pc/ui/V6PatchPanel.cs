@@ -24,7 +24,7 @@ public partial class V6PatchPanel : Control
 
     public override void _Draw()
     {
-        if (Kind == V6PatchKind.ChatPanel)
+        if (Kind == V6PatchKind.ChatBody)
         {
             V6Ui.DrawChatBody(this, Size);
         }

@@ -887,7 +887,7 @@ public partial class CombatStatusSide : Control
             return;
         }
 
-        V6Ui.DrawPanel(this, V6Ui.PanelRed, Size);
+        V6Ui.DrawPanel(this, V6Ui.PanelRed, Size, true);
 
         Texture2D gem = AlignRight ? V6Ui.GemCrimson : V6Ui.GemGold;
         if (gem == null)

@@ -115,7 +115,8 @@ public partial class ActionMenu : Control
 		Vector2 canvasGlobalCenter,
 		IReadOnlyList<RadialMenuItem> items,
 		RadialMenuHeader? header = null,
-		bool preferAbove = false)
+		bool preferAbove = false,
+		bool headerHasCard = true)
 	{
 		if (items.Count > 16)
 		{
@@ -137,7 +138,7 @@ public partial class ActionMenu : Control
 		_open = true;
 		_inputEnabled = false;
 		Visible = true;
-		if (_menuHeader?.Card != null)
+		if (headerHasCard && _menuHeader?.Card != null)
 			SuppressHoverHint();
 
 		LayoutMenu();

@@ -65,7 +65,7 @@ public partial class GameScreen : Control
     private bool _playerListPanelVisible;
     private bool _chatExpanded;
     private bool _playerListSortPrefsBound;
-    private PlayerListSortMode _playerListSortMode = PlayerListSortMode.ByLevel;
+    private PlayerListSortMode _playerListSortMode = PlayerListSortMode.Level;
 
     private static readonly string[] ChatTabKeys =
     [
@@ -90,7 +90,7 @@ public partial class GameScreen : Control
     private LocationEnterButton _locationEnterButton = null!;
     private EntityStripPanel _entityStripPanel = null!;
     private RichTextLabel _chatView = null!;
-    private ChatChannel _activeChatChannel = ChatChannel.Public;
+    private ChatChannel _activeChatChannel = ChatChannel.All;
     private int _chatLinesProcessed;
     private ChatTextInput _chatInput = null!;
     private Button _debugToggle = null!;
@@ -118,7 +118,7 @@ public partial class GameScreen : Control
     private Vector2 _pendingChatMenuCenterCanvasGlobal;
     private string _hoveredChatMeta = "";
     private bool _chatMetaHoverActive;
-    private EntityIdentity? _suppressRadialOpenFor;
+    private EntityIdentity _suppressRadialOpenFor;
     private LocationImageTransition _locationTransition = null!;
     private TextureRect _locationMinimapFrame = null!;
     private TextureRect _locationMinimapDecorOverlay = null!;
@@ -541,9 +541,9 @@ public partial class GameScreen : Control
         _actionLaunchMenu.ToggleAt(
             anchor,
             ResolveActionLaunchMenuHost(),
-            laneAlign: false,
-            outwardFan: isPortrait,
-            allowReparent: !isPortrait);
+            alignBelow: false,
+            portraitChrome: isPortrait,
+            allowAboveHost: !isPortrait);
         UpdateActionMenuButtonState();
     }
 

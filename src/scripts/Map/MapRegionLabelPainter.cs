@@ -17,7 +17,7 @@ public sealed class MapRegionLabelPainter
             {
                 return DesignFontSizePx;
             }
-            return Mathf.Max(DesignFontSizePx, Mathf.RoundToInt(DesignFontSizePx * PortraitUi.Scale));
+            return Mathf.Max(DesignFontSizePx, Mathf.RoundToInt(DesignFontSizePx * PortraitUi.ContentScale));
         }
     }
     private readonly Dictionary<int, RegionDraft> _drafts = new();

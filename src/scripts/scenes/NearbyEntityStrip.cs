@@ -467,7 +467,7 @@ public partial class NearbyEntityStrip : Control
 
     private float RowCardHeight()
     {
-        var height = NearbyEntityCard.LayoutHeight(1f);
+        float height = NearbyEntityCard.LayoutHeight(1f);
         if (!GodotObject.IsInstanceValid(_row))
             return height;
 

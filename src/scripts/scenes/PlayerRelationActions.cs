@@ -35,7 +35,7 @@ namespace BeldeVex.Scenes
 
             if (current != OnlinePlayerUserMode.None)
             {
-                items.Add(new RadialMenuItem(RadialMenuIcons.Clear,
+                items.Add(new RadialMenuItem("remove",
                     GameLocale.Tr("CHAT_MENU_CLEAR"),
                     () => Apply(nick, OnlinePlayerUserMode.None)));
             }

@@ -97,7 +97,7 @@ public partial class ChestChoiceDialog : Window
     private void BuildUi()
     {
         Unresizable = true;
-        FramedPopupWindow.ApplyModal(this, includeParentDecorations: false);
+        FramedPopupWindow.ApplyModal(this, false);
         Size = new Vector2I(DialogWidth, DialogHeight);
         MinSize = Size;
 

@@ -34,14 +34,16 @@ public partial class TapHintPopup : PanelContainer
     }
 
     /// <summary>锚点在指定控件上方显示提示。</summary>
-    public void ShowAt(Control anchor, string text, bool bbcode = false)
+    public void ShowAt(Control anchor, string text, bool bbcode = false, bool below = false)
     {
         if (!IsNodeReady() || string.IsNullOrWhiteSpace(text) || !GodotObject.IsInstanceValid(anchor))
             return;
 
         _anchor = anchor;
         _anchorGlobalPoint = null;
-        _pinBelow = false;
+        _pinBelow = below;
+        _belowAnchor = anchor.GetGlobalRect();
+        _belowGap = HintGap;
         PresentDocument(HintText.Plain(text));
     }
 

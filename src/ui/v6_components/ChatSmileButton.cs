@@ -114,7 +114,7 @@ public partial class ChatSmileButton : Control
         DrawSetTransform(new Vector2(0f, -chromeVerticalOffset));
 
         LoginDesign.DrawPatch(this, texture, Size, 18, 18, 18, 18,
-            contentMargin: 8f);
+            pad: 8f);
         DrawSetTransform(Vector2.Zero);
     }
 

@@ -67,7 +67,7 @@ public sealed class ItemCatalog
 	}
 
 	/// <summary>Вернуть кешированное описание или заказать у сервера.</summary>
-	public ItemInfo GetOrRequest(uint itemId, int modif)
+	public ItemInfo GetOrRequest(uint itemId, int modif = 0)
 	{
 		if (itemId == 0)
 			return ItemInfo.Empty;

@@ -30,6 +30,11 @@ public sealed class HintPiece
     public HintAlign Align { get; init; } = HintAlign.Left;
     /// <summary>Left indent in document points.</summary>
     public float Indent { get; init; }
+    /// <summary>
+    /// Pairs only: when label and value do not fit on one line, the value wraps to the next
+    /// line, this many points in from the label. 0 keeps the pair on one line.
+    /// </summary>
+    public float Hanging { get; init; }
     /// <summary>Rank stars: filled count.</summary>
     public int StarFilled { get; init; }
     public Texture2D Icon { get; init; }
@@ -102,7 +107,7 @@ public sealed class HintDocument
     }
 
     public HintDocument AddPair(string left, string right, Color rightColor,
-        float indent = 6f, bool bold = false)
+        float indent = 6f, bool bold = false, float hanging = 0f)
     {
         Pieces.Add(new HintPiece
         {
@@ -112,7 +117,8 @@ public sealed class HintDocument
             RightColor = rightColor,
             FontPx = 16,
             Bold = bold,
-            Indent = indent
+            Indent = indent,
+            Hanging = hanging
         });
         return this;
     }

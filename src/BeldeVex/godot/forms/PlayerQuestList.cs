@@ -63,12 +63,12 @@ public sealed class PlayerQuestList
             buffer.Add(_quests[_sortedIds[i]]);
     }
 
-    public void PublishNotice(string heading, string text, bool completeButton) =>
+    public void PublishNotice(string heading, string text, bool showQuestFinishModal) =>
         NoticeReceived?.Invoke(new QuestNotice
         {
             Heading = heading ?? "",
             Text = text ?? "",
-            CompleteButton = completeButton,
+            CompleteButton = showQuestFinishModal,
         });
 
     public void PublishChoices(IReadOnlyList<QuestOfferChoice> choices) =>
@@ -82,7 +82,7 @@ public sealed class PlayerQuestList
         SelectionChanged?.Invoke();
     }
 
-    public bool ApplyPacket(string[] buffer, QuestPacketKind kind, bool questOffer = false)
+    public bool ApplyPacket(string[] buffer, QuestPacketKind kind, bool at3 = false)
     {
         if (buffer.Length < 2
             || !uint.TryParse(buffer[1], out var questId)
@@ -111,7 +111,7 @@ public sealed class PlayerQuestList
             _trackedQuestId = null;
 
         UpdateListEntry(quest, kind == QuestPacketKind.Short);
-        if (questOffer)
+        if (at3)
             QuestOffered?.Invoke(quest);
         Changed?.Invoke();
         return true;

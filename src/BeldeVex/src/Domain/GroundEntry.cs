@@ -14,7 +14,7 @@ namespace BeldeVex.Domain
 
         public string Caption { get; init; } = "";
 
-        public bool IsCorpse => Kind is GroundEntryKind.CORPSE or GroundEntryKind.TIMER_CORPSE;
+        public bool IsCorpse => Kind is GroundEntryKind.UserCorpse or GroundEntryKind.NpcCorpse;
 
         public bool MatchesStack(GroundEntry other) =>
             Id == other.Id

@@ -24,7 +24,7 @@ namespace BeldeVex.UI
             if (!ResourceLoader.Exists(path))
                 return null;
 
-            var tex = ResourceLoader.Load<Texture2D>(path, mode: ResourceLoader.CacheMode.Reuse);
+            var tex = ResourceLoader.Load<Texture2D>(path, cacheMode: ResourceLoader.CacheMode.Reuse);
             _cache[slotIndex] = tex;
             return tex;
         }

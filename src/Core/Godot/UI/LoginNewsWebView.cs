@@ -905,13 +905,13 @@ public partial class LoginNewsWebView : Control
 
 		if (tag.Equals("ul", StringComparison.OrdinalIgnoreCase))
 		{
-			label.PushList(0, RichTextLabel.ListType.Dots);
+			label.PushList(0, RichTextLabel.ListType.Dots, false);
 			return true;
 		}
 
 		if (tag.Equals("ol", StringComparison.OrdinalIgnoreCase))
 		{
-			label.PushList(0, RichTextLabel.ListType.Numbers);
+			label.PushList(0, RichTextLabel.ListType.Numbers, false);
 			return true;
 		}
 

@@ -319,7 +319,7 @@ public sealed class PlayerMapCache
             visible: Visible,
             exists: Exists,
             isTube: IsTube,
-            fVertical: FVertical)
+            vertical: FVertical)
         {
             Name = Name,
             RegionID = RegionID,

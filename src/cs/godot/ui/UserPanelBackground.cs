@@ -77,6 +77,6 @@ public partial class UserPanelBackground : Control
 
     public override void _Draw()
     {
-        V6Ui.DrawPanel(this, V6Ui.PanelRed, Size, accent: true);
+        V6Ui.DrawPanel(this, V6Ui.PanelRed, Size, tileCenter: true);
     }
 }

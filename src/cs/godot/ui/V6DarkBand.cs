@@ -6,6 +6,6 @@ public partial class V6DarkBand : Control
 {
     public override void _Draw()
     {
-        V6Ui.DrawPanel(this, V6Ui.PanelDark, Size, accent: true);
+        V6Ui.DrawPanel(this, V6Ui.PanelDark, Size, tileCenter: true);
     }
 }

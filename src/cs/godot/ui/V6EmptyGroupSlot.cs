@@ -40,7 +40,7 @@ public partial class V6EmptyGroupSlot : Control
             FrameMargin,
             FrameMargin,
             FrameMargin,
-            accent: false);
+            tileCenter: false);
 
         float plusSize = Mathf.Round(PlusSize * _scale);
         Vector2 plusPos = new((Size.X - plusSize) * 0.5f, (Size.Y - plusSize) * 0.5f);

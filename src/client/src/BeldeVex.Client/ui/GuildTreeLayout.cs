@@ -112,7 +112,7 @@ public static class GuildTreeLayout
         int count = 0;
         foreach (GuildBaseEntry entry in GuildCatalog.BaseEntries)
         {
-            if (entry.ParentId == 0 && entry.Type == GuildType.Warriors)
+            if (entry.ParentId == 0 && entry.Type == GuildType.Warrior)
             {
                 count++;
             }

@@ -7,6 +7,20 @@ public sealed class ItemInfo
 {
     public const int ParamCount = 32;
 
+    // Item type ids (ItemType) as the shop filters and the equip rules read them; 1-11 are equipment.
+    public const byte TYPE_HELMET = 1;
+    public const byte TYPE_NECKLACE = 2;
+    public const byte TYPE_EARRINGS = 3;
+    public const byte TYPE_ARMOR = 4;
+    public const byte TYPE_GLOVES = 5;
+    public const byte TYPE_WEAPON = 6;
+    public const byte TYPE_SHIELD = 7;
+    public const byte TYPE_WAIST = 8;
+    public const byte TYPE_BOOKS = 9;
+    public const byte TYPE_BOOTS = 10;
+    public const byte TYPE_RINGS = 11;
+    public const byte TYPE_CHEST = 12;
+
     public uint Id { get; set; }
     public string Caption { get; set; } = "";
     public int ModifId { get; set; }

@@ -22,12 +22,14 @@ public sealed class OnlinePlayerList
     private bool _initialListLoaded;
     public event Action<OnlinePlayerEntry> MarkedPlayerArrived;
 
-    public void SetSortMode(PlayerListSortMode mode, bool prioritizeStaff = true)
+    public void SetSortMode(PlayerListSortMode mode, bool prioritizeStaff = true, bool apply = true)
     {
         if (SortMode == mode && PrioritizeStaff == prioritizeStaff)
             return;
         SortMode = mode;
         PrioritizeStaff = prioritizeStaff;
+        if (!apply)
+            return;
         Resort();
         Changed?.Invoke();
     }

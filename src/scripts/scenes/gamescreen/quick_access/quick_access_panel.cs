@@ -269,7 +269,7 @@ public partial class QuickAccessPanel : Control
         SizeFlagsVertical = SizeFlags.Fill;
         GrowHorizontal = GrowDirection.End;
         GrowVertical = GrowDirection.End;
-        SetAnchorsAndOffsetsPreset(LayoutPreset.TopLeft, size: 0);
+        SetAnchorsAndOffsetsPreset(LayoutPreset.TopLeft);
         float panelLeft = left + Mathf.Max(0f, (width - panelSize.X) * 0.5f);
         float panelTop = top + Mathf.Max(0f, layoutHeightBudget - panelSize.Y); // Bottom-aligned in the band.
         OffsetLeft = panelLeft;
@@ -1087,7 +1087,7 @@ public partial class QuickAccessPanel : Control
         CustomMinimumSize = panelSize;
         SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         SizeFlagsVertical = SizeFlags.ShrinkBegin;
-        SetAnchorsAndOffsetsPreset(LayoutPreset.TopLeft, size: 0);
+        SetAnchorsAndOffsetsPreset(LayoutPreset.TopLeft);
         OffsetLeft = 0f;
         OffsetTop = 0f;
         OffsetRight = panelSize.X;

@@ -21,7 +21,7 @@ public partial class RadialMenu : Control
     private RadialMenuHeader? _header;
     private Vector2 _centerGlobal;
     private Vector2 _centerLocal;
-    private RadialLayout? _layout;
+    private RadialLayout _layout;
     private bool _open;
     private bool _animating;
     private bool _inputEnabled;
