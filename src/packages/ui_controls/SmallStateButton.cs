@@ -184,7 +184,7 @@ public partial class SmallStateButton : Control
         _iconSlot.PivotOffset = new Vector2(half, half);
     }
 
-    public void SetIcon(Texture2D icon, float rotationDegrees)
+    public void SetIcon(Texture2D icon, float rotationDegrees = 0f)
     {
         _pendingIcon = icon;
         _pendingIconRotation = rotationDegrees;
