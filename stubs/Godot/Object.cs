@@ -242,6 +242,8 @@ namespace Godot
 		};
 		public GodotObject AsGodotObject() => Obj as GodotObject;
 		public T As<T>() => (T)ConvertTo(typeof(T));
+		public static Variant CreateFrom<T>(T value) => From(value);
+		public T[] AsGodotObjectArray<T>() where T : GodotObject => Obj as T[];
 		public override string ToString() => AsString();
 
 		internal object ConvertTo(System.Type type)
