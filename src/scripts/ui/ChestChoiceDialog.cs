@@ -17,9 +17,9 @@ public partial class ChestChoiceDialog : Window
     public delegate void CanceledEventHandler();
 
     private static readonly Color TitleTextColor = new(0.93f, 0.9f, 0.82f, 1f);
-    private static readonly Color SlotBorder = new(0.35f, 0.35f, 0.38f, 1f);
-    private static readonly Color SelectedBorder = new(1f, 1f, 0f, 1f);
-    private static readonly Color CountLabelColor = new(1f, 1f, 0f, 1f);
+    internal static readonly Color SlotBorder = new(0.35f, 0.35f, 0.38f, 1f);
+    internal static readonly Color SelectedBorder = new(1f, 1f, 0f, 1f);
+    internal static readonly Color CountLabelColor = new(1f, 1f, 0f, 1f);
 
     internal const int DialogWidth = 640;
     internal const int DialogHeight = 380;
@@ -227,7 +227,7 @@ public partial class ChestChoiceDialog : Window
     private HintDocument BuildSlotHint(ChestRewardSlot slot)
     {
         if (_world.Items.TryGet(slot.ItemId, slot.Modif, out var info))
-            return ItemHintComposer.Build(info, slot.Modif);
+            return ItemHintComposer.Build(info, slot.Modif, info.MaxDurability);
 
         var document = new HintDocument();
         document.AddText(

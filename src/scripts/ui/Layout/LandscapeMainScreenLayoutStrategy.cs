@@ -139,8 +139,8 @@ public sealed class LandscapeMainScreenLayoutStrategy : IMainScreenLayoutStrateg
 		out Rect2 combat, out Rect2 entities, out Rect2 location, out Rect2 chat, out Rect2 quick)
 	{
 		float bandGap = 4f;
-		float locationW = BeldeVex.Scenes.LocationImageLayout.LandscapeColumnWidth;
-		float quickW = BeldeVex.Scenes.QuickAccessLayout.LandscapeHostWidth;
+		float locationW = BeldeVex.UI.LocationImageLayout.LandscapeColumnWidth;
+		float quickW = BeldeVex.UI.QuickAccessLayout.LandscapeHostWidth;
 
 		if (chatExpanded)
 		{
