@@ -12,7 +12,7 @@ namespace BeldeVex.StandIn;
 /// world after login and answers the client's commands from its own small in-memory <see cref="StandInWorld"/>.
 /// Start it in-process with <see cref="Start"/>, or as a program (Program.cs).
 /// </summary>
-public sealed class StandInServer : IDisposable
+public sealed partial class StandInServer : IDisposable
 {
     /// <summary>The client's AuthClient.AuthSalt: salt of the auth commands.</summary>
     public const int AuthSalt = 30_000;
@@ -24,6 +24,44 @@ public sealed class StandInServer : IDisposable
     private TcpListener? _listener;
     private Timer? _ticker;
     private int _tick;
+
+    /// <summary>The commands each feature file (StandInServer.*.cs) answers, by command name.</summary>
+    private readonly Dictionary<string, Action<Session, StandInWorld.Character, string[]>> _commands = new();
+
+    public StandInServer()
+    {
+        RegisterMap();
+        RegisterChat();
+        RegisterInventory();
+        RegisterTrade();
+        RegisterCombat();
+        RegisterQuests();
+        RegisterCaptcha();
+    }
+
+    partial void RegisterMap();
+    partial void RegisterChat();
+    partial void RegisterInventory();
+    partial void RegisterTrade();
+    partial void RegisterCombat();
+    partial void RegisterQuests();
+    partial void RegisterCaptcha();
+
+    // What each feature adds to the world pushed after login (before lf) and to the arrival at a location.
+    partial void LoggedInMap(Session s, StandInWorld.Character c);
+    partial void LoggedInChat(Session s, StandInWorld.Character c);
+    partial void LoggedInInventory(Session s, StandInWorld.Character c);
+    partial void LoggedInTrade(Session s, StandInWorld.Character c);
+    partial void LoggedInCombat(Session s, StandInWorld.Character c);
+    partial void LoggedInQuests(Session s, StandInWorld.Character c);
+    partial void LoggedInCaptcha(Session s, StandInWorld.Character c);
+    partial void ArrivedMap(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedChat(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedInventory(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedTrade(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedCombat(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedQuests(Session s, StandInWorld.Character c, StandInWorld.Location to);
+    partial void ArrivedCaptcha(Session s, StandInWorld.Character c, StandInWorld.Location to);
 
     public StandInWorld World { get; } = new();
 
@@ -166,7 +204,15 @@ public sealed class StandInServer : IDisposable
                 Say(s, c, f.Length > 1 ? f[1] : "");
                 break;
             default:
-                Log?.Invoke($"{c.Name}: no answer for '{f[0]}'");
+                if (_commands.TryGetValue(f[0], out var handler))
+                {
+                    handler(s, c, f);
+                }
+                else
+                {
+                    Log?.Invoke($"{c.Name}: no answer for '{f[0]}'");
+                }
+
                 break;
         }
     }
@@ -218,6 +264,13 @@ public sealed class StandInServer : IDisposable
         s.Send(World.EquipmentPacket(c));
         s.Send(World.InventoryPacket(c));
         s.Send(World.Weight(c));
+        LoggedInMap(s, c);
+        LoggedInChat(s, c);
+        LoggedInInventory(s, c);
+        LoggedInTrade(s, c);
+        LoggedInCombat(s, c);
+        LoggedInQuests(s, c);
+        LoggedInCaptcha(s, c);
         var online = World.OnlineList(OnlineCharacters());
         foreach (var other in _sessions.Where(o => o.Character != null && o != s))
         {
@@ -254,6 +307,13 @@ public sealed class StandInServer : IDisposable
         s.Send(World.GroundList(to.Id));
         SendEntities(from.Id);
         SendEntities(to.Id);
+        ArrivedMap(s, c, to);
+        ArrivedChat(s, c, to);
+        ArrivedInventory(s, c, to);
+        ArrivedTrade(s, c, to);
+        ArrivedCombat(s, c, to);
+        ArrivedQuests(s, c, to);
+        ArrivedCaptcha(s, c, to);
     }
 
     /// <summary>Chat: <c>[Nick]: text</c> is a whisper (to the recipient and back to the sender), <c>\cmd</c> a slash

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace BeldeVex.StandIn;
 
 /// <summary>The stand-in server's small world: accounts and their characters, locations, item kinds, ground.</summary>
-public sealed class StandInWorld
+public sealed partial class StandInWorld
 {
     public sealed record Location(int Id, string Name, int[] Exits, int X, int Y, int LocType, bool Safe, bool HasBuilding);
 
@@ -13,7 +13,7 @@ public sealed class StandInWorld
 
     public sealed record Npc(int PersId, string Caption, int Level);
 
-    public sealed class Character
+    public sealed partial class Character
     {
         public required int Id { get; init; }
         public required string Login { get; init; }
@@ -26,6 +26,15 @@ public sealed class StandInWorld
         public Stack?[] Bag { get; } = new Stack?[10];
         public Stack?[] Equipment { get; } = new Stack?[12];
     }
+
+    // Each feature file (StandInWorld.*.cs) adds its part of the world.
+    partial void SeedMap();
+    partial void SeedChat();
+    partial void SeedInventory();
+    partial void SeedTrade();
+    partial void SeedCombat();
+    partial void SeedQuests();
+    partial void SeedCaptcha();
 
     public const int RegionId = 1;
     public const string RegionName = "Capital";
@@ -58,6 +67,13 @@ public sealed class StandInWorld
 
         AddCharacter(1001, "tester", "secret", "Tester");
         AddCharacter(1002, "alice", "secret", "Alice");
+        SeedMap();
+        SeedChat();
+        SeedInventory();
+        SeedTrade();
+        SeedCombat();
+        SeedQuests();
+        SeedCaptcha();
     }
 
     private void Add(Location location) => Locations[location.Id] = location;

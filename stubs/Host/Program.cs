@@ -3,7 +3,7 @@
 // assembly by the script's file name) under root with their names, opens the main scene if its file exists, and
 // runs frames at 60 per second until the game quits or Ctrl+C (which first sends the close request, as a window
 // close does). Usage: Host [project folder] (default: the current folder).
-using System.Reflection;
+using BeldeVex.Host;
 using Godot;
 
 string root = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
@@ -22,30 +22,7 @@ ProjectSettings.UserDataDir = Path.Combine(
 Console.WriteLine($"{name}: res:// = {root}, user:// = {ProjectSettings.UserDataDir}");
 
 var tree = new SceneTree();
-Assembly game = Assembly.Load(project.GetValue("dotnet", "project/assembly_name", "BeldeVex").AsString());
-foreach (string key in project.GetSectionKeys("autoload"))
-{
-    string script = project.GetValue("autoload", key).AsString().TrimStart('*');
-    string className = Path.GetFileNameWithoutExtension(script);
-    Type? type = game.GetTypes().FirstOrDefault(t => t.Name == className && typeof(Node).IsAssignableFrom(t) && !t.IsAbstract);
-    if (type == null)
-    {
-        Console.Error.WriteLine($"autoload {key}: no class {className} in the {game.GetName().Name} assembly ({script} is not in the build)");
-        continue;
-    }
-
-    try
-    {
-        var node = (Node)Activator.CreateInstance(type)!;
-        node.Name = key;
-        tree.Root.AddChild(node);
-        Console.WriteLine($"autoload {key}: {type.FullName}");
-    }
-    catch (Exception e)
-    {
-        Console.Error.WriteLine($"autoload {key}: {e.GetBaseException().Message}");
-    }
-}
+Autoloads.Create(project, tree, Console.WriteLine, Console.Error.WriteLine);
 
 string mainScene = project.GetValue("application", "run/main_scene", "").AsString();
 if (!ResourceLoader.Exists(mainScene))

@@ -1,0 +1,83 @@
+extern alias server;
+using BeldeVex.Autoload;
+using BeldeVex.Domain;
+using BeldeVex.Host;
+using BeldeVex.Network;
+using BeldeVex.Stubs;
+using Godot;
+using server::BeldeVex.StandIn;
+
+namespace BeldeVex.Tests;
+
+/// <summary>
+/// The whole client as the host runs it, against the stand-ins: the stand-in game and web servers in-process on free
+/// loopback ports (the code's addresses pointed at them by its two settings), a scene tree with the autoloads of
+/// project.godot, and, unless told otherwise, the tester logged in through GameSession.BeginLogin as LoginScreen
+/// calls it.
+/// </summary>
+public sealed class Game : IDisposable
+{
+    public const string CodeAddress = "203.0.113.10";
+
+    public Engine Engine { get; } = new();
+    public StandInServer Server { get; } = new();
+    public WebServer Web { get; } = new();
+    public SceneTree Tree { get; }
+    public GameSession Session => GameSession.Instance;
+    public WorldState World => Session.World;
+    public StandInWorld.Character Tester => Server.World.Accounts["tester"];
+
+    public Game(bool login = true)
+    {
+        Server.Start(0);
+        Environment.SetEnvironmentVariable(GameClient.HostVariable, "127.0.0.1");
+        Environment.SetEnvironmentVariable("BELDEVEX_HTTP_BASE", Web.BaseUrl);
+        var project = new ConfigFile();
+        project.Load(Path.Combine(RepoRoot(), "project.godot"));
+        Tree = new SceneTree();
+        Autoloads.Create(project, Tree, _ => { }, e => throw new InvalidOperationException(e));
+        Tree.Step();
+        if (login)
+            Login("tester", "secret");
+    }
+
+    public void Login(string login, string password)
+    {
+        Session.BeginLogin(CodeAddress, Server.Port, login, WireProtocol.HashPassword(password));
+        Until(() => World.HasEnteredWorld);
+    }
+
+    /// <summary>Runs frames (a twentieth of a second each) until the condition holds; false after ten seconds.</summary>
+    public bool Until(Func<bool> condition, double seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                return false;
+            Tree.Step(0.05);
+            System.Threading.Thread.Sleep(2);
+        }
+        return true;
+    }
+
+    /// <summary>Runs frames for the given real time, for answers that should not come.</summary>
+    public void Wait(double seconds) => Until(() => false, seconds);
+
+    public void Dispose()
+    {
+        Session?.Disconnect();
+        Tree.Root.Free();
+        Server.Dispose();
+        Web.Dispose();
+        Engine.Dispose();
+    }
+
+    private static string RepoRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "project.godot")))
+                return dir.FullName;
+        throw new InvalidOperationException("project.godot not found above " + AppContext.BaseDirectory);
+    }
+}
