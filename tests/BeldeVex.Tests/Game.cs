@@ -64,6 +64,17 @@ public sealed class Game : IDisposable
     /// <summary>Runs frames for the given real time, for answers that should not come.</summary>
     public void Wait(double seconds) => Until(() => false, seconds);
 
+    /// <summary>A left click in the middle of a control, as the engine delivers it: press, then release. The stand-in
+    /// lays out no containers, so a control still without a size first gets its minimum size, as its container would.</summary>
+    public static void Click(Control control)
+    {
+        if (control.Size == Vector2.Zero)
+            control.ResetSize();
+        var middle = control.Size / 2;
+        control.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = middle });
+        control.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = middle });
+    }
+
     public void Dispose()
     {
         Session?.Disconnect();
