@@ -12,7 +12,14 @@ public sealed class Engine : IDisposable
     {
         ProjectSettings.UserDataDir = UserDir;
         ProjectSettings.ResourceRoot = ResDir;
+        // A fresh start of the program: what it does once per process (creating the user:// folders, reading the
+        // graphics server choice) is done again for this user:// folder.
+        ResetStatic(typeof(BeldeVex.Storage.ClientDataMigration), "_done");
+        ResetStatic(typeof(BeldeVex.Images.GraphicsServerSettings), "_loaded");
     }
+
+    private static void ResetStatic(Type type, string field) =>
+        type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
 
     public void WriteRes(string relativePath, byte[] bytes)
     {
