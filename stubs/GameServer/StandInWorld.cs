@@ -49,7 +49,7 @@ public sealed partial class StandInWorld
     {
         // Exits: up, down, forward, back, left, right.
         Add(new Location(100, "Square", new[] { 0, 0, 101, 0, 102, 0 }, 10, 10, 1, true, false));
-        Add(new Location(101, "Market", new[] { 0, 0, 0, 100, 0, 0 }, 10, 11, 4, true, true));
+        Add(new Location(101, "Market", new[] { 0, 0, 0, 100, 0, 0 }, 10, 9, 4, true, true));
         Add(new Location(102, "Old Road", new[] { 0, 0, 0, 0, 0, 100 }, 9, 10, 1, false, false));
 
         foreach (var kind in new[]
