@@ -215,6 +215,8 @@ public sealed partial class StandInServer : IDisposable
 
                 break;
         }
+
+        SendOnlineChanges();
     }
 
     private void HandleAuth(Session s, string[] f)
@@ -271,13 +273,7 @@ public sealed partial class StandInServer : IDisposable
         LoggedInCombat(s, c);
         LoggedInQuests(s, c);
         LoggedInCaptcha(s, c);
-        var online = World.OnlineList(OnlineCharacters());
-        foreach (var other in _sessions.Where(o => o.Character != null && o != s))
-        {
-            other.Send(online);
-        }
-
-        s.Send(online);
+        s.Send(World.OnlineList(OnlineCharacters()));
     }
 
     /// <summary>Sends each character at the location the others standing there.</summary>

@@ -247,7 +247,7 @@ public sealed partial class StandInWorld
         var f = new List<string> { "lf", N(list.Count) };
         foreach (var c in list)
         {
-            f.AddRange(new[] { N(c.Id), c.Name, N(c.Level), "0", "0", "0", "0", "0", "0", "0", "0", "", "FFFFFF" });
+            f.AddRange(OnlineEntry(c, withName: true));
         }
 
         return f.ToArray();

@@ -374,7 +374,9 @@ namespace Godot
 			ShowNever = 3,
 		}
 		public ScrollContainer() { }
-		public VScrollBar GetVScrollBar() => default!;
+		private VScrollBar _vScrollBar;
+		// The container's own scroll bar (an internal child in the engine).
+		public VScrollBar GetVScrollBar() => _vScrollBar ??= new VScrollBar();
 		public ScrollContainer.ScrollMode HorizontalScrollMode { get; set; }
 		public int ScrollDeadzone { get; set; }
 		public int ScrollVertical { get; set; }

@@ -69,7 +69,7 @@ public partial class GameScreen : Control
 
     internal static readonly string[] ChatTabKeys =
     [
-        "global", "trade", "nation", "group", "guild"
+        "CHAT_TAB_ALL", "CHAT_TAB_COMBAT", "CHAT_TAB_GENERAL", "CHAT_TAB_PRIVATE", "CHAT_TAB_GROUP", "CHAT_TAB_ALLIANCE"
     ];
 
     private int _chatRenderedLineCount;
