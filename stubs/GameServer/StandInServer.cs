@@ -132,8 +132,13 @@ public sealed partial class StandInServer : IDisposable
             {
                 s.Send("t", _tick.ToString(CultureInfo.InvariantCulture));
             }
+
+            TickCombat();
         }
     }
+
+    // Combat's turn of each tick: affects run out, fights go a round.
+    partial void TickCombat();
 
     private IEnumerable<StandInWorld.Character> OnlineCharacters() =>
         _sessions.Where(s => s.Character != null).Select(s => s.Character!);

@@ -36,6 +36,9 @@ public sealed partial class StandInWorld
     partial void SeedQuests();
     partial void SeedCaptcha();
 
+    // Combat's health and mana bars of an entity row of pss.
+    partial void ShowCombat(string[] entity);
+
     public const int RegionId = 1;
     public const string RegionName = "Capital";
 
@@ -172,6 +175,11 @@ public sealed partial class StandInWorld
         foreach (var npc in Npcs.GetValueOrDefault(locationId) ?? new List<Npc>())
         {
             rows.Add(Entity(npc.Caption, npc.PersId, npc.Level, 0));
+        }
+
+        foreach (var row in rows)
+        {
+            ShowCombat(row);
         }
 
         var f = new List<string> { "pss", N(rows.Count) };

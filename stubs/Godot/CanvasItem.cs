@@ -161,6 +161,7 @@ namespace Godot
 
 		private readonly Dictionary<string, object> _themeOverrides = new();
 		private Vector2 _size;
+		private Vector2 _customMinimumSize;
 		private Vector2 _position;
 		private float _anchorLeft, _anchorTop, _anchorRight, _anchorBottom;
 		private float _offsetLeft, _offsetTop, _offsetRight, _offsetBottom;
@@ -208,7 +209,8 @@ namespace Godot
 			set => _position += value - GlobalPosition;
 		}
 
-		public Vector2 CustomMinimumSize { get; set; }
+		// As Godot: a control is never smaller than its minimum size.
+		public Vector2 CustomMinimumSize { get => _customMinimumSize; set { _customMinimumSize = value; Size = _size; } }
 		public Vector2 CustomMaximumSize { get; set; }
 		public Vector2 PivotOffset { get; set; }
 		public float Rotation { get; set; }

@@ -50,7 +50,9 @@ namespace Godot
 	{
 		public bool AltPressed { get; set; }
 		public bool CtrlPressed { get; set; }
-		public KeyModifierMask GetModifiersMask() => default!;
+		public KeyModifierMask GetModifiersMask() =>
+			(ShiftPressed ? KeyModifierMask.MaskShift : 0) | (AltPressed ? KeyModifierMask.MaskAlt : 0) |
+			(MetaPressed ? KeyModifierMask.MaskMeta : 0) | (CtrlPressed ? KeyModifierMask.MaskCtrl : 0);
 		public bool MetaPressed { get; set; }
 		public bool ShiftPressed { get; set; }
 	}
@@ -102,6 +104,9 @@ namespace Godot
 	[Flags]
 	public enum KeyModifierMask
 	{
+		MaskShift = 33554432,
+		MaskAlt = 67108864,
+		MaskMeta = 134217728,
 		MaskCtrl = 268435456,
 	}
 	public enum MouseButton

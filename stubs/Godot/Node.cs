@@ -127,7 +127,8 @@ namespace Godot
 		private void PropagateExit()
 		{
 			TreeExiting?.Invoke();
-			foreach (var child in _children.ToArray())
+			// As Godot: the children leave in reverse order, before their parent.
+			foreach (var child in _children.ToArray().Reverse())
 				child.PropagateExit();
 			_ExitTree();
 			_Notification((int)NotificationExitTree);
@@ -268,7 +269,10 @@ namespace Godot
 		{
 			if (Freed)
 				return;
-			_parent?.RemoveChild(this);
+			if (_parent != null)
+				_parent.RemoveChild(this);
+			else if (_tree != null)
+				PropagateExit(); // the root: the whole tree leaves it, as when the engine quits
 			foreach (var child in _children.ToArray())
 				child.Free();
 			base.Free();
