@@ -374,7 +374,9 @@ namespace Godot
 			ShowNever = 3,
 		}
 		public ScrollContainer() { }
-		public VScrollBar GetVScrollBar() => default!;
+		private VScrollBar _vScrollBar;
+		/// <summary>The container's own vertical bar (an internal child in Godot; kept out of the child list here).</summary>
+		public VScrollBar GetVScrollBar() => _vScrollBar ??= new VScrollBar();
 		public ScrollContainer.ScrollMode HorizontalScrollMode { get; set; }
 		public int ScrollDeadzone { get; set; }
 		public int ScrollVertical { get; set; }

@@ -45,6 +45,7 @@ namespace Godot
 		private const int ScreenWidth = 1920, ScreenHeight = 1080;
 		private static WindowMode _windowMode = WindowMode.Windowed;
 		private static string _clipboard = "";
+		private static int _attentionRequests;
 
 		public static void ClipboardSet(string clipboard) => _clipboard = clipboard ?? "";
 		/// <summary>What ClipboardSet stored last (for tests; the sources only set it).</summary>
@@ -73,7 +74,9 @@ namespace Godot
 			return new((ScreenWidth - size.X) / 2, (ScreenHeight - size.Y) / 2);
 		}
 		public static void WindowMoveToForeground(int windowId = 0) { }
-		public static void WindowRequestAttention(int windowId = 0) { }
+		public static void WindowRequestAttention(int windowId = 0) => System.Threading.Interlocked.Increment(ref _attentionRequests);
+		/// <summary>How often WindowRequestAttention was called (for tests; Godot only requests it).</summary>
+		public static int AttentionRequestCount => _attentionRequests;
 		public static void WindowSetFlag(DisplayServer.WindowFlags flag, bool enabled, int windowId = 0) { }
 	}
 

@@ -264,7 +264,7 @@ public partial class LoginNewsWebView : Control
 			return pageUrl;
 		}
 
-		return $"{uri.Scheme}://{uri.Host}/";
+		return uri.GetLeftPart(UriPartial.Authority) + "/";
 	}
 
 	private void StartApplyLoadedNews(int generation)
