@@ -375,7 +375,7 @@ namespace Godot
 		}
 		public ScrollContainer() { }
 		private VScrollBar _vScrollBar;
-		// The container's own scroll bar (an internal child in the engine).
+		/// <summary>The container's own vertical bar (an internal child in Godot; kept out of the child list here).</summary>
 		public VScrollBar GetVScrollBar() => _vScrollBar ??= new VScrollBar();
 		public ScrollContainer.ScrollMode HorizontalScrollMode { get; set; }
 		public int ScrollDeadzone { get; set; }
