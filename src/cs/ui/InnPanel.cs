@@ -973,8 +973,7 @@ public partial class InnPanel : Control, IUiResizeAware, ITradeSlotHost, IItemSl
                 {
                     if (bagStack.Id != entry.Id || bagStack.Modif != entry.Modif)
                         continue;
-                    if (fetchCount > bagStack.Count)
-                        fetchCount -= bagStack.Count;
+                    fetchCount = fetchCount > bagStack.Count ? fetchCount - bagStack.Count : 0;
                 }
             }
 
