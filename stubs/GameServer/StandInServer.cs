@@ -241,6 +241,7 @@ public sealed partial class StandInServer : IDisposable
                 }
 
                 s.Character = c;
+                c.PersIdKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 s.Send("login_result", "1");
                 Log?.Invoke($"{c.Name} logged in");
                 PushWorld(s, c);

@@ -91,7 +91,8 @@ public sealed partial class StandInWorld
 
     private static string B(bool value) => value ? "1" : "0";
 
-    /// <summary>44 fields; [43] (PersIdCrypto key material) is empty, so PersIds travel as plain numbers.</summary>
+    /// <summary>44 fields; [43] is the session's PersIdCrypto key material (the captcha travels encrypted with it;
+    /// PersIds stay plain numbers, which the client reads when they do not decrypt).</summary>
     public string[] PlayerInfo(Character c)
     {
         var f = new string[44];
@@ -103,7 +104,7 @@ public sealed partial class StandInWorld
         f[11] = f[12] = f[13] = f[14] = "10";
         f[36] = "1000";
         f[41] = "";
-        f[43] = "";
+        f[43] = c.PersIdKey;
         return f;
     }
 

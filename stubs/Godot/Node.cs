@@ -386,9 +386,13 @@ namespace Godot
 			ExitCode = exitCode;
 		}
 
+		/// <summary>The scene file last asked for by <see cref="ChangeSceneToFile"/> (the stand-in's record).</summary>
+		public string RequestedScene { get; private set; }
+
 		/// <summary>Scenes are .tscn files that are not in the sources: a missing file is an error, as in Godot.</summary>
 		public Error ChangeSceneToFile(string path)
 		{
+			RequestedScene = path;
 			var scene = ResourceLoader.Load<PackedScene>(path);
 			if (scene == null)
 			{
@@ -552,6 +556,16 @@ namespace Godot
 		public Control GuiGetFocusOwner() => FocusOwner != null && IsInstanceValid(FocusOwner) ? FocusOwner : null;
 		public Control GuiGetHoveredControl() => null;
 		public void SetInputAsHandled() => InputHandled = true;
+
+		/// <summary>Sends an input event into this viewport, as the engine does for the window that has focus:
+		/// _Input, then _UnhandledInput.</summary>
+		public void PushInput(InputEvent @event, bool inLocalCoords = false)
+		{
+			InputTree(@event, false);
+			if (!InputHandled)
+				InputTree(@event, true);
+			InputHandled = false;
+		}
 	}
 
 	public class CanvasLayer : Node

@@ -9,11 +9,39 @@ namespace Godot
 	}
 	public class Font : Resource
 	{
-		public float GetAscent(int fontSize = 16) => default!;
-		public float GetDescent(int fontSize = 16) => default!;
-		public float GetHeight(int fontSize = 16) => default!;
-		public Vector2 GetMultilineStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int maxLines = -1, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) => default!;
-		public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) => default!;
+		// Plain metrics instead of shaping: each character advances half the font size; ascent = the size, descent a quarter.
+		public float GetAscent(int fontSize = 16) => fontSize;
+		public float GetDescent(int fontSize = 16) => fontSize * 0.25f;
+		public float GetHeight(int fontSize = 16) => GetAscent(fontSize) + GetDescent(fontSize);
+		/// <summary>Lines broken at '\n' and, with a width, between words.</summary>
+		public Vector2 GetMultilineStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int maxLines = -1, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
+		{
+			float advance = fontSize * 0.5f, widest = 0f;
+			int lines = 0;
+			foreach (string paragraph in (text ?? "").Split('\n'))
+			{
+				float line = 0f;
+				lines++;
+				foreach (string word in paragraph.Split(' '))
+				{
+					float add = (line > 0f ? word.Length + 1 : word.Length) * advance;
+					if (width > 0f && line > 0f && line + add > width)
+					{
+						widest = Math.Max(widest, line);
+						lines++;
+						line = word.Length * advance;
+					}
+					else
+						line += add;
+				}
+				widest = Math.Max(widest, line);
+			}
+			if (maxLines > 0)
+				lines = Math.Min(lines, maxLines);
+			return new Vector2(widest, lines * GetHeight(fontSize));
+		}
+		public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+			new((text?.Length ?? 0) * fontSize * 0.5f, GetHeight(fontSize));
 	}
 	public class FontFile : Font
 	{

@@ -11,6 +11,7 @@ namespace Godot
 		public enum ScreenOrientation
 		{
 			Landscape = 0,
+			Portrait = 1,
 			ReverseLandscape = 2,
 		}
 		public enum VirtualKeyboardType
@@ -42,7 +43,8 @@ namespace Godot
 		public delegate void OrientationChangedEventHandler(long orientation);
 		public static event OrientationChangedEventHandler OrientationChanged;
 
-		private const int ScreenWidth = 1920, ScreenHeight = 1080;
+		/// <summary>The stand-in's screen: a 1920x1080 desktop; a test may turn it, as a phone's screen turns.</summary>
+		public static Vector2I ScreenSize { get; set; } = new(1920, 1080);
 		private static WindowMode _windowMode = WindowMode.Windowed;
 		private static string _clipboard = "";
 
@@ -51,14 +53,15 @@ namespace Godot
 		public static string ClipboardGet() => _clipboard;
 		public static void CursorSetShape(DisplayServer.CursorShape shape) { }
 		public static Godot.Collections.Array<Rect2> GetDisplayCutouts() => new();
-		public static Rect2I GetDisplaySafeArea() => new(0, 0, ScreenWidth, ScreenHeight);
+		public static Rect2I GetDisplaySafeArea() => new(0, 0, ScreenSize.X, ScreenSize.Y);
 		public static int GetScreenCount() => 1;
 		public static bool IsTouchscreenAvailable() => false;
 		public static MouseButtonMask MouseGetButtonState() => 0;
 		public static Vector2I MouseGetPosition() => new(0, 0);
-		public static DisplayServer.ScreenOrientation ScreenGetOrientation(int screen = -1) => ScreenOrientation.Landscape;
+		public static DisplayServer.ScreenOrientation ScreenGetOrientation(int screen = -1) =>
+			ScreenSize.Y > ScreenSize.X ? ScreenOrientation.Portrait : ScreenOrientation.Landscape;
 		public static Vector2I ScreenGetPosition(int screen = -1) => new(0, 0);
-		public static Vector2I ScreenGetSize(int screen = -1) => new(ScreenWidth, ScreenHeight);
+		public static Vector2I ScreenGetSize(int screen = -1) => ScreenSize;
 		public static int VirtualKeyboardGetHeight() => 0;
 		public static void VirtualKeyboardShow(string existingText, Rect2? position = null, DisplayServer.VirtualKeyboardType type = DisplayServer.VirtualKeyboardType.Default, int maxLength = -1, int cursorStart = -1, int cursorEnd = -1) { }
 		public static DisplayServer.WindowMode WindowGetMode(int windowId = 0) => _windowMode;
@@ -70,7 +73,7 @@ namespace Godot
 		public static Vector2I WindowGetPosition(int windowId = 0)
 		{
 			var size = WindowGetSize(windowId);
-			return new((ScreenWidth - size.X) / 2, (ScreenHeight - size.Y) / 2);
+			return new((ScreenSize.X - size.X) / 2, (ScreenSize.Y - size.Y) / 2);
 		}
 		public static void WindowMoveToForeground(int windowId = 0) { }
 		public static void WindowRequestAttention(int windowId = 0) { }
@@ -84,7 +87,8 @@ namespace Godot
 
 	public static class OS
 	{
-		private static readonly HashSet<string> Features = new() { "pc", "linux", "linuxbsd", "64", "x86_64" };
+		/// <summary>The platform's feature tags: a Linux desktop PC; a test may run as another platform by changing them.</summary>
+		public static HashSet<string> Features { get; } = new() { "pc", "linux", "linuxbsd", "64", "x86_64" };
 		private static string _uniqueId;
 
 		public static string GetLocale() => "en_US";
