@@ -30,13 +30,13 @@ public sealed partial class StandInServer
 
     private static void Refuse(Session s, string text) => s.Send("msg", "\u0002B" + text);
 
-    private static long Arg(string[] f, int i) =>
+    private static long LongArg(string[] f, int i) =>
         i < f.Length && long.TryParse(f[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
 
     private void Enter(Session s, StandInWorld.Character c, string[] f)
     {
         var loc = World.Locations[c.LocationId];
-        if (!loc.HasBuilding || Arg(f, 1) != loc.LocType)
+        if (!loc.HasBuilding || LongArg(f, 1) != loc.LocType)
         {
             Refuse(s, "There is nothing to enter here.");
             return;
@@ -113,8 +113,8 @@ public sealed partial class StandInServer
     /// <summary><c>buy</c>/<c>sell</c>: id, modif, durability, count, type filter.</summary>
     private void Trade(Session s, StandInWorld.Character c, string[] f, bool buy)
     {
-        uint id = (uint)Arg(f, 1), durability = (uint)Arg(f, 3), count = (uint)Arg(f, 4);
-        var modif = (int)Arg(f, 2);
+        uint id = (uint)LongArg(f, 1), durability = (uint)LongArg(f, 3), count = (uint)LongArg(f, 4);
+        var modif = (int)LongArg(f, 2);
         if (count == 0 || !World.Items.TryGetValue(id, out var kind))
         {
             return;
@@ -286,9 +286,9 @@ public sealed partial class StandInServer
             return;
         }
 
-        uint id = (uint)Arg(f, 1), durability = (uint)Arg(f, 3);
-        var modif = (int)Arg(f, 2);
-        var put = StandInWorld.BagTake(c, id, modif, durability, (uint)Math.Max(0, Arg(f, 4)), out var from);
+        uint id = (uint)LongArg(f, 1), durability = (uint)LongArg(f, 3);
+        var modif = (int)LongArg(f, 2);
+        var put = StandInWorld.BagTake(c, id, modif, durability, (uint)Math.Max(0, LongArg(f, 4)), out var from);
         if (put == 0)
         {
             Refuse(s, "You have no such item.");
@@ -299,13 +299,13 @@ public sealed partial class StandInServer
         if (goods == null)
         {
             goods = new StandInWorld.ShopGoods { Id = id, Modif = modif, Durability = durability };
-            shop.Goods.Insert((int)Math.Clamp(Arg(f, 8), 0, shop.Goods.Count), goods);
+            shop.Goods.Insert((int)Math.Clamp(LongArg(f, 8), 0, shop.Goods.Count), goods);
         }
 
         goods.Count += put;
-        goods.Sale = Arg(f, 5);
-        goods.Purchase = Arg(f, 6);
-        goods.Limit = Arg(f, 9);
+        goods.Sale = LongArg(f, 5);
+        goods.Purchase = LongArg(f, 6);
+        goods.Limit = LongArg(f, 9);
         SendBagAndWallet(s, c, from);
         SendShop(shop);
     }
@@ -317,7 +317,7 @@ public sealed partial class StandInServer
             return;
         }
 
-        int a = (int)Arg(f, 1), b = (int)Arg(f, 2);
+        int a = (int)LongArg(f, 1), b = (int)LongArg(f, 2);
         if (a >= 0 && b >= 0 && a < shop.Goods.Count && b < shop.Goods.Count)
         {
             (shop.Goods[a], shop.Goods[b]) = (shop.Goods[b], shop.Goods[a]);
@@ -333,7 +333,7 @@ public sealed partial class StandInServer
             return;
         }
 
-        var amount = Arg(f, 1);
+        var amount = LongArg(f, 1);
         if (amount <= 0 || amount > (intoTill ? c.Gold : shop.Gold))
         {
             Refuse(s, "Not that much gold.");
@@ -349,7 +349,7 @@ public sealed partial class StandInServer
     /// <summary><c>pm</c>/<c>tm</c>: gold into or out of the bank, only in a bank. The wallet goes back either way.</summary>
     private void Bank(Session s, StandInWorld.Character c, string[] f, bool deposit)
     {
-        var amount = Arg(f, 1);
+        var amount = LongArg(f, 1);
         if (World.Locations[c.LocationId].LocType != StandInWorld.BankLocType)
         {
             Refuse(s, "You are not in a bank.");
@@ -391,9 +391,9 @@ public sealed partial class StandInServer
             return;
         }
 
-        uint id = (uint)Arg(f, 1), durability = anyDurability ? 0 : (uint)Arg(f, 3);
-        var modif = (int)Arg(f, 2);
-        var wanted = (uint)Math.Max(0, Arg(f, anyDurability ? 3 : 4));
+        uint id = (uint)LongArg(f, 1), durability = anyDurability ? 0 : (uint)LongArg(f, 3);
+        var modif = (int)LongArg(f, 2);
+        var wanted = (uint)Math.Max(0, LongArg(f, anyDurability ? 3 : 4));
         var slots = new List<int>();
         for (var row = 0; row < c.Inn.Count && wanted > 0;)
         {
@@ -436,8 +436,8 @@ public sealed partial class StandInServer
             return;
         }
 
-        uint id = (uint)Arg(f, 1), durability = (uint)Arg(f, 3);
-        var modif = (int)Arg(f, 2);
+        uint id = (uint)LongArg(f, 1), durability = (uint)LongArg(f, 3);
+        var modif = (int)LongArg(f, 2);
         if (c.Inn.Count >= StandInWorld.InnMaxSlots &&
             !c.Inn.Any(i => i.Id == id && i.Modif == modif && i.Durability == durability))
         {
@@ -445,7 +445,7 @@ public sealed partial class StandInServer
             return;
         }
 
-        var put = StandInWorld.BagTake(c, id, modif, durability, (uint)Math.Max(0, Arg(f, 4)), out var from);
+        var put = StandInWorld.BagTake(c, id, modif, durability, (uint)Math.Max(0, LongArg(f, 4)), out var from);
         if (put == 0)
         {
             Refuse(s, "You have no such item.");
