@@ -20,7 +20,7 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 	private static readonly Color HeadingColor = new(0.93f, 0.9f, 0.82f, 1f);
 	private static QuestConfirmDialog? _instance;
 
-	private readonly Queue<QuestNotice> _pending = new();
+	private readonly Queue<(string Heading, string Body, bool CompleteButton)> _pending = new();
 	private bool _embedded;
 	private bool _showing;
 	private QuestPopupWindow? _popup;
@@ -29,17 +29,23 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 	private RichTextLabel _body = null!;
 	private StandardButton _okButton = null!;
 
+	/// An offer reads like the quest log's detail: the quest's text, then its goal and reward.
 	public static void EnqueueOffer(PlayerQuest quest, Node host)
 	{
-		string text = quest.Text1;
-		if (!string.IsNullOrEmpty(quest.Prize))
+		string body = QuestDetailFormatter.BuildMainText(quest, GameSession.Instance.World.Player);
+		string goal = QuestDetailFormatter.BuildGoalAndRewardText(quest);
+		if (!string.IsNullOrWhiteSpace(goal))
 		{
-			text += "\n\n" + GameLocale.Tr("QUEST_PRIZE") + " " + quest.Prize;
+			body += "\n\n" + goal;
 		}
-		Ensure(host).Enqueue(new QuestNotice { Heading = quest.Name, Text = text, CompleteButton = false });
+		Ensure(host).Enqueue((quest.Name, body, false));
 	}
 
-	public static void EnqueueNotice(QuestNotice notice, Node host) => Ensure(host).Enqueue(notice);
+	public static void EnqueueNotice(QuestNotice notice, Node host)
+	{
+		TPlayerInfo player = GameSession.Instance.World.Player;
+		Ensure(host).Enqueue((notice.Heading, QuestTextMarkup.ToBbcode(notice.Text, player.Name, player.Level), notice.CompleteButton));
+	}
 
 	private static QuestConfirmDialog Ensure(Node host)
 	{
@@ -131,7 +137,7 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 		_frameShell.CloseRequested += Confirm;
 	}
 
-	private void Enqueue(QuestNotice notice)
+	private void Enqueue((string Heading, string Body, bool CompleteButton) notice)
 	{
 		_pending.Enqueue(notice);
 		if (!_showing)
@@ -142,7 +148,7 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 
 	private void ShowNext()
 	{
-		if (!_pending.TryDequeue(out QuestNotice notice))
+		if (!_pending.TryDequeue(out var notice))
 		{
 			_showing = false;
 			HideDialog();
@@ -150,10 +156,9 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 		}
 
 		_showing = true;
-		WorldState world = GameSession.Instance.World;
 		_heading.Text = notice.Heading;
 		_body.Clear();
-		_body.AppendText(QuestTextMarkup.ToBbcode(notice.Text, world.Player.Name, world.Player.Level));
+		_body.AppendText(notice.Body);
 		_okButton.Text = GameLocale.Tr(notice.CompleteButton ? "QUEST_FINISH_OK" : "QUEST_CONFIRM_OK");
 		if (_embedded)
 		{
@@ -187,6 +192,11 @@ public partial class QuestConfirmDialog : Control, IConsumesPanelClose
 	{
 		if (_embedded)
 		{
+			// The slide panel frees the hidden content: the next notice gets a fresh dialog.
+			if (_instance == this)
+			{
+				_instance = null;
+			}
 			GameScreen.Instance?.SlidePanels.HideIfOpen(SlidePanelIds.QuestConfirm);
 			return;
 		}

@@ -322,6 +322,14 @@ public sealed partial class StandInServer : IDisposable
     {
         if (text.StartsWith('\\'))
         {
+            // A feature answers its slash command when it registered it under its name (e.g. "\\gpu").
+            var slash = text.Split(' ', 2);
+            if (_commands.TryGetValue(slash[0], out var answer))
+            {
+                answer(s, c, slash);
+                return;
+            }
+
             s.Send("msg", "\u0002BUnknown command " + text);
             return;
         }

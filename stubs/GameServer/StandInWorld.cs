@@ -23,6 +23,7 @@ public sealed partial class StandInWorld
         public int PreviousLocationId { get; set; } = 100;
         public long Gold { get; set; } = 1000;
         public int Level { get; set; } = 1;
+        public int Race { get; set; } = 1;
         public Stack?[] Bag { get; } = new Stack?[10];
         public Stack?[] Equipment { get; } = new Stack?[12];
     }
@@ -99,7 +100,7 @@ public sealed partial class StandInWorld
         f[0] = "sti";
         f[1] = N(c.Id);
         f[2] = c.Name;
-        f[5] = "1";
+        f[5] = N(c.Race);
         f[11] = f[12] = f[13] = f[14] = "10";
         f[36] = "1000";
         f[41] = "";
@@ -166,7 +167,9 @@ public sealed partial class StandInWorld
         var rows = new List<string[]>();
         foreach (var c in here)
         {
-            rows.Add(Entity(c.Name, c.Id, c.Level, 1));
+            var row = Entity(c.Name, c.Id, c.Level, 1);
+            DescribeEntity(c, row);
+            rows.Add(row);
         }
 
         foreach (var npc in Npcs.GetValueOrDefault(locationId) ?? new List<Npc>())
@@ -178,6 +181,9 @@ public sealed partial class StandInWorld
         rows.ForEach(f.AddRange);
         return f.ToArray();
     }
+
+    /// <summary>What the feature files add to a character's 23 <c>pss</c> fields (group, war, ...).</summary>
+    partial void DescribeEntity(Character c, string[] fields);
 
     private static string[] Entity(string caption, int persId, int level, int playerType)
     {

@@ -58,8 +58,12 @@ public static class GuildIconCatalog
                 return _placeholder;
             }
 
-            _placeholder = LoadGuildTexture(PlaceholderId);
-            return _placeholder;
+            // Not through LoadGuildTexture: a missing placeholder would fall back to itself without end.
+            string path = $"{BasePath}{PlaceholderId}.png";
+            _placeholder = ResourceLoader.Exists(path)
+                ? ResourceLoader.Load<Texture2D>(path, cacheMode: ResourceLoader.CacheMode.Reuse)
+                : null;
+            return _placeholder!;
         }
     }
 
