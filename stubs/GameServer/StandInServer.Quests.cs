@@ -114,8 +114,6 @@ public sealed partial class StandInServer
 
     private static void Deny(Session s, string text) => s.Send("msg", "\u0002B" + text);
 
-    private Session? SessionOf(StandInWorld.Character c) => _sessions.FirstOrDefault(o => o.Character == c);
-
     private bool EnterQuestBuilding(Session s, StandInWorld.Character c, string[] f)
     {
         var loc = World.Locations[c.LocationId];

@@ -105,7 +105,6 @@ public sealed partial class StandInWorld
         public int ActiveBody { get; set; }
         public int PendingBody { get; set; } = -1;
         public long Platinum { get; set; }
-        public int GroupLeaderId { get; set; }
         public GroupRules Group { get; set; } = new();
         public List<Pet> Pets { get; } = new();
         public int ActivePetId { get; set; }
