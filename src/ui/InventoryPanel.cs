@@ -1511,6 +1511,7 @@ public partial class InventoryPanel : Control, IUiResizeAware, IItemSlotGestureA
     {
         if (_flowersPanel != null && IsInstanceValid(_flowersPanel))
             _flowersPanel.Refresh();
+        RefreshGiftCaption();
     }
 
     private void OnPlayerChanged()

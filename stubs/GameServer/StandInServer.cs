@@ -180,6 +180,7 @@ public sealed partial class StandInServer : IDisposable
                 s.Send(World.Weight(c));
                 break;
             case "ii":
+                Log?.Invoke($"{c.Name}: item info for {(f.Length - 1) / 2} items");
                 for (var i = 1; i + 1 < f.Length; i += 2)
                 {
                     if (uint.TryParse(f[i], out var id) && int.TryParse(f[i + 1], out var modif) &&

@@ -233,11 +233,11 @@ public sealed partial class StandInWorld
         return new[] { "wg", N(weight), "1000" };
     }
 
-    /// <summary>One <c>ii</c> packet (12 fields, no parameters), or null for an unknown item.</summary>
+    /// <summary>One <c>ii</c> packet (12 fields, then a chest's contents), or null for an unknown item.</summary>
     public string[]? ItemInfo(uint id, int modif) =>
         Items.TryGetValue(id, out var k)
             ? new[] { "ii", N(k.Id), N(modif), k.Caption, N(k.Id), N(k.Type), N(k.Level), N(k.Cost), "0", "0",
-                N(k.MaxDurability), N(k.Weight) }
+                N(k.MaxDurability), N(k.Weight) }.Concat(ItemInfoTail(k)).ToArray()
             : null;
 
     /// <summary><c>lf</c>: a header (the count), then 13 fields per online character.</summary>

@@ -185,9 +185,13 @@ namespace Godot
 				if (size == _size)
 					return;
 				_size = size;
-				_Notification((int)NotificationResized);
-				Resized?.Invoke();
-				RaiseConnected(SignalName.Resized);
+				// As Godot: the resize is notified only inside the tree.
+				if (IsInsideTree())
+				{
+					_Notification((int)NotificationResized);
+					Resized?.Invoke();
+					RaiseConnected(SignalName.Resized);
+				}
 				foreach (var child in Children)
 					if (child is Control c)
 						c.ApplyAnchors();

@@ -373,8 +373,19 @@ namespace Godot
 			Disabled = 0,
 			ShowNever = 3,
 		}
+		private VScrollBar _vScrollBar;
 		public ScrollContainer() { }
-		public VScrollBar GetVScrollBar() => default!;
+		/// <summary>The vertical bar; its range is the content's height, as the engine sets it on layout.</summary>
+		public VScrollBar GetVScrollBar()
+		{
+			_vScrollBar ??= new VScrollBar();
+			float content = 0f;
+			foreach (var child in Children)
+				if (child is Control c)
+					content = Math.Max(content, c.GetCombinedMinimumSize().Y);
+			_vScrollBar.MaxValue = content;
+			return _vScrollBar;
+		}
 		public ScrollContainer.ScrollMode HorizontalScrollMode { get; set; }
 		public int ScrollDeadzone { get; set; }
 		public int ScrollVertical { get; set; }

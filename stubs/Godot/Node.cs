@@ -443,9 +443,12 @@ namespace Godot
 			}
 		}
 
-		/// <summary>Sends an input event down the tree as Godot does: _Input, then _UnhandledInput.</summary>
+		/// <summary>Sends an input event down the tree as Godot does: _Input, then _UnhandledInput (a mouse event moves the
+		/// mouse first).</summary>
 		public void PushInput(InputEvent @event)
 		{
+			if (@event is InputEventMouse mouse)
+				DisplayServer.TrackMouse(mouse);
 			Root.InputTree(@event, false);
 			if (!Root.InputHandled)
 				Root.InputTree(@event, true);
@@ -547,8 +550,11 @@ namespace Godot
 		internal virtual Vector2 VisibleSize => Vector2.Zero;
 		public Rect2 GetVisibleRect() => new Rect2(Vector2.Zero, VisibleSize);
 		public Transform2D GetCanvasTransform() => Transform2D.Identity;
-		public Transform2D GetScreenTransform() => Transform2D.Identity;
-		public Vector2 GetMousePosition() => Vector2.Zero;
+		// Every window lies on the main window's screen rect.
+		public Transform2D GetScreenTransform() =>
+			this is Window ? new Transform2D(0f, DisplayServer.WindowGetPosition()) : Transform2D.Identity;
+		public Vector2 GetMousePosition() =>
+			this is Window ? DisplayServer.MouseGetPosition() - DisplayServer.WindowGetPosition() : Vector2.Zero;
 		public Control GuiGetFocusOwner() => FocusOwner != null && IsInstanceValid(FocusOwner) ? FocusOwner : null;
 		public Control GuiGetHoveredControl() => null;
 		public void SetInputAsHandled() => InputHandled = true;

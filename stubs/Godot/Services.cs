@@ -54,8 +54,21 @@ namespace Godot
 		public static Rect2I GetDisplaySafeArea() => new(0, 0, ScreenWidth, ScreenHeight);
 		public static int GetScreenCount() => 1;
 		public static bool IsTouchscreenAvailable() => false;
-		public static MouseButtonMask MouseGetButtonState() => 0;
-		public static Vector2I MouseGetPosition() => new(0, 0);
+		// The mouse, as the host's mouse events pushed through SceneTree.PushInput move it: screen position, held buttons.
+		private static Vector2I _mousePosition;
+		private static MouseButtonMask _mouseButtons;
+		public static MouseButtonMask MouseGetButtonState() => _mouseButtons;
+		public static Vector2I MouseGetPosition() => _mousePosition;
+
+		internal static void TrackMouse(InputEventMouse mouse)
+		{
+			_mousePosition = WindowGetPosition() + new Vector2I((int)mouse.Position.X, (int)mouse.Position.Y);
+			if (mouse is InputEventMouseButton { ButtonIndex: > 0 } button)
+			{
+				var bit = (MouseButtonMask)(1 << ((int)button.ButtonIndex - 1));
+				_mouseButtons = button.Pressed ? _mouseButtons | bit : _mouseButtons & ~bit;
+			}
+		}
 		public static DisplayServer.ScreenOrientation ScreenGetOrientation(int screen = -1) => ScreenOrientation.Landscape;
 		public static Vector2I ScreenGetPosition(int screen = -1) => new(0, 0);
 		public static Vector2I ScreenGetSize(int screen = -1) => new(ScreenWidth, ScreenHeight);

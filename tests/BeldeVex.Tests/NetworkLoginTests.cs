@@ -39,8 +39,10 @@ public class NetworkLoginTests
         Pump(client, () => packets.Any(p => p[0] == "lf"));
 
         Assert.True(result);
-        Assert.Equal(new[] { "sti", "exp", "hp", "sts", "l$", "w$", "loc", "tl", "pss", "eq", "inv", "wg", "lf" },
-            packets.Select(p => p[0]));
+        // The features' own packets (LoggedIn<Feature>) come between the base world and lf.
+        Assert.Equal(new[] { "sti", "exp", "hp", "sts", "l$", "w$", "loc", "tl", "pss", "eq", "inv", "wg" },
+            packets.Select(p => p[0]).Take(12));
+        Assert.Equal("lf", packets[^1][0]);
         client.SyncSaltContext(1001, 100);
         Assert.True(client.MoveTo(MoveDirection.Forward));
         Pump(client, () => packets.Any(p => p[0] == "loc" && p[1] == "101"));
