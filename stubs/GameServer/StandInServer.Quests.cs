@@ -61,7 +61,7 @@ public sealed partial class StandInServer
             }
             else
             {
-                Deny(s, "There is nothing to enter here.");
+                Refuse(s, "There is nothing to enter here.");
             }
         };
     }
@@ -112,7 +112,6 @@ public sealed partial class StandInServer
 
     private static void Inform(Session s, string text) => s.Send("msg", "\u00020" + text);
 
-    private static void Deny(Session s, string text) => s.Send("msg", "\u0002B" + text);
 
     private bool EnterQuestBuilding(Session s, StandInWorld.Character c, string[] f)
     {
@@ -204,7 +203,7 @@ public sealed partial class StandInServer
         }
 
         state = null!;
-        Deny(s, "You are not on that quest.");
+        Refuse(s, "You are not on that quest.");
         return false;
     }
 
@@ -270,7 +269,7 @@ public sealed partial class StandInServer
         if (!World.QuestGivers.TryGetValue(c.LocationId, out var offered) || !offered.Contains(id) ||
             c.QuestLog.ContainsKey(id))
         {
-            Deny(s, "Nobody here offers you that quest.");
+            Refuse(s, "Nobody here offers you that quest.");
             return;
         }
 
@@ -316,7 +315,7 @@ public sealed partial class StandInServer
             return true;
         }
 
-        Deny(s, "There is no bulletin board here.");
+        Refuse(s, "There is no bulletin board here.");
         return false;
     }
 
@@ -330,13 +329,13 @@ public sealed partial class StandInServer
 
         if (mission == null || mission.Status != 0)
         {
-            Deny(s, "That mission is not on offer.");
+            Refuse(s, "That mission is not on offer.");
             return;
         }
 
         if (c.Missions.Any(m => m.Status == StandInWorld.QuestRunning))
         {
-            Deny(s, "Finish the mission you have taken first.");
+            Refuse(s, "Finish the mission you have taken first.");
             return;
         }
 
@@ -359,13 +358,13 @@ public sealed partial class StandInServer
 
         if (rewardType is < 0 or > 2 || c.MissionsToBuy <= 0)
         {
-            Deny(s, "No more missions today.");
+            Refuse(s, "No more missions today.");
             return;
         }
 
         if (c.Gold < StandInWorld.BarMissionCost)
         {
-            Deny(s, "You cannot pay for a mission.");
+            Refuse(s, "You cannot pay for a mission.");
             return;
         }
 
@@ -422,7 +421,7 @@ public sealed partial class StandInServer
             return true;
         }
 
-        Deny(s, "Only a temple can do that.");
+        Refuse(s, "Only a temple can do that.");
         return false;
     }
 
@@ -445,7 +444,7 @@ public sealed partial class StandInServer
     {
         if (c.DeathLocationIds.Count == 0)
         {
-            Deny(s, "You have no body to search for.");
+            Refuse(s, "You have no body to search for.");
             return;
         }
 
@@ -457,14 +456,14 @@ public sealed partial class StandInServer
     {
         if (c.DeathLocationIds.Count == 0)
         {
-            Deny(s, "You have no body to search for.");
+            Refuse(s, "You have no body to search for.");
             return;
         }
 
         var price = SearchPrice(c);
         if (c.Gold < price)
         {
-            Deny(s, "You cannot pay the search party.");
+            Refuse(s, "You cannot pay the search party.");
             return;
         }
 
@@ -552,14 +551,14 @@ public sealed partial class StandInServer
         var ready = platinum ? c.GuildLevel >= 360 && bodies.Count <= 5 : bodies.All(b => b.GuildLevel >= 360) && bodies.Count < 5;
         if (race is < 0 or > 4 || !ready)
         {
-            Deny(s, "You are not ready to be reborn.");
+            Refuse(s, "You are not ready to be reborn.");
             return;
         }
 
         var cost = platinum ? StandInWorld.PrebornPlatinum : StandInWorld.RebornCostPerBody * (long)c.Bodies.Count;
         if ((platinum ? c.Platinum : c.Gold) < cost)
         {
-            Deny(s, "You cannot pay for the rebirth.");
+            Refuse(s, "You cannot pay for the rebirth.");
             return;
         }
 
@@ -650,7 +649,7 @@ public sealed partial class StandInServer
             return true;
         }
 
-        Deny(s, "Only the group leader can do that.");
+        Refuse(s, "Only the group leader can do that.");
         return false;
     }
 
@@ -660,7 +659,7 @@ public sealed partial class StandInServer
         var member = MembersOf(leader).FirstOrDefault(m => m.Id == id && m != leader);
         if (member == null)
         {
-            Deny(s, "That player is not in your group.");
+            Refuse(s, "That player is not in your group.");
         }
 
         return member;
@@ -670,7 +669,7 @@ public sealed partial class StandInServer
     {
         if (c.GroupLeaderId != 0)
         {
-            Deny(s, "You are already in a group.");
+            Refuse(s, "You are already in a group.");
             return;
         }
 
@@ -686,20 +685,20 @@ public sealed partial class StandInServer
         var leader = World.Accounts.Values.FirstOrDefault(o => o.Id == IntArg(f, 1) && o.GroupLeaderId == o.Id);
         if (c.GroupLeaderId != 0)
         {
-            Deny(s, "You are already in a group.");
+            Refuse(s, "You are already in a group.");
             return;
         }
 
         if (leader == null || SessionOf(leader) == null)
         {
-            Deny(s, "There is no such group.");
+            Refuse(s, "There is no such group.");
             return;
         }
 
         var g = leader.Group;
         if (!g.Open || c.Level < g.MinLevel || c.Level > g.MaxLevel || !g.Neutral || g.ClanType != 0)
         {
-            Deny(s, "The group does not take you.");
+            Refuse(s, "The group does not take you.");
             return;
         }
 
@@ -720,7 +719,7 @@ public sealed partial class StandInServer
     {
         if (c.GroupLeaderId == 0)
         {
-            Deny(s, "You are not in a group.");
+            Refuse(s, "You are not in a group.");
             return;
         }
 
@@ -787,7 +786,7 @@ public sealed partial class StandInServer
         var max = IntArg(f, 2);
         if (f.Length < 10 || min < 0 || max < min)
         {
-            Deny(s, "Those group settings are not valid.");
+            Refuse(s, "Those group settings are not valid.");
             s.Send(GroupLevels(c));
             return;
         }
@@ -834,7 +833,7 @@ public sealed partial class StandInServer
         var guild = World.Guilds.FirstOrDefault(g => g.Id == IntArg(f, 1));
         if (guild == null)
         {
-            Deny(s, "There is no such guild here.");
+            Refuse(s, "There is no such guild here.");
         }
 
         return guild;
@@ -858,7 +857,7 @@ public sealed partial class StandInServer
         var parentKnows = guild.ParentId == 0 ? 15 : c.GuildKnows.GetValueOrDefault(guild.ParentId);
         if (guild.Religion || count < 1 || count > LessonsLeft(c) || parentKnows < 15 || knows + count > 15)
         {
-            Deny(s, "You cannot learn that.");
+            Refuse(s, "You cannot learn that.");
             SendGuilds(s, c, guild.Religion);
             return;
         }
@@ -879,7 +878,7 @@ public sealed partial class StandInServer
         var needed = World.Guilds.Any(g => g.ParentId == guild.Id && c.GuildKnows.GetValueOrDefault(g.Id) > 0);
         if (knows == 0 || (knows == 15 && needed))
         {
-            Deny(s, "You cannot give that level back.");
+            Refuse(s, "You cannot give that level back.");
             SendGuilds(s, c, guild.Religion);
             return;
         }
@@ -894,7 +893,7 @@ public sealed partial class StandInServer
         var cost = ResetCost(c);
         if (guilds.Count == 0 || c.Gold < cost)
         {
-            Deny(s, guilds.Count == 0 ? "There is nothing to reset." : "You cannot pay for the reset.");
+            Refuse(s, guilds.Count == 0 ? "There is nothing to reset." : "You cannot pay for the reset.");
             return;
         }
 
@@ -948,7 +947,7 @@ public sealed partial class StandInServer
         var pet = c.Pets.FirstOrDefault(p => p.Id == IntArg(f, 1));
         if (pet == null)
         {
-            Deny(s, "You have no such pet.");
+            Refuse(s, "You have no such pet.");
         }
 
         return pet;
@@ -978,7 +977,7 @@ public sealed partial class StandInServer
         var kinds = World.PetKinds.Where(k => pet.FamilyId > 0 && k.FamilyId == pet.FamilyId && k.TypeName != pet.TypeName).ToList();
         if (kinds.Count == 0)
         {
-            Deny(s, "This pet cannot change.");
+            Refuse(s, "This pet cannot change.");
             return;
         }
 
@@ -997,7 +996,7 @@ public sealed partial class StandInServer
 
         if (kind == null || pet.FamilyId == 0 || kind.FamilyId != pet.FamilyId || c.Gold < kind.Cost)
         {
-            Deny(s, "The pet cannot become that.");
+            Refuse(s, "The pet cannot become that.");
             return;
         }
 
@@ -1025,7 +1024,7 @@ public sealed partial class StandInServer
         var cost = pet.Renamed ? StandInWorld.PetRenameCost : 0;
         if (!IsPetName(name) || c.Gold < cost)
         {
-            Deny(s, "The pet cannot be called that.");
+            Refuse(s, "The pet cannot be called that.");
             return;
         }
 

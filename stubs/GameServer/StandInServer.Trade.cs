@@ -28,7 +28,6 @@ public sealed partial class StandInServer
 
     partial void ArrivedTrade(Session s, StandInWorld.Character c, StandInWorld.Location to) => c.Trading = null;
 
-    private static void Refuse(Session s, string text) => s.Send("msg", "\u0002B" + text);
 
     private static long LongArg(string[] f, int i) =>
         i < f.Length && long.TryParse(f[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;

@@ -39,6 +39,7 @@ public class NetworkLoginTests
         Pump(client, () => packets.Any(p => p[0] == "lf"));
 
         Assert.True(result);
+        // The features' own packets (LoggedIn<Feature>) come between the base world and lf.
         Assert.Equal(new[] { "sti", "exp", "hp", "sts", "l$", "w$", "loc", "tl", "pss", "eq", "inv", "wg" },
             packets.Select(p => p[0]).Take(12));
         Assert.Equal("lf", packets[^1][0]);

@@ -1,3 +1,4 @@
+extern alias server;
 using BeldeVex.Autoload;
 using BeldeVex.Domain;
 using BeldeVex.Network;
@@ -6,6 +7,7 @@ using BeldeVex.UI;
 using Godot;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using server::BeldeVex.StandIn;
 
 namespace BeldeVex.Tests;
 
@@ -60,9 +62,13 @@ public class TradeTests
         panel.OnSlotDoubleClick(ItemSlotGestureContext.ShopBag(CardIndex(panel, ItemSlotGestureZone.ShopBag, 502)));
         Assert.True(game.Until(() => Gold(game) == 1032 && game.World.Inventory.Bags.All(s => s.Id != 502)));
 
+        var world = game.Server.World;
+        bool bought(StandInWorld.Stack? s) => s != null && StandInWorld.ShopBuys(world.Shops[101].ShopType, world.Items[s.Id].Type);
+        long worth = game.Tester.Bag.Where(bought).Sum(s => StandInWorld.SellPrice(world.Items[s!.Id]) * s.Count);
+        Assert.Contains(game.Tester.Bag, s => s?.Id == 500 && bought(s));
         Click(All<StandardButton>(panel).Single(b => b.Text == GameLocale.Tr("SHOP_SELL_ALL")));
-        Assert.True(game.Until(() => Gold(game) == 1032 + 5 * 8 && game.World.Inventory.Bags.All(s => s.IsEmpty)));
-        Assert.All(game.Tester.Bag, s => Assert.Null(s));
+        Assert.True(game.Until(() => Gold(game) == 1032 + worth && game.World.Inventory.Bags.All(s => s.Id != 500)));
+        Assert.DoesNotContain(game.Tester.Bag, bought);
     }
 
     [Fact]
