@@ -179,13 +179,14 @@ public class TradeTests
 
         // Slot 1 of the loadout rows (hidden in this build: InnPanel.ShowLoadoutUi): load, add, save.
         var slot1 = All<TextureButton>(inn).Take(3).ToList();
+        var saved = BagContents(game);
         slot1[2].EmitSignal("Pressed");
         Click(All<StandardButton>(inn).Single(b => b.Text == GameLocale.Tr("INN_STORE_ALL")));
         Assert.True(game.Until(() => game.World.Inventory.Bags.All(s => s.IsEmpty)));
         slot1[0].EmitSignal("Pressed");
-        Assert.True(game.Until(() => game.World.Inventory.Bags.Count(s => !s.IsEmpty) == 2));
-        Assert.Equal(5u, game.World.Inventory.Bags.Single(s => s.Id == 500).Count);
-        Assert.Equal(1u, game.World.Inventory.Bags.Single(s => s.Id == 501).Count);
+        Assert.True(game.Until(() => BagContents(game).SequenceEqual(saved)));
+        Assert.Contains((500u, 5u), saved);
+        Assert.Contains((501u, 1u), saved);
 
         // Adding the loadout fetches only what the bag lacks: nothing now.
         slot1[1].EmitSignal("Pressed");
@@ -204,6 +205,9 @@ public class TradeTests
             game.Engine.WriteRes($"assets/ui/inventory/{icon}.png", png.ToArray());
         return game;
     }
+
+    private static List<(uint Id, uint Count)> BagContents(Game game) =>
+        game.World.Inventory.Bags.Where(s => !s.IsEmpty).Select(s => (s.Id, s.Count)).OrderBy(x => x).ToList();
 
     private static long Gold(Game game) => game.World.CurrencyCatalog.Find(0)?.Value ?? -1;
 
