@@ -156,8 +156,6 @@ namespace Godot
 		public const long NotificationResized = 40;
 		public const long NotificationMouseEnter = 41;
 		public const long NotificationMouseExit = 42;
-		public const long NotificationFocusEnter = 43;
-		public const long NotificationFocusExit = 44;
 
 		private readonly Dictionary<string, object> _themeOverrides = new();
 		private Vector2 _size;
@@ -357,7 +355,6 @@ namespace Godot
 		public bool HasThemeFontSizeOverride(StringName name) => _themeOverrides.ContainsKey("font_size/" + name);
 
 		private T Themed<T>(string key, T fallback) => _themeOverrides.TryGetValue(key, out var v) && v is T t ? t : fallback;
-		public Color GetThemeColor(StringName name, StringName themeType = null) => Themed("color/" + name, Colors.White);
 		public int GetThemeConstant(StringName name, StringName themeType = null) => Themed("constant/" + name, 0);
 		public Font GetThemeFont(StringName name, StringName themeType = null) => Themed("font/" + name, ThemeDB.FallbackFont);
 		public int GetThemeFontSize(StringName name, StringName themeType = null) => Themed("font_size/" + name, 16);

@@ -610,9 +610,6 @@ namespace Godot
 		/// <summary>Reads exactly <paramref name="bytes"/> bytes, waiting for them: <c>[Error, byte[]]</c>.</summary>
 		public virtual Godot.Collections.Array GetData(int bytes) => Result(Error.Unavailable, System.Array.Empty<byte>());
 
-		/// <summary>Reads what has arrived, at most <paramref name="bytes"/> bytes: <c>[Error, byte[]]</c>.</summary>
-		public virtual Godot.Collections.Array GetPartialData(int bytes) => Result(Error.Unavailable, System.Array.Empty<byte>());
-
 		public Error PutData(ReadOnlySpan<byte> data) => PutData(data.ToArray());
 		public virtual Error PutData(byte[] data) => Error.Unavailable;
 
@@ -702,7 +699,6 @@ namespace Godot
 		}
 
 		public override Godot.Collections.Array GetData(int bytes) => Read(bytes, true);
-		public override Godot.Collections.Array GetPartialData(int bytes) => Read(bytes, false);
 
 		public override Error PutData(byte[] data)
 		{

@@ -219,7 +219,6 @@ namespace Godot
 		internal object Obj;
 		public Variant() { Obj = null; }
 		private Variant(object obj) { Obj = obj; }
-		public object Obj_ => Obj;
 		public Type VariantType => Obj switch
 		{
 			null => Type.Nil, bool => Type.Bool, int or long or uint or ulong or short or byte => Type.Int,
@@ -240,7 +239,6 @@ namespace Godot
 			IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
 			_ => Obj.ToString(),
 		};
-		public GodotObject AsGodotObject() => Obj as GodotObject;
 		public T As<T>() => (T)ConvertTo(typeof(T));
 		public static Variant CreateFrom<T>(T value) => From(value);
 		public T[] AsGodotObjectArray<T>() where T : GodotObject => Obj as T[];

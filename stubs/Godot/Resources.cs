@@ -132,11 +132,8 @@ namespace Godot
 		public void Clear(StringName anim) => _animations[anim].Frames.Clear();
 		public int GetFrameCount(StringName anim) => _animations.TryGetValue(anim, out var a) ? a.Frames.Count : 0;
 		public Texture2D GetFrameTexture(StringName anim, int idx) => _animations[anim].Frames[idx].Texture;
-		public float GetFrameDuration(StringName anim, int idx) => _animations[anim].Frames[idx].Duration;
 		public void SetAnimationSpeed(StringName anim, double fps) => _animations[anim].Speed = fps;
-		public double GetAnimationSpeed(StringName anim) => _animations[anim].Speed;
 		public void SetAnimationLoopMode(StringName anim, LoopMode mode) => _animations[anim].Loop = mode;
-		public LoopMode GetAnimationLoopMode(StringName anim) => _animations[anim].Loop;
 	}
 	public class StyleBox : Resource
 	{

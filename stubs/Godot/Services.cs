@@ -50,8 +50,6 @@ namespace Godot
 		private static int _attentionRequests;
 
 		public static void ClipboardSet(string clipboard) => _clipboard = clipboard ?? "";
-		/// <summary>What ClipboardSet stored last (for tests; the sources only set it).</summary>
-		public static string ClipboardGet() => _clipboard;
 		public static void CursorSetShape(DisplayServer.CursorShape shape) { }
 		public static Godot.Collections.Array<Rect2> GetDisplayCutouts() => new();
 		public static Rect2I GetDisplaySafeArea() => new(0, 0, ScreenSize.X, ScreenSize.Y);
