@@ -4,8 +4,8 @@ namespace Godot
 {
 	public class CanvasItem : Node
 	{
-		public enum TextureFilterEnum { ParentNode = 0, Nearest = 1, Linear = 2 }
-		public enum TextureRepeatEnum { ParentNode = 0, Disabled = 1, Enabled = 2 }
+		public enum TextureFilterEnum { Linear = 2 }
+		public enum TextureRepeatEnum { Enabled = 2 }
 		public enum OversamplingWithScaleEnum { Disabled = 0, Enabled = 1, Integer = 2, Oversample2X = 3 }
 		public new class MethodName : Node.MethodName { }
 		public new class SignalName : Node.SignalName
@@ -131,11 +131,11 @@ namespace Godot
 
 	public class Control : CanvasItem
 	{
-		public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3, Wait = 4, Busy = 5, Drag = 6, CanDrop = 7, Forbidden = 8, Vsize = 9, Hsize = 10, Bdiagsize = 11, Fdiagsize = 12, Move = 13 }
-		public enum FocusModeEnum { None = 0, Click = 1, All = 2 }
-		public enum GrowDirection { Begin = 0, End = 1, Both = 2 }
+		public enum CursorShape { Arrow = 0, PointingHand = 2, Vsize = 9, Hsize = 10, Bdiagsize = 11, Fdiagsize = 12 }
+		public enum FocusModeEnum { None = 0, All = 2 }
+		public enum GrowDirection { Begin = 0, End = 1 }
 		public enum LayoutPreset { TopLeft = 0, TopRight = 1, BottomLeft = 2, BottomRight = 3, CenterLeft = 4, CenterTop = 5, CenterRight = 6, CenterBottom = 7, Center = 8, LeftWide = 9, TopWide = 10, RightWide = 11, BottomWide = 12, VcenterWide = 13, HcenterWide = 14, FullRect = 15 }
-		public enum LayoutPresetMode { Minsize = 0, KeepWidth = 1, KeepHeight = 2, KeepSize = 3 }
+		public enum LayoutPresetMode { Minsize = 0 }
 		public enum MouseFilterEnum { Stop = 0, Pass = 1, Ignore = 2 }
 		public enum TextDirection { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
 		[Flags]

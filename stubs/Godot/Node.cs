@@ -14,8 +14,8 @@ namespace Godot
 		}
 		public new class PropertyName : GodotObject.PropertyName { }
 		public delegate void ChildEnteredTreeEventHandler(Node node);
-		public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
-		public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
+		public enum InternalMode { Disabled = 0 }
+		public enum ProcessModeEnum { Always = 3, Disabled = 4 }
 
 		public const long NotificationEnterTree = 10;
 		public const long NotificationExitTree = 11;

@@ -89,7 +89,7 @@ namespace Godot
 	}
 	public class PackedScene : Resource
 	{
-		public enum GenEditState { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
+		public enum GenEditState { Disabled = 0 }
 		public Node Instantiate(GenEditState editState = GenEditState.Disabled) => default!;
 		public T Instantiate<T>(PackedScene.GenEditState editState = PackedScene.GenEditState.Disabled) where T : class => default!;
 	}
@@ -110,7 +110,7 @@ namespace Godot
 	}
 	public class SpriteFrames : Resource
 	{
-		public enum LoopMode { None = 0, Linear = 1, Pingpong = 2 }
+		public enum LoopMode { Linear = 1 }
 		private sealed class Anim
 		{
 			public readonly List<(Texture2D Texture, float Duration)> Frames = new();

@@ -3,9 +3,9 @@ namespace Godot
 {
 	public class Window : Viewport
 	{
-		public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
-		public enum ContentScaleModeEnum { Disabled = 0, CanvasItems = 1, Viewport = 2 }
-		public enum ModeEnum { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3 }
+		public enum ContentScaleAspectEnum { Expand = 4 }
+		public enum ContentScaleModeEnum { Disabled = 0, CanvasItems = 1 }
+		public enum ModeEnum { Windowed = 0 }
 		public new class MethodName : Viewport.MethodName
 		{
 			public static readonly StringName GrabFocus = "GrabFocus";
@@ -217,8 +217,8 @@ namespace Godot
 	/// <summary>Steps run in sequence; steps added in parallel run together. Values interpolate linearly.</summary>
 	public class Tween : RefCounted
 	{
-		public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
-		public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
+		public enum EaseType { In = 0, Out = 1, InOut = 2 }
+		public enum TransitionType { Linear = 0, Sine = 1, Quad = 4, Cubic = 7, Back = 10 }
 
 		private readonly Node _owner;
 		private readonly List<List<Tweener>> _steps = new();
