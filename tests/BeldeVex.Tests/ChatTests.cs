@@ -5,6 +5,7 @@ using BeldeVex.Scenes;
 using BeldeVex.Scenes.Radial;
 using BeldeVex.UI;
 using Godot;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -45,17 +46,6 @@ public class ChatTests
         });
 
         public void Dispose() => Client.Disconnect();
-    }
-
-    private static IEnumerable<T> All<T>(Node node) where T : Node
-    {
-        foreach (Node child in node.GetChildren(true))
-        {
-            if (child is T found)
-                yield return found;
-            foreach (T below in All<T>(child))
-                yield return below;
-        }
     }
 
     /// <summary>The chat window as the slide panels create it.</summary>

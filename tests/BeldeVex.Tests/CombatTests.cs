@@ -8,6 +8,7 @@ using BeldeVex.UI;
 using BeldeVex.UI.Hotkeys;
 using Godot;
 using W = server::BeldeVex.StandIn.StandInWorld;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -27,9 +28,6 @@ public class CombatTests
         game.Tree.Step();
         return panel;
     }
-
-    static IEnumerable<T> All<T>(Node node) where T : Node =>
-        node.GetChildren().SelectMany(c => All<T>(c).Prepend(c)).OfType<T>();
 
     /// <summary>Runs a server tick and waits until the client has it.</summary>
     static void Tick(Game game)

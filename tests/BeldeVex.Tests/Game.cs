@@ -75,6 +75,18 @@ public sealed class Game : IDisposable
         control.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = middle });
     }
 
+    /// <summary>Every node of type T below the given node, depth first.</summary>
+    public static IEnumerable<T> All<T>(Node node) where T : class
+    {
+        foreach (Node child in node.GetChildren())
+        {
+            if (child is T match)
+                yield return match;
+            foreach (T below in All<T>(child))
+                yield return below;
+        }
+    }
+
     public void Dispose()
     {
         Session?.Disconnect();

@@ -7,6 +7,7 @@ using BeldeVex.Storage;
 using BeldeVex.UI;
 using Godot;
 using server::BeldeVex.StandIn;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -31,7 +32,7 @@ public class InventoryTests
         }
         Assert.True(Equipment(panel, 0).MatchesItem(501, 0));
         var weight = game.Server.World.Weight(game.Tester);
-        Assert.Equal($"{weight[1]} / {weight[2]}", Descendants<Label>(Descendants<InventoryWeightBar>(panel).Single()).Single().Text);
+        Assert.Equal($"{weight[1]} / {weight[2]}", All<Label>(All<InventoryWeightBar>(panel).Single()).Single().Text);
     }
 
     [Fact]
@@ -39,8 +40,8 @@ public class InventoryTests
     {
         using var game = new Game();
         var panel = OpenInventory(game);
-        var flowers = Descendants<InventoryFlowersPanel>(panel).Single();
-        Assert.Equal(1, Descendants<FlowersSlotView>(flowers).Count(s => !s.IsPlaceholder));
+        var flowers = All<InventoryFlowersPanel>(panel).Single();
+        Assert.Equal(1, All<FlowersSlotView>(flowers).Count(s => !s.IsPlaceholder));
 
         panel.OnSlotDoubleClick(ItemSlotGestureContext.InventoryBag(8));
         Assert.True(game.Until(() => game.Tester.Bag[8]?.Count == 3));
@@ -53,8 +54,8 @@ public class InventoryTests
 
         // A rose joins the presents: a second flower, and the bonus the server counts.
         panel.OnSlotDoubleClick(ItemSlotGestureContext.InventoryBag(6));
-        Assert.True(game.Until(() => Descendants<FlowersSlotView>(flowers).Count(s => !s.IsPlaceholder) == 2));
-        Assert.True(game.Until(() => Descendants<Label>(panel).Any(l => l.Text == "20%")));
+        Assert.True(game.Until(() => All<FlowersSlotView>(flowers).Count(s => !s.IsPlaceholder) == 2));
+        Assert.True(game.Until(() => All<Label>(panel).Any(l => l.Text == "20%")));
         Assert.Equal(1u, game.World.Inventory.Bags[6].Count);
     }
 
@@ -64,22 +65,22 @@ public class InventoryTests
         using var game = new Game();
         var panel = OpenInventory(game);
         var bag = Bag(panel);
-        LayOutGrid(Descendants<BagSlotGrid>(panel).Single());
+        LayOutGrid(All<BagSlotGrid>(panel).Single());
 
         // Four potions dragged onto the empty third cell: the picker asks how many, more than the stack is not offered.
         Drag(game, panel, 8, Center(bag[2]));
-        var picker = Descendants<ShopItemCountDialog>(game.Tree.Root).Single();
+        var picker = All<ShopItemCountDialog>(game.Tree.Root).Single();
         game.Tree.Step(0.05);
-        var count = Descendants<FormTextInput>(picker).Single();
+        var count = All<FormTextInput>(picker).Single();
         Type(count, "9");
         Assert.Equal("4", count.Text);
         Type(count, "3");
-        Click(Descendants<StandardButton>(picker).Single(b => b.Text == "SHOP_ACCEPT"));
+        Click(All<StandardButton>(picker).Single(b => b.Text == "SHOP_ACCEPT"));
         Assert.True(game.Until(() => game.Tester.Bag[2]?.Count == 3 && game.Tester.Bag[8]?.Count == 1));
         Assert.Equal(["×3", "", "", ""], new[] { 2, 3, 4, 8 }.Select(i => CountOn(bag[i])));
 
         // The three dragged onto the drop zone lie on the ground.
-        Drag(game, panel, 2, Descendants<InventoryDropZone>(panel).Single().GetGlobalRect().GetCenter());
+        Drag(game, panel, 2, All<InventoryDropZone>(panel).Single().GetGlobalRect().GetCenter());
         Assert.True(game.Until(() => game.World.LocationGround.Entries.Any(e => e.Id == 505 && e.Count == 5)));
         Assert.Null(game.Tester.Bag[2]);
         Assert.True(game.World.Inventory.Bags[2].IsEmpty);
@@ -112,7 +113,7 @@ public class InventoryTests
         Assert.Contains("INV_MENU_SMELT_ALL_NO_BONUS", furnace.Select(i => i.Hint));
         Activate(furnace, "INV_MENU_SMELT_ALL");
         game.Tree.Step(0.05);
-        Click(Descendants<StandardButton>(game.Tree.Root).Single(b => b.Text == "UI_YES"));
+        Click(All<StandardButton>(game.Tree.Root).Single(b => b.Text == "UI_YES"));
         Assert.True(game.Until(() => world.Inventory.Bags[0].IsEmpty && world.Inventory.Bags[1].IsEmpty));
         Assert.True(game.Tester.Gold > 1000);
         Assert.True(game.Until(() => world.CurrencyCatalog.Find(0)?.Value == game.Tester.Gold));
@@ -126,11 +127,11 @@ public class InventoryTests
         var panel = OpenInventory(game);
 
         panel.OnSlotDoubleClick(ItemSlotGestureContext.InventoryBag(9));
-        var dialog = Descendants<ChestChoiceDialog>(game.Tree.Root).Single();
-        var rewards = Descendants<ChestRewardSlot>(dialog).ToList();
+        var dialog = All<ChestChoiceDialog>(game.Tree.Root).Single();
+        var rewards = All<ChestRewardSlot>(dialog).ToList();
         Assert.Equal([505u, 503u, 600u, 0u], rewards.Take(4).Select(r => r.ItemId));
         Assert.Equal([3, 1, 2, 0], rewards.Take(4).Select(r => r.Count));
-        var apply = Descendants<StandardButton>(dialog).Single(b => b.Text == "CHEST_APPLY");
+        var apply = All<StandardButton>(dialog).Single(b => b.Text == "CHEST_APPLY");
         Assert.True(apply.Disabled);
 
         rewards[2].DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
@@ -148,7 +149,7 @@ public class InventoryTests
         var ground = new LocationGroundPanel();
         game.Tree.Root.AddChild(ground);
         ground.Refresh(game.World.LocationGround);
-        var icons = Descendants<GroundEntryIcon>(ground).ToList();
+        var icons = All<GroundEntryIcon>(ground).ToList();
         Assert.Equal([500, 505], icons.Select(i => i.Entry!.Id));
 
         icons[0].DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = true });
@@ -156,7 +157,7 @@ public class InventoryTests
         Assert.Contains(game.World.Inventory.Bags, b => b.Id == 500 && b.Count == 3);
 
         ground.Refresh(game.World.LocationGround);
-        Click(Descendants<StandardButton>(ground).Single());
+        Click(All<StandardButton>(ground).Single());
         Assert.True(game.Until(() => !game.World.LocationGround.HasEntries));
         Assert.Equal(6u, game.World.Inventory.Bags[8].Count);
         Assert.Empty(game.Server.World.Ground[100]);
@@ -206,11 +207,11 @@ public class InventoryTests
         return panel;
     }
 
-    static IReadOnlyList<ItemSlotView> Bag(InventoryPanel panel) => Descendants<BagSlotGrid>(panel).Single().Slots;
+    static IReadOnlyList<ItemSlotView> Bag(InventoryPanel panel) => All<BagSlotGrid>(panel).Single().Slots;
 
-    static ItemSlotView Equipment(InventoryPanel panel, int slot) => Descendants<EquipmentSlotPanel>(panel).Single()[slot];
+    static ItemSlotView Equipment(InventoryPanel panel, int slot) => All<EquipmentSlotPanel>(panel).Single()[slot];
 
-    static string CountOn(ItemSlotView slot) => string.Concat(Descendants<Label>(slot).Select(l => l.Text));
+    static string CountOn(ItemSlotView slot) => string.Concat(All<Label>(slot).Select(l => l.Text));
 
     static string CharacterKey(WorldState world) => ClientDataPaths.BuildCharacterKey(world.AccountLogin, world.Player.ID);
 
@@ -268,17 +269,6 @@ public class InventoryTests
         button.Size = button.GetCombinedMinimumSize() + Vector2.One;
         button.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = Vector2.One });
         button.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = Vector2.One });
-    }
-
-    static IEnumerable<T> Descendants<T>(Node node) where T : Node
-    {
-        foreach (var child in node.GetChildren())
-        {
-            if (child is T t)
-                yield return t;
-            foreach (var d in Descendants<T>(child))
-                yield return d;
-        }
     }
 
     static byte[] BlankPng()

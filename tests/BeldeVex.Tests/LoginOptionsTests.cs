@@ -2,6 +2,7 @@ using BeldeVex.Images;
 using BeldeVex.Scenes;
 using BeldeVex.UI;
 using Godot;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -19,28 +20,18 @@ public class LoginOptionsTests
         var dialog = new LoginOptionsDialog();
         game.Tree.Root.AddChild(dialog);
 
-        Descendants<FormSelect>(dialog).Single().Popup!.EmitSignal("IdPressed", 2);
+        All<FormSelect>(dialog).Single().Popup!.EmitSignal("IdPressed", 2);
 
         Assert.Equal(GraphicsServerSettings.Mode.Europe, GraphicsServerSettings.Current);
         var settings = new ConfigFile();
         Assert.Equal(Error.Ok, settings.Load("user://client/login/settings.cfg"));
         Assert.Equal(2, settings.GetValue("graphics", "server").AsInt32());
 
-        Game.Click(Descendants<StandardButton>(dialog).First(b => b.Text == "OPTIONS_CLEAR_DATA"));
-        Descendants<ConfirmationDialog>(dialog).Single().EmitSignal("Confirmed");
+        Game.Click(All<StandardButton>(dialog).First(b => b.Text == "OPTIONS_CLEAR_DATA"));
+        All<ConfirmationDialog>(dialog).Single().EmitSignal("Confirmed");
 
         Assert.False(File.Exists(cached));
         Assert.True(File.Exists(ProjectSettings.GlobalizePath("user://client/login/settings.cfg")));
     }
 
-    private static IEnumerable<T> Descendants<T>(Node node) where T : class
-    {
-        foreach (Node child in node.GetChildren())
-        {
-            if (child is T match)
-                yield return match;
-            foreach (T deeper in Descendants<T>(child))
-                yield return deeper;
-        }
-    }
 }

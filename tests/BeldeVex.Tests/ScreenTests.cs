@@ -7,6 +7,7 @@ using BeldeVex.Scenes;
 using BeldeVex.UI;
 using Godot;
 using server::BeldeVex.StandIn;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -309,14 +310,4 @@ public class ScreenTests
 
     private static bool Said(Game game, string text) => game.World.Chat.Lines.Any(l => l.Text.Contains(text));
 
-    private static IEnumerable<T> All<T>(Node node)
-    {
-        foreach (var child in node.GetChildren())
-        {
-            if (child is T match)
-                yield return match;
-            foreach (var nested in All<T>(child))
-                yield return nested;
-        }
-    }
 }

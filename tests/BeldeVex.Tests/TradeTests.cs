@@ -8,6 +8,7 @@ using Godot;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using server::BeldeVex.StandIn;
+using static BeldeVex.Tests.Game;
 
 namespace BeldeVex.Tests;
 
@@ -248,17 +249,6 @@ public class TradeTests
         screen.Enter();
         Assert.True(game.Until(() => screen.Shop is ITradeSlotHost { IsCatalogReadyForGestures: true }));
         return (ShopPanel)screen.Shop!;
-    }
-
-    private static IEnumerable<T> All<T>(Node node) where T : Node
-    {
-        foreach (var child in node.GetChildren())
-        {
-            if (child is T t)
-                yield return t;
-            foreach (var inner in All<T>(child))
-                yield return inner;
-        }
     }
 
     /// <summary>The item cards a panel shows in a zone, by item id: the texts written on each.</summary>
