@@ -97,13 +97,11 @@ public sealed partial class StandInServer
             if (open.Count > 0)
             {
                 var f = new List<string> { "qli" };
-                open.ForEach(id => f.AddRange(new[] { Num(id), World.Quests[id].Name }));
+                open.ForEach(id => f.AddRange(new[] { N(id), World.Quests[id].Name }));
                 s.Send(f.ToArray());
             }
         }
     }
-
-    private static string Num(long value) => value.ToString(CultureInfo.InvariantCulture);
 
     private static string Flag(bool value) => value ? "1" : "0";
 
@@ -158,27 +156,27 @@ public sealed partial class StandInServer
     }
 
     private static string TrackId(StandInWorld.QuestKind k, StandInWorld.QuestState? state) =>
-        state is { Tracking: true } ? Num(-k.TrackLocationId) : "0";
+        state is { Tracking: true } ? N(-k.TrackLocationId) : "0";
 
     /// <summary><c>q</c> / <c>sq</c>: id, name, type, info, needName, needCount, text1, text2, prize, prize2, time,
     /// locFlag, tracking, trackId.</summary>
     private static string[] QuestFull(string packet, StandInWorld.QuestKind k, StandInWorld.QuestState? state) => new[]
     {
-        packet, Num(k.Id), k.Name, Num(k.Type), k.Info, k.NeedName, Num(k.NeedCount), k.Text1, k.Text2, k.Prize, "",
+        packet, N(k.Id), k.Name, N(k.Type), k.Info, k.NeedName, N(k.NeedCount), k.Text1, k.Text2, k.Prize, "",
         "", "0", Flag(state?.Tracking == true), TrackId(k, state),
     };
 
     /// <summary><c>lq</c>: id, type, name, current, need, time, status, tracking, trackId.</summary>
     private static string[] QuestShort(StandInWorld.QuestKind k, StandInWorld.QuestState state) => new[]
     {
-        "lq", Num(k.Id), Num(k.Type), k.Name, Num(state.Current), Num(k.NeedCount), "", Num(state.Status),
+        "lq", N(k.Id), N(k.Type), k.Name, N(state.Current), N(k.NeedCount), "", N(state.Status),
         Flag(state.Tracking), TrackId(k, state), "0",
     };
 
     /// <summary><c>cq</c>: id, current, time, status, tracking, trackId.</summary>
     private static string[] QuestChange(StandInWorld.QuestKind k, StandInWorld.QuestState state) => new[]
     {
-        "cq", Num(k.Id), Num(state.Current), "", Num(state.Status), Flag(state.Tracking), TrackId(k, state),
+        "cq", N(k.Id), N(state.Current), "", N(state.Status), Flag(state.Tracking), TrackId(k, state),
     };
 
     private void SendJournal(Session s, StandInWorld.Character c)
@@ -295,13 +293,13 @@ public sealed partial class StandInServer
     /// <summary><c>ml</c>: missions still to buy, their price, then 9 fields per mission.</summary>
     private static string[] Board(StandInWorld.Character c)
     {
-        var f = new List<string> { "ml", Num(c.MissionsToBuy), Num(StandInWorld.BarMissionCost) };
+        var f = new List<string> { "ml", N(c.MissionsToBuy), N(StandInWorld.BarMissionCost) };
         foreach (var m in c.Missions)
         {
             f.AddRange(new[]
             {
-                Num(m.Id), m.Name, m.Short, Num(m.Goal), Num(m.Complexity), m.Short + ": " + m.Target, m.Target,
-                m.Prize, Num(m.Status),
+                N(m.Id), m.Name, m.Short, N(m.Goal), N(m.Complexity), m.Short + ": " + m.Target, m.Target,
+                m.Prize, N(m.Status),
             });
         }
 
@@ -387,16 +385,16 @@ public sealed partial class StandInServer
     /// the active one, then avatar, level and guild level per body.</summary>
     private string[] BornCity(StandInWorld.Character c)
     {
-        var f = new List<string> { "rcity", Num(c.BornLocationId) };
+        var f = new List<string> { "rcity", N(c.BornLocationId) };
         var deaths = Enumerable.Range(0, 3).Select(i => i < c.DeathLocationIds.Count ? c.DeathLocationIds[i] : 0).ToList();
-        f.AddRange(deaths.Select(id => Num(id)));
+        f.AddRange(deaths.Select(id => N(id)));
         f.AddRange(deaths.Select(id => id > 0 ? StandInWorld.RegionName : ""));
-        f.Add(Num(StandInWorld.RebornCostPerBody * c.Bodies.Count));
-        f.Add(Num(c.Bodies.Count - 1));
-        f.Add(Num(c.ActiveBody));
+        f.Add(N(StandInWorld.RebornCostPerBody * c.Bodies.Count));
+        f.Add(N(c.Bodies.Count - 1));
+        f.Add(N(c.ActiveBody));
         foreach (var b in World.BodiesOf(c))
         {
-            f.AddRange(new[] { "0", Num(b.Level), Num(b.GuildLevel) });
+            f.AddRange(new[] { "0", N(b.Level), N(b.GuildLevel) });
         }
 
         return f.ToArray();
@@ -405,10 +403,10 @@ public sealed partial class StandInServer
     /// <summary><c>rbl</c>: count, then 9 fields per body: avatar, level, guild level, race, five unused.</summary>
     private string[] BodyHints(StandInWorld.Character c)
     {
-        var f = new List<string> { "rbl", Num(c.Bodies.Count) };
+        var f = new List<string> { "rbl", N(c.Bodies.Count) };
         foreach (var b in World.BodiesOf(c))
         {
-            f.AddRange(new[] { "0", Num(b.Level), Num(b.GuildLevel), Num(b.Race), "0", "0", "0", "0", "0" });
+            f.AddRange(new[] { "0", N(b.Level), N(b.GuildLevel), N(b.Race), "0", "0", "0", "0", "0" });
         }
 
         return f.ToArray();
@@ -448,7 +446,7 @@ public sealed partial class StandInServer
             return;
         }
 
-        s.Send("dw", Num(c.FreeSearches), Num(StandInWorld.SearchCost * (c.PaidSearches + 1)));
+        s.Send("dw", N(c.FreeSearches), N(StandInWorld.SearchCost * (c.PaidSearches + 1)));
     }
 
     /// <summary>The search party: free while free searches last, then for gold; it finds the latest body.</summary>
@@ -479,7 +477,7 @@ public sealed partial class StandInServer
         }
 
         var corpse = c.DeathLocationIds[0];
-        s.Send("tc", Num(corpse));
+        s.Send("tc", N(corpse));
         Inform(s, "The search party found your body at " + World.Locations[corpse].Name + ".");
     }
 
@@ -590,7 +588,7 @@ public sealed partial class StandInServer
         World.Accounts.Values.Where(o => o.GroupLeaderId == leader.Id);
 
     private static string[] GroupCreated(StandInWorld.Character c) =>
-        new[] { "gcr", Flag(c.GroupLeaderId == c.Id), Num(c.GroupLeaderId) };
+        new[] { "gcr", Flag(c.GroupLeaderId == c.Id), N(c.GroupLeaderId) };
 
     /// <summary><c>glvl</c>: leader, min and max level, the five religions, clan type, open.</summary>
     private static string[] GroupLevels(StandInWorld.Character leader)
@@ -598,8 +596,8 @@ public sealed partial class StandInServer
         var g = leader.Group;
         return new[]
         {
-            "glvl", Num(leader.Id), Num(g.MinLevel), Num(g.MaxLevel), Flag(g.Neutral), Flag(g.Sun), Flag(g.Moon),
-            Flag(g.Order), Flag(g.Chaos), Num(g.ClanType), Flag(g.Open),
+            "glvl", N(leader.Id), N(g.MinLevel), N(g.MaxLevel), Flag(g.Neutral), Flag(g.Sun), Flag(g.Moon),
+            Flag(g.Order), Flag(g.Chaos), N(g.ClanType), Flag(g.Open),
         };
     }
 
@@ -805,10 +803,10 @@ public sealed partial class StandInServer
     private string[] GuildList(StandInWorld.Character c, bool religion)
     {
         var guilds = World.GuildsOf(religion).ToList();
-        var f = new List<string> { religion ? "ci" : "gi", Num(guilds.Count) };
+        var f = new List<string> { religion ? "ci" : "gi", N(guilds.Count) };
         foreach (var g in guilds)
         {
-            f.AddRange(new[] { Num(g.Id), g.Name, Num(g.ParentId), Num(c.GuildKnows.GetValueOrDefault(g.Id)) });
+            f.AddRange(new[] { N(g.Id), g.Name, N(g.ParentId), N(c.GuildKnows.GetValueOrDefault(g.Id)) });
         }
 
         return f.ToArray();
@@ -825,7 +823,7 @@ public sealed partial class StandInServer
     private string[] Lessons(StandInWorld.Character c, bool religion)
     {
         var left = religion ? 0 : LessonsLeft(c);
-        return new[] { "lni", Flag(religion), Num(left), Num(left), "0", "0", "0", Num(ResetCost(c)), Num(ResetCost(c, 1)) };
+        return new[] { "lni", Flag(religion), N(left), N(left), "0", "0", "0", N(ResetCost(c)), N(ResetCost(c, 1)) };
     }
 
     private StandInWorld.Guild? GuildArg(Session s, string[] f)
@@ -913,7 +911,7 @@ public sealed partial class StandInServer
         }
 
         var lessons = Enumerable.Range(1, 15).Select(level => $"{guild.Name}, level {level}");
-        s.Send(new[] { "gni", Num(guild.Id), guild.Name }.Concat(lessons).ToArray());
+        s.Send(new[] { "gni", N(guild.Id), guild.Name }.Concat(lessons).ToArray());
     }
 
     // ---- Pets ---------------------------------------------------------------------------------------------------
@@ -922,14 +920,14 @@ public sealed partial class StandInServer
     /// guild level, experience, energy, expiry, aging (0), gains experience, description, family.</summary>
     private static string[] PetList(StandInWorld.Character c)
     {
-        var f = new List<string> { "fpi", Num(c.Pets.Count) };
+        var f = new List<string> { "fpi", N(c.Pets.Count) };
         foreach (var p in c.Pets)
         {
             f.AddRange(new[]
             {
-                Num(p.Id), p.TypeName, Num(p.Id), "0", p.Renamed ? p.Name : p.TypeName, Flag(p.Renamed),
-                Num(p.CombatLevel), Num(p.GuildLevel), Num(p.Exp), p.Energy + "%", "0", "1", "1", p.Description,
-                Num(p.FamilyId),
+                N(p.Id), p.TypeName, N(p.Id), "0", p.Renamed ? p.Name : p.TypeName, Flag(p.Renamed),
+                N(p.CombatLevel), N(p.GuildLevel), N(p.Exp), p.Energy + "%", "0", "1", "1", p.Description,
+                N(p.FamilyId),
             });
         }
 
@@ -939,7 +937,7 @@ public sealed partial class StandInServer
     private void SendPets(Session s, StandInWorld.Character c)
     {
         s.Send(PetList(c));
-        s.Send("swf", Num(c.ActivePetId));
+        s.Send("swf", N(c.ActivePetId));
     }
 
     private StandInWorld.Pet? PetArg(Session s, StandInWorld.Character c, string[] f)
@@ -961,9 +959,9 @@ public sealed partial class StandInServer
         }
 
         c.ActivePetId = pet.Id;
-        s.Send("swf", Num(pet.Id));
-        s.Send("fee", Num(pet.Id), pet.Energy + "%");
-        s.Send("fex", Num(pet.CombatLevel), Num(pet.Exp));
+        s.Send("swf", N(pet.Id));
+        s.Send("fee", N(pet.Id), pet.Energy + "%");
+        s.Send("fex", N(pet.CombatLevel), N(pet.Exp));
     }
 
     /// <summary><c>shf</c>: the other kinds of the pet's family: id, kind, image, description, price.</summary>
@@ -981,8 +979,8 @@ public sealed partial class StandInServer
             return;
         }
 
-        var packet = new List<string> { "shf", Num(kinds.Count) };
-        kinds.ForEach(k => packet.AddRange(new[] { Num(k.Id), k.TypeName, Num(k.Id), k.Description, k.Cost + " gold" }));
+        var packet = new List<string> { "shf", N(kinds.Count) };
+        kinds.ForEach(k => packet.AddRange(new[] { N(k.Id), k.TypeName, N(k.Id), k.Description, k.Cost + " gold" }));
         s.Send(packet.ToArray());
     }
 
