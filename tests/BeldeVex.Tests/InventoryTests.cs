@@ -194,8 +194,6 @@ public class InventoryTests
     /// <summary>The inventory as SlidePanelCatalog creates it, in the tree, once the bag's item infos are in.</summary>
     static InventoryPanel OpenInventory(Game game)
     {
-        // The art is not in the sources; the slots need this one icon file: a blank one.
-        game.Engine.WriteRes("assets/ui/inventory/favorite.png", BlankPng());
         var weight = new Translation { Locale = "en" };
         weight.AddMessage("INVENTORY_WEIGHT", "{0} / {1}");
         TranslationServer.AddTranslation(weight);
@@ -269,13 +267,5 @@ public class InventoryTests
         button.Size = button.GetCombinedMinimumSize() + Vector2.One;
         button.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = Vector2.One });
         button.DeliverGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = Vector2.One });
-    }
-
-    static byte[] BlankPng()
-    {
-        using var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(4, 4);
-        using var stream = new MemoryStream();
-        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, stream);
-        return stream.ToArray();
     }
 }

@@ -5,8 +5,6 @@ using BeldeVex.Network;
 using BeldeVex.Protocol;
 using BeldeVex.UI;
 using Godot;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using server::BeldeVex.StandIn;
 using static BeldeVex.Tests.Game;
 
@@ -20,7 +18,7 @@ public class TradeTests
     [Fact]
     public void The_shop_panel_opens_only_after_the_enter_and_shows_the_servers_goods_and_prices()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var screen = new Screen(game);
         Walk(game, MoveDirection.Forward);
 
@@ -40,7 +38,7 @@ public class TradeTests
     [Fact]
     public void Buying_within_the_gold_fills_the_bag_and_buying_beyond_it_is_refused()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var panel = EnterShop(game);
 
         panel.OnSlotDoubleClick(ItemSlotGestureContext.ShopCatalog(CardIndex(panel, ItemSlotGestureZone.ShopCatalog, 501)));
@@ -56,7 +54,7 @@ public class TradeTests
     [Fact]
     public void Selling_pays_four_fifths_of_the_cost_and_selling_all_empties_the_bag()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var panel = EnterShop(game);
         Assert.True(game.Until(() => Cards(panel, ItemSlotGestureZone.ShopBag).GetValueOrDefault(502u) == "32"));
 
@@ -75,7 +73,7 @@ public class TradeTests
     [Fact]
     public void Two_private_shops_are_offered_by_the_chooser_and_a_lone_one_opens_at_once()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var screen = new Screen(game);
         Walk(game, MoveDirection.Forward, MoveDirection.Forward);
 
@@ -101,7 +99,7 @@ public class TradeTests
     [Fact]
     public void The_owner_puts_an_item_up_for_sale_at_his_price_and_withdraws_the_till()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var screen = new Screen(game);
         Walk(game, MoveDirection.Forward, MoveDirection.Forward);
         screen.Enter();
@@ -134,7 +132,7 @@ public class TradeTests
     [Fact]
     public void The_bank_moves_gold_both_ways_and_an_empty_amount_sends_nothing()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var screen = new Screen(game);
         Walk(game, MoveDirection.Forward, MoveDirection.Left);
         screen.Enter();
@@ -162,7 +160,7 @@ public class TradeTests
     [Fact]
     public void The_inn_shows_its_stock_takes_and_puts_items_and_a_saved_loadout_restores()
     {
-        using var game = NewGame();
+        using var game = new Game();
         var screen = new Screen(game);
         Walk(game, MoveDirection.Forward, MoveDirection.Right);
         screen.Enter();
@@ -193,18 +191,6 @@ public class TradeTests
         slot1[1].EmitSignal("Pressed");
         game.Wait(0.3);
         Assert.Equal(5u, game.World.Inventory.Bags.Single(s => s.Id == 500).Count);
-    }
-
-    /// <summary>A game whose res:// holds the icons the trade panels must find (the art is not in the sources).</summary>
-    private static Game NewGame()
-    {
-        var game = new Game();
-        using var image = new Image<Rgba32>(4, 4);
-        using var png = new MemoryStream();
-        image.SaveAsPng(png);
-        foreach (var icon in new[] { "x_icon", "nosell", "favorite" })
-            game.Engine.WriteRes($"assets/ui/inventory/{icon}.png", png.ToArray());
-        return game;
     }
 
     private static List<(uint Id, uint Count)> BagContents(Game game) =>
