@@ -59,6 +59,8 @@ while (!tree.QuitRequested)
         System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
 }
 
+// As the engine does on quit: the tree is freed, so each node's _ExitTree runs.
+tree.Root.Free();
 Console.WriteLine("quit");
 return tree.ExitCode;
 

@@ -82,6 +82,21 @@ public class CombatTests
     }
 
     [Fact]
+    public void Ten_saved_macros_and_a_macro_of_eleven_spells_load_in_their_order()
+    {
+        using var engine = new Engine();
+        string characterKey = ClientDataPaths.BuildCharacterKey("tester", 1);
+        var macros = Enumerable.Range(1, 10).Select(i => new SkillMacro("Macro " + i)).ToList();
+        macros[9].SpellIds.AddRange(Enumerable.Range(1, 11).Select(i => (uint)i));
+        SkillMacroStore.Save(characterKey, macros);
+
+        var magics = new PlayerMagicList();
+        magics.BindCharacter(characterKey);
+        Assert.Equal(macros.Select(m => m.Name), magics.Macros.Select(m => m.Name));
+        Assert.Equal(macros[9].SpellIds, magics.Macros[9].SpellIds);
+    }
+
+    [Fact]
     public void A_spell_dropped_on_the_quick_access_bar_is_kept_for_the_character_and_cast_from_it()
     {
         using var game = new Game();

@@ -120,7 +120,7 @@ public static class SkillMacroStore
     private static List<string> ToSortedKeys(string[] keys)
     {
         var list = new List<string>(keys);
-        list.Sort(StringComparer.Ordinal);
+        list.Sort((a, b) => int.TryParse(a, out var x) && int.TryParse(b, out var y) ? x.CompareTo(y) : StringComparer.Ordinal.Compare(a, b));
         return list;
     }
 

@@ -323,7 +323,7 @@ public partial class GameScreen : Control
                 continue;
             ChatItemTagCache.PrefetchFromText(ChatRichTextFormatter.GetMessageBodyText(line), GameSession.Instance.World.Items);
             bool isSelectedLine = i == _chatSelectedGlobalLineIndex;
-            ChatRichTextFormatter.AppendFormattedLine(_chatView, line, playerName, i, isSelectedLine, clans: GameSession.Instance.World.Clans);
+            ChatRichTextFormatter.AppendFormattedLine(_chatView, line, playerName, i, isSelectedLine, showPmDirectionPrefix: true, GameSession.Instance.World.Clans);
             _chatView.AppendText("\n");
         }
     }

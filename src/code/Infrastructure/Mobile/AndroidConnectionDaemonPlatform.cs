@@ -4,11 +4,11 @@ namespace BeldeVex.Mobile;
 
 /// <summary>
 /// The Android foreground service and notifications, through the client's Android plugin
-/// (engine singleton <c>BeldeVexConnectionDaemon</c>). Unavailable on other platforms.
+/// (engine singleton <c>DsConnectionDaemon</c>). Unavailable on other platforms.
 /// </summary>
 public sealed class AndroidConnectionDaemonPlatform : IConnectionDaemonPlatform
 {
-	private const string PluginName = "BeldeVexConnectionDaemon";
+	private const string PluginName = "DsConnectionDaemon";
 
 	private readonly GodotObject? _plugin;
 
