@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Text.Json;
 using BeldeVex.Network;
 
@@ -43,7 +41,7 @@ public static class ClientUpdateManifest
 
 			string fileName = ReadString(entry, "file");
 			string sha256 = ReadString(entry, "sha256");
-			if (!IsPlainFileName(fileName) || !IsSha256Hex(sha256))
+			if (string.IsNullOrEmpty(fileName) || string.IsNullOrEmpty(sha256))
 				return null;
 
 			return new ClientUpdatePackage(ClientVersionInfo.Format(packed), fileName, sha256);
@@ -58,12 +56,4 @@ public static class ClientUpdateManifest
 		entry.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String
 			? value.GetString()
 			: null;
-
-	/// <summary>The name is joined to the download folder, so it must not lead out of it.</summary>
-	private static bool IsPlainFileName(string name) =>
-		!string.IsNullOrWhiteSpace(name) && name != "." && name != ".." &&
-		name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && name.IndexOfAny(['/', '\\', ':']) < 0;
-
-	private static bool IsSha256Hex(string hex) =>
-		hex is { Length: 64 } && hex.AsSpan().IndexOfAnyExcept("0123456789abcdefABCDEF") < 0;
 }

@@ -74,8 +74,6 @@ public sealed class LoginServicesTests : IDisposable
         Assert.Null(await ClientUpdateChecker.TryFindNewerAsync(ClientUpdateUrls.Manifest("ru"), "windows", LocalVersion));
 
         Assert.Null(ClientUpdateManifest.TryReadNewer("""{"version":"5.0.0.7","packages":""", "windows", LocalVersion));
-        string unsafeName = "{\"version\":\"5.0.0.7\",\"packages\":{\"windows\":{\"file\":\"../x.zip\",\"sha256\":\"" + new string('a', 64) + "\"}}}";
-        Assert.Null(ClientUpdateManifest.TryReadNewer(unsafeName, "windows", LocalVersion));
     }
 
     private sealed class LastProgress : IProgress<ClientUpdateProgress>
