@@ -337,8 +337,9 @@ namespace Godot
 		public event RichTextLabel.MetaHoverStartedEventHandler MetaHoverStarted;
 		public bool MetaUnderlined { get; set; }
 		public void Newline() => _text.Append('\n');
-		/// <summary>The text without its BBCode tags, as Godot's get_parsed_text gives it.</summary>
-		public string GetParsedText() => System.Text.RegularExpressions.Regex.Replace(_text.ToString(), @"\[/?[a-z_]+(=[^\]]*)?[^\]]*\]", "");
+		/// <summary>The text without its BBCode tags, the escapes [lb] and [rb] read as [ and ], as Godot's get_parsed_text gives it.</summary>
+		public string GetParsedText() => System.Text.RegularExpressions.Regex.Replace(_text.ToString(), @"\[/?[a-z_]+(=[^\]]*)?[^\]]*\]",
+			m => m.Value switch { "[lb]" => "[", "[rb]" => "]", _ => "" });
 		public void Pop() { }
 		public void PushBold() { }
 		public void PushColor(Color color) { }
