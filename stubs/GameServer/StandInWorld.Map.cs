@@ -8,8 +8,9 @@ public sealed partial class StandInWorld
     /// <summary>
     /// <c>rgd</c>, computed from the region's locations: [1] region id, [2] request id, [3] region type (as the full
     /// <c>loc</c> gives it, [22]), [4] safe zone (every location safe), then counted lists: mobs (id, name, war level,
-    /// religion level, flags), loot (id, name: what lies on the ground there), quests (id, name, source, department),
-    /// buildings (location type, location id). An unknown region has type -1 and empty lists.
+    /// religion level, flags; the id is the NPC's kind, its persId negated), loot (id, name: what lies on the ground
+    /// there), quests (id, name, source, department), buildings (location type, location id). An unknown region has
+    /// type -1 and empty lists.
     /// </summary>
     public string[] RegionDossier(int regionId, uint requestId)
     {
@@ -23,7 +24,7 @@ public sealed partial class StandInWorld
 
         var mobs = locations.SelectMany(l => Npcs.GetValueOrDefault(l.Id) ?? new List<Npc>()).ToList();
         f.Add(N(mobs.Count));
-        mobs.ForEach(m => f.AddRange(new[] { N(m.PersId), m.Caption, N(m.Level), "0", "0" }));
+        mobs.ForEach(m => f.AddRange(new[] { N(-m.PersId), m.Caption, N(m.Level), "0", "0" }));
 
         var loot = locations.SelectMany(l => Ground.GetValueOrDefault(l.Id) ?? new List<Stack>())
             .Select(s => s.Id).Distinct().Where(Items.ContainsKey).Select(id => Items[id]).ToList();

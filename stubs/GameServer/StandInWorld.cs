@@ -11,6 +11,7 @@ public sealed partial class StandInWorld
 
     public sealed record Stack(uint Id, int Modif, uint Durability, uint Count);
 
+    /// <summary>An NPC; its persId is negative, as the client takes a positive one for a player's.</summary>
     public sealed record Npc(int PersId, string Caption, int Level);
 
     public sealed partial class Character
@@ -67,7 +68,7 @@ public sealed partial class StandInWorld
         }
 
         Ground[100] = new List<Stack> { new(500, 0, 100, 3) };
-        Npcs[102] = new List<Npc> { new(5001, "Rat", 1) };
+        Npcs[102] = new List<Npc> { new(-5001, "Rat", 1) };
 
         AddCharacter(1001, "tester", "secret", "Tester");
         AddCharacter(1002, "alice", "secret", "Alice");

@@ -17,7 +17,7 @@ namespace BeldeVex.Tests;
 [Collection("engine")]
 public class CombatTests
 {
-    const int Rat = 5001;
+    const int Rat = -5001;
 
     static string CharacterKey(Game game) => ClientDataPaths.BuildCharacterKey(game.World.AccountLogin, game.World.Player.ID);
 
