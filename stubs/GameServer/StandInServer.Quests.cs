@@ -676,8 +676,8 @@ public sealed partial class StandInServer
         GroupChanged(new[] { c });
     }
 
-    /// <summary>Joins an open group whose rules admit the character (level range; the stand-in's characters are
-    /// neutral and in no clan).</summary>
+    /// <summary>Joins an open group whose rules admit the character (level range; clan type 1 the leader's clan, 2 it
+    /// and its allies; the stand-in's characters are neutral).</summary>
     private void JoinGroup(Session s, StandInWorld.Character c, string[] f)
     {
         var leader = World.Accounts.Values.FirstOrDefault(o => o.Id == IntArg(f, 1) && o.GroupLeaderId == o.Id);
@@ -694,7 +694,13 @@ public sealed partial class StandInServer
         }
 
         var g = leader.Group;
-        if (!g.Open || c.Level < g.MinLevel || c.Level > g.MaxLevel || !g.Neutral || g.ClanType != 0)
+        var clan = g.ClanType switch
+        {
+            0 => true,
+            1 => c.ClanId != 0 && c.ClanId == leader.ClanId,
+            _ => World.Allied(leader.ClanId, c.ClanId),
+        };
+        if (!g.Open || c.Level < g.MinLevel || c.Level > g.MaxLevel || !g.Neutral || !clan)
         {
             Refuse(s, "The group does not take you.");
             return;

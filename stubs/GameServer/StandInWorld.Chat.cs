@@ -14,6 +14,9 @@ public sealed partial class StandInWorld
         /// <summary>0 = no clan.</summary>
         public int ClanId { get; set; }
 
+        /// <summary>The rank in the clan (ClanRange): 0 a member, 1 to 3 the ranks, 4 a recruit.</summary>
+        public int ClanRange { get; set; }
+
         /// <summary>The leader of the character's group, 0 = none; a leader has his own id.</summary>
         public int GroupLeaderId { get; set; }
 
@@ -36,6 +39,8 @@ public sealed partial class StandInWorld
         Clans[7] = new Clan(7, "Wardens", new[] { 8 });
         Clans[8] = new Clan(8, "River Folk", new[] { 7 });
         Clans[9] = new Clan(9, "Night Owls", Array.Empty<int>());
+        Accounts["tester"].ClanId = 7;
+        Accounts["alice"].ClanId = 8;
     }
 
     /// <summary>Same clan, or clans allied to each other.</summary>
@@ -50,7 +55,7 @@ public sealed partial class StandInWorld
     {
         var state = c.GroupLeaderId != 0 && c.GroupLeaderId == c.Id ? 1 : 0;
         return withName
-            ? new[] { N(c.Id), c.Name, N(c.Level), "0", "0", N(state), N(c.Special), N(c.ClanId), "0", "0", "0", "", "FFFFFF" }
-            : new[] { N(c.Id), N(c.Level), "0", "0", N(state), N(c.ClanId), "0", "0", "0", "", "FFFFFF" };
+            ? new[] { N(c.Id), c.Name, N(c.Level), "0", "0", N(state), N(c.Special), N(c.ClanId), N(c.ClanRange), "0", "0", "", "FFFFFF" }
+            : new[] { N(c.Id), N(c.Level), "0", "0", N(state), N(c.ClanId), N(c.ClanRange), "0", "0", "", "FFFFFF" };
     }
 }

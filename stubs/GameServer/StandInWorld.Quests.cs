@@ -182,9 +182,11 @@ public sealed partial class StandInWorld
         alice.Pets.Add(new Pet { Id = 12, TypeName = "Owl", CombatLevel = 2, Energy = 60, Description = "It sees at night." });
         alice.ActivePetId = 11;
 
-        // The veteran: a full guild tree (every warrior guild learned), a death on the old road, rich; at the temple.
+        // The veteran: a full guild tree (every warrior guild learned), a death on the old road, rich; at the temple;
+        // in the tester's clan.
         AddCharacter(1003, "veteran", "secret", "Veteran");
         var veteran = Accounts["veteran"];
+        veteran.ClanId = Accounts["tester"].ClanId;
         veteran.Level = 380;
         veteran.Gold = 100_000;
         veteran.LocationId = veteran.PreviousLocationId = TempleId;

@@ -96,8 +96,9 @@ public sealed partial class StandInWorld
 
     private static string B(bool value) => value ? "1" : "0";
 
-    /// <summary>44 fields; [43] is the session's PersIdCrypto key material (the captcha travels encrypted with it;
-    /// PersIds stay plain numbers, which the client reads when they do not decrypt).</summary>
+    /// <summary>44 fields; [6] to [8] are the staff bits, the clan and the rank in it; [43] is the session's PersIdCrypto
+    /// key material (the captcha travels encrypted with it; PersIds stay plain numbers, which the client reads when they
+    /// do not decrypt).</summary>
     public string[] PlayerInfo(Character c)
     {
         var f = new string[44];
@@ -106,6 +107,9 @@ public sealed partial class StandInWorld
         f[1] = N(c.Id);
         f[2] = c.Name;
         f[5] = N(c.Race);
+        f[6] = N(c.Special);
+        f[7] = N(c.ClanId);
+        f[8] = N(c.ClanRange);
         f[11] = f[12] = f[13] = f[14] = "10";
         f[36] = "1000";
         f[41] = "";
