@@ -6,8 +6,8 @@ namespace BeldeVex.StandIn;
 /// The "Quests" feature: the quest journal (qi, qf, qc, qt, qs; packets sq, q, lq, cq, qft, im, qli), the bulletin
 /// board (bm, bb; ml), the temple (acity, sp, wd, rbs, scity, rb, rbp; rcity, rbl, dw, tc), groups (gcreate, gjoin,
 /// gquit, gkick, gleader, gclose, glvl, gset; gcr, glvl, trgt), the guild tree (ggain, gdown, gwreset, grreset, ginf;
-/// gi, ci, lni, gni) and pets (swf, shf, chf, prn, \gpu; fpi, swf, fee, shf, fex). The board, the temple and the guild
-/// hall answer "enter" at their location.
+/// gi, ci, lni, gni) and pets (swf, shf, chf, prn, \gpu, the summon and dismiss magics; fpi, swf, fee, shf, fex, pss).
+/// The board, the temple and the guild hall answer "enter" at their location.
 /// </summary>
 public sealed partial class StandInServer
 {
@@ -45,6 +45,16 @@ public sealed partial class StandInServer
         _commands["chf"] = ChangePetKind;
         _commands["prn"] = RenamePet;
         _commands["\\gpu"] = (s, c, _) => SendPets(s, c);
+
+        // Combat answers the other magics.
+        var magic = _commands.GetValueOrDefault("mag");
+        _commands["mag"] = (s, c, f) =>
+        {
+            if (!CallPet(s, c, f))
+            {
+                magic?.Invoke(s, c, f);
+            }
+        };
 
         // Other features answer "enter" at their own buildings (shops, inn, bank): keep theirs for the rest.
         var other = _commands.GetValueOrDefault("enter");
@@ -968,6 +978,34 @@ public sealed partial class StandInServer
         s.Send("swf", N(pet.Id));
         s.Send("fee", N(pet.Id), pet.Energy + "%");
         s.Send("fex", N(pet.CombatLevel), N(pet.Exp));
+    }
+
+    /// <summary><c>mag 39</c> / <c>mag 40</c>: the active pet summoned beside the character or dismissed, the location
+    /// told; false for the other magics.</summary>
+    private bool CallPet(Session s, StandInWorld.Character c, string[] f)
+    {
+        var magicId = IntArg(f, 1);
+        if (magicId != StandInWorld.SummonPetMagic && magicId != StandInWorld.DismissPetMagic)
+        {
+            return false;
+        }
+
+        var summon = magicId == StandInWorld.SummonPetMagic;
+        if (c.Pets.All(p => p.Id != c.ActivePetId))
+        {
+            Refuse(s, "You have no active pet.");
+        }
+        else if (c.PetSummoned == summon)
+        {
+            Refuse(s, summon ? "Your pet is already beside you." : "Your pet is not beside you.");
+        }
+        else
+        {
+            c.PetSummoned = summon;
+            SendEntities(c.LocationId);
+        }
+
+        return true;
     }
 
     /// <summary><c>shf</c>: the other kinds of the pet's family: id, kind, image, description, price.</summary>

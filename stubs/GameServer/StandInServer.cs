@@ -289,7 +289,7 @@ public sealed partial class StandInServer : IDisposable
         foreach (var viewer in SessionsAt(locationId).ToList())
         {
             var others = SessionsAt(locationId).Select(o => o.Character!).Where(o => o != viewer.Character);
-            viewer.Send(World.Entities(locationId, others));
+            viewer.Send(World.Entities(locationId, viewer.Character!, others));
         }
     }
 

@@ -108,6 +108,8 @@ public sealed partial class StandInWorld
         public GroupRules Group { get; set; } = new();
         public List<Pet> Pets { get; } = new();
         public int ActivePetId { get; set; }
+        /// <summary>The active pet stands beside the character as his familiar.</summary>
+        public bool PetSummoned { get; set; }
         public int PetRenames { get; set; }
 
         public int GuildLevel => GuildKnows.Values.Sum();
@@ -119,6 +121,9 @@ public sealed partial class StandInWorld
     public const int PrebornPlatinum = 10;
     public const int GuildResetCost = 500;
     public const int PetRenameCost = 100;
+    /// <summary>The magics that summon and dismiss the active pet (the pets panel's).</summary>
+    public const int SummonPetMagic = 39;
+    public const int DismissPetMagic = 40;
 
     public Dictionary<uint, QuestKind> Quests { get; } = new();
     /// <summary>Quests offered at a location (its quest giver).</summary>
@@ -231,5 +236,16 @@ public sealed partial class StandInWorld
     {
         fields[7] = B(c.GroupLeaderId != 0 && c.GroupLeaderId == c.Id);
         fields[8] = N(c.GroupLeaderId);
+    }
+
+    /// <summary>A summoned pet: an entity with its owner's persId, marked as a familiar (field 18).</summary>
+    partial void AddFamiliar(Character c, List<string[]> rows)
+    {
+        if (c.PetSummoned && c.Pets.FirstOrDefault(p => p.Id == c.ActivePetId) is { } pet)
+        {
+            var row = Entity(pet.Renamed ? pet.Name : pet.TypeName, c.Id, pet.CombatLevel, 0);
+            row[18] = "1";
+            rows.Add(row);
+        }
     }
 }

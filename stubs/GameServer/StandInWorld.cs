@@ -170,11 +170,13 @@ public sealed partial class StandInWorld
         return f.ToArray();
     }
 
-    /// <summary>Entities at a location, 23 fields each: the other characters in <paramref name="here"/>, then NPCs.</summary>
-    public string[] Entities(int locationId, IEnumerable<Character> here)
+    /// <summary>Entities at a location, 23 fields each, as <paramref name="viewer"/> sees them: the other characters in
+    /// <paramref name="here"/>, then NPCs, then the familiars of the characters standing there, his own too.</summary>
+    public string[] Entities(int locationId, Character viewer, IEnumerable<Character> here)
     {
+        var others = here.ToList();
         var rows = new List<string[]>();
-        foreach (var c in here)
+        foreach (var c in others)
         {
             var row = Entity(c.Name, c.Id, c.Level, 1);
             DescribeEntity(c, row);
@@ -191,6 +193,11 @@ public sealed partial class StandInWorld
             ShowCombat(row);
         }
 
+        foreach (var c in others.Append(viewer))
+        {
+            AddFamiliar(c, rows);
+        }
+
         var f = new List<string> { "pss", N(rows.Count) };
         rows.ForEach(f.AddRange);
         return f.ToArray();
@@ -198,6 +205,9 @@ public sealed partial class StandInWorld
 
     /// <summary>What the feature files add to a character's 23 <c>pss</c> fields (group, war, ...).</summary>
     partial void DescribeEntity(Character c, string[] fields);
+
+    /// <summary>The familiar that stands beside a character, if a feature file has one for him (a summoned pet).</summary>
+    partial void AddFamiliar(Character c, List<string[]> rows);
 
     private static string[] Entity(string caption, int persId, int level, int playerType)
     {
