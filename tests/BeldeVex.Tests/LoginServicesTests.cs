@@ -1,12 +1,9 @@
-using System.Net.Http;
-using BeldeVex.Storage;
 using BeldeVex.Stubs;
-using BeldeVex.UI;
 using BeldeVex.Update;
 
 namespace BeldeVex.Tests;
 
-/// <summary>Login news and the client update against the stand-in web server, reached through BELDEVEX_HTTP_BASE.</summary>
+/// <summary>The client update against the stand-in web server, reached through BELDEVEX_HTTP_BASE (the login news: LoginStoresTests).</summary>
 [Collection("engine")]
 public sealed class LoginServicesTests : IDisposable
 {
@@ -21,27 +18,6 @@ public sealed class LoginServicesTests : IDisposable
         Environment.SetEnvironmentVariable("BELDEVEX_HTTP_BASE", null);
         _web.Dispose();
         _engine.Dispose();
-    }
-
-    [Fact]
-    public async Task News_page_is_parsed_and_its_image_cached_then_read_from_the_cache()
-    {
-        using var http = new HttpClient();
-        string url = LoginNewsUrls.GetNewsPageUrl("en");
-        LoginNewsDocument news = LoginNewsHtmlParser.Parse(await http.GetStringAsync(url), new Uri(url).GetLeftPart(UriPartial.Authority) + "/");
-
-        Assert.Contains(news.Segments, s => s is LoginNewsHeadlineSegment { Date: "2025-03-01" } h && h.TitleBbCode.Contains("Spring update"));
-        Assert.Contains(news.Segments, s => s is LoginNewsTextSegment t && t.BbCode.Contains("restarts at 10:00"));
-        LoginNewsImageSegment image = Assert.Single(news.Segments.OfType<LoginNewsImageSegment>());
-
-        LoginNewsImageLoader.EnsureCacheDirectory();
-        string cacheDir = ClientDataPaths.Globalize(ClientDataPaths.LoginNewsCache);
-        using var loader = new LoginNewsImageLoader(http);
-        LoginNewsImageCacheRef cached = await loader.EnsureCachedAsync(image.Url, cacheDir, default);
-        Assert.Equal(new Godot.Vector2(240, 120), LoginNewsImagePayload.LoadFromFile(cached.GlobalPath, cached.Extension).StaticTexture.GetSize());
-
-        _web.Dispose();
-        Assert.Equal(cached, await loader.EnsureCachedAsync(image.Url, cacheDir, default));
     }
 
     [Fact]

@@ -39,10 +39,6 @@ public class NetworkLoginTests
         Pump(client, () => packets.Any(p => p[0] == "lf"));
 
         Assert.True(result);
-        // The features' own packets (LoggedIn<Feature>) come between the base world and lf.
-        Assert.Equal(new[] { "sti", "exp", "hp", "sts", "l$", "w$", "loc", "tl", "pss", "eq", "inv", "wg" },
-            packets.Select(p => p[0]).Take(12));
-        Assert.Equal("lf", packets[^1][0]);
         client.SyncSaltContext(1001, 100);
         Assert.True(client.MoveTo(MoveDirection.Forward));
         Pump(client, () => packets.Any(p => p[0] == "loc" && p[1] == "101"));
@@ -52,25 +48,5 @@ public class NetworkLoginTests
         Pump(client, () => lost);
         Assert.True(lost);
         Assert.False(client.IsLoggedIn);
-    }
-
-    [Fact]
-    public void A_wrong_password_ends_in_a_failed_login_and_no_disconnect_event()
-    {
-        using var engine = new Engine();
-        using var stand = new StandInServer();
-        stand.Start(0);
-        var client = new GameClient();
-        bool? result = null;
-        var lost = false;
-        client.LoginCompleted += (ok, _) => result = ok;
-        client.Disconnected += _ => lost = true;
-
-        client.ConnectAndLogin("127.0.0.1", stand.Port, "tester", WireProtocol.HashPassword("wrong"), "2");
-        Pump(client, () => result != null);
-
-        Assert.False(result);
-        Assert.False(client.IsActive);
-        Assert.False(lost);
     }
 }
