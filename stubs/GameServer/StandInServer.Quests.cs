@@ -6,8 +6,8 @@ namespace BeldeVex.StandIn;
 /// The "Quests" feature: the quest journal (qi, qf, qc, qt, qs; packets sq, q, lq, cq, qft, im, qli), the bulletin
 /// board (bm, bb; ml), the temple (acity, sp, wd, rbs, scity, rb, rbp; rcity, rbl, dw, tc), groups (gcreate, gjoin,
 /// gquit, gkick, gleader, gclose, glvl, gset; gcr, glvl, trgt), the guild tree (ggain, gdown, gwreset, grreset, ginf;
-/// gi, ci, lni, gni) and pets (swf, shf, chf, prn, \gpu; fpi, swf, fee, shf, fex). The board, the temple and the guild
-/// hall answer "enter" at their location.
+/// gi, ci, lni, gni) and pets (swf, shf, chf, prn, \gpu, the summon and dismiss magics; fpi, swf, fee, shf, fex, pss).
+/// The board, the temple and the guild hall answer "enter" at their location.
 /// </summary>
 public sealed partial class StandInServer
 {
@@ -45,6 +45,16 @@ public sealed partial class StandInServer
         _commands["chf"] = ChangePetKind;
         _commands["prn"] = RenamePet;
         _commands["\\gpu"] = (s, c, _) => SendPets(s, c);
+
+        // Combat answers the other magics.
+        var magic = _commands.GetValueOrDefault("mag");
+        _commands["mag"] = (s, c, f) =>
+        {
+            if (!CallPet(s, c, f))
+            {
+                magic?.Invoke(s, c, f);
+            }
+        };
 
         // Other features answer "enter" at their own buildings (shops, inn, bank): keep theirs for the rest.
         var other = _commands.GetValueOrDefault("enter");
@@ -676,8 +686,8 @@ public sealed partial class StandInServer
         GroupChanged(new[] { c });
     }
 
-    /// <summary>Joins an open group whose rules admit the character (level range; the stand-in's characters are
-    /// neutral and in no clan).</summary>
+    /// <summary>Joins an open group whose rules admit the character (level range; clan type 1 the leader's clan, 2 it
+    /// and its allies; the stand-in's characters are neutral).</summary>
     private void JoinGroup(Session s, StandInWorld.Character c, string[] f)
     {
         var leader = World.Accounts.Values.FirstOrDefault(o => o.Id == IntArg(f, 1) && o.GroupLeaderId == o.Id);
@@ -694,7 +704,13 @@ public sealed partial class StandInServer
         }
 
         var g = leader.Group;
-        if (!g.Open || c.Level < g.MinLevel || c.Level > g.MaxLevel || !g.Neutral || g.ClanType != 0)
+        var clan = g.ClanType switch
+        {
+            0 => true,
+            1 => c.ClanId != 0 && c.ClanId == leader.ClanId,
+            _ => World.Allied(leader.ClanId, c.ClanId),
+        };
+        if (!g.Open || c.Level < g.MinLevel || c.Level > g.MaxLevel || !g.Neutral || !clan)
         {
             Refuse(s, "The group does not take you.");
             return;
@@ -962,6 +978,34 @@ public sealed partial class StandInServer
         s.Send("swf", N(pet.Id));
         s.Send("fee", N(pet.Id), pet.Energy + "%");
         s.Send("fex", N(pet.CombatLevel), N(pet.Exp));
+    }
+
+    /// <summary><c>mag 39</c> / <c>mag 40</c>: the active pet summoned beside the character or dismissed, the location
+    /// told; false for the other magics.</summary>
+    private bool CallPet(Session s, StandInWorld.Character c, string[] f)
+    {
+        var magicId = IntArg(f, 1);
+        if (magicId != StandInWorld.SummonPetMagic && magicId != StandInWorld.DismissPetMagic)
+        {
+            return false;
+        }
+
+        var summon = magicId == StandInWorld.SummonPetMagic;
+        if (c.Pets.All(p => p.Id != c.ActivePetId))
+        {
+            Refuse(s, "You have no active pet.");
+        }
+        else if (c.PetSummoned == summon)
+        {
+            Refuse(s, summon ? "Your pet is already beside you." : "Your pet is not beside you.");
+        }
+        else
+        {
+            c.PetSummoned = summon;
+            SendEntities(c.LocationId);
+        }
+
+        return true;
     }
 
     /// <summary><c>shf</c>: the other kinds of the pet's family: id, kind, image, description, price.</summary>

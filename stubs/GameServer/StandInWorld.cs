@@ -11,6 +11,7 @@ public sealed partial class StandInWorld
 
     public sealed record Stack(uint Id, int Modif, uint Durability, uint Count);
 
+    /// <summary>An NPC; its persId is negative, as the client takes a positive one for a player's.</summary>
     public sealed record Npc(int PersId, string Caption, int Level);
 
     public sealed partial class Character
@@ -67,7 +68,7 @@ public sealed partial class StandInWorld
         }
 
         Ground[100] = new List<Stack> { new(500, 0, 100, 3) };
-        Npcs[102] = new List<Npc> { new(5001, "Rat", 1) };
+        Npcs[102] = new List<Npc> { new(-5001, "Rat", 1) };
 
         AddCharacter(1001, "tester", "secret", "Tester");
         AddCharacter(1002, "alice", "secret", "Alice");
@@ -95,8 +96,9 @@ public sealed partial class StandInWorld
 
     private static string B(bool value) => value ? "1" : "0";
 
-    /// <summary>44 fields; [43] is the session's PersIdCrypto key material (the captcha travels encrypted with it;
-    /// PersIds stay plain numbers, which the client reads when they do not decrypt).</summary>
+    /// <summary>44 fields; [6] to [8] are the staff bits, the clan and the rank in it; [43] is the session's PersIdCrypto
+    /// key material (the captcha travels encrypted with it; PersIds stay plain numbers, which the client reads when they
+    /// do not decrypt).</summary>
     public string[] PlayerInfo(Character c)
     {
         var f = new string[44];
@@ -105,6 +107,9 @@ public sealed partial class StandInWorld
         f[1] = N(c.Id);
         f[2] = c.Name;
         f[5] = N(c.Race);
+        f[6] = N(c.Special);
+        f[7] = N(c.ClanId);
+        f[8] = N(c.ClanRange);
         f[11] = f[12] = f[13] = f[14] = "10";
         f[36] = "1000";
         f[41] = "";
@@ -165,11 +170,13 @@ public sealed partial class StandInWorld
         return f.ToArray();
     }
 
-    /// <summary>Entities at a location, 23 fields each: the other characters in <paramref name="here"/>, then NPCs.</summary>
-    public string[] Entities(int locationId, IEnumerable<Character> here)
+    /// <summary>Entities at a location, 23 fields each, as <paramref name="viewer"/> sees them: the other characters in
+    /// <paramref name="here"/>, then NPCs, then the familiars of the characters standing there, his own too.</summary>
+    public string[] Entities(int locationId, Character viewer, IEnumerable<Character> here)
     {
+        var others = here.ToList();
         var rows = new List<string[]>();
-        foreach (var c in here)
+        foreach (var c in others)
         {
             var row = Entity(c.Name, c.Id, c.Level, 1);
             DescribeEntity(c, row);
@@ -186,6 +193,11 @@ public sealed partial class StandInWorld
             ShowCombat(row);
         }
 
+        foreach (var c in others.Append(viewer))
+        {
+            AddFamiliar(c, rows);
+        }
+
         var f = new List<string> { "pss", N(rows.Count) };
         rows.ForEach(f.AddRange);
         return f.ToArray();
@@ -193,6 +205,9 @@ public sealed partial class StandInWorld
 
     /// <summary>What the feature files add to a character's 23 <c>pss</c> fields (group, war, ...).</summary>
     partial void DescribeEntity(Character c, string[] fields);
+
+    /// <summary>The familiar that stands beside a character, if a feature file has one for him (a summoned pet).</summary>
+    partial void AddFamiliar(Character c, List<string[]> rows);
 
     private static string[] Entity(string caption, int persId, int level, int playerType)
     {
