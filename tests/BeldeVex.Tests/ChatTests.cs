@@ -66,8 +66,6 @@ public class ChatTests
     {
         using var game = new Game();
         var aliceInWorld = game.Server.World.Accounts["alice"];
-        game.Tester.ClanId = 7;
-        aliceInWorld.ClanId = 8; // allied to 7
         game.Tester.GroupLeaderId = aliceInWorld.GroupLeaderId = aliceInWorld.Id;
         using var alice = new Alice(game);
         Control window = OpenChatWindow(game);
