@@ -32,10 +32,11 @@ public sealed class Game : IDisposable
         Server.Start(0);
         Environment.SetEnvironmentVariable(GameClient.HostVariable, "127.0.0.1");
         Environment.SetEnvironmentVariable("BELDEVEX_HTTP_BASE", Web.BaseUrl);
-        // res:// holds what the project ships beside project.godot (its art placeholders), as the host's does.
+        // res:// holds what the project ships beside project.godot (its art placeholders and strings), as the host's does.
         string root = RepoRoot();
-        foreach (string file in Directory.EnumerateFiles(Path.Combine(root, "assets"), "*", SearchOption.AllDirectories))
-            Engine.WriteRes(Path.GetRelativePath(root, file), File.ReadAllBytes(file));
+        foreach (string folder in new[] { "assets", "localization" })
+            foreach (string file in Directory.EnumerateFiles(Path.Combine(root, folder), "*", SearchOption.AllDirectories))
+                Engine.WriteRes(Path.GetRelativePath(root, file), File.ReadAllBytes(file));
         var project = new ConfigFile();
         project.Load(Path.Combine(root, "project.godot"));
         Tree = new SceneTree();

@@ -194,10 +194,6 @@ public class InventoryTests
     /// <summary>The inventory as SlidePanelCatalog creates it, in the tree, once the bag's item infos are in.</summary>
     static InventoryPanel OpenInventory(Game game)
     {
-        var weight = new Translation { Locale = "en" };
-        weight.AddMessage("INVENTORY_WEIGHT", "{0} / {1}");
-        TranslationServer.AddTranslation(weight);
-
         var panel = (InventoryPanel)SlidePanelCatalog.Get("panel.inventory").CreateContent();
         game.Tree.Root.AddChild(panel);
         Assert.True(game.Until(() => game.World.Inventory.AllOccupiedSlots().All(s => game.World.Items.TryGet(s.Id, s.Modif, out _))));

@@ -1,8 +1,6 @@
 extern alias server;
-using System.Text;
 using System.Text.RegularExpressions;
 using BeldeVex.Domain;
-using BeldeVex.Localization;
 using BeldeVex.Network;
 using BeldeVex.Protocol;
 using BeldeVex.UI;
@@ -62,16 +60,6 @@ internal static class Drive
             });
     }
 
-    /// <summary>The game's strings file for the keys a test reads, registered as GameLocale does.</summary>
-    public static void Strings(Game game, params (string Key, string Text)[] strings)
-    {
-        var csv = new StringBuilder("keys,ru,en,uk\n");
-        foreach (var (key, text) in strings)
-            csv.Append($"{key},\"{text}\",\"{text}\",\"{text}\"\n");
-        game.Engine.WriteRes("localization/strings.csv", Encoding.UTF8.GetBytes(csv.ToString()));
-        LocaleCsvLoader.RegisterTranslationsIfNeeded();
-    }
-
     /// <summary>Puts a character of the stand-in's world at a location, then logs him in.</summary>
     public static Game LoginAt(string login, int locationId)
     {
@@ -96,7 +84,6 @@ public class QuestTests
     {
         using var game = new Game(login: false);
         game.Login("alice", "secret");
-        Drive.Strings(game, ("QUEST_GOAL_KILL", "Kill {0}{1}"), ("QUEST_PRIZE", "Reward: {0}"));
         Assert.True(game.Until(() => game.World.Quests.Count == 3));
         var panel = Drive.Open(game, new QuestsPanel());
 
@@ -126,7 +113,6 @@ public class QuestTests
     {
         using var game = new Game();
         var root = game.Tree.Root;
-        Drive.Strings(game, ("QUEST_FINISHED", "Quest done: {0}"));
         // As GameScreen binds the quest dialogs.
         game.World.Quests.ChoicesReceived += choices => QuestSelectDialog.Show(choices, game.Session.ConnectDialog, root);
         game.World.Quests.QuestOffered += quest => QuestConfirmDialog.EnqueueOffer(quest, root);
@@ -216,7 +202,6 @@ public class QuestTests
     public void The_death_search_shows_its_price_and_once_confirmed_finds_the_body()
     {
         using var game = Drive.LoginAt("veteran", StandInWorld.TempleId);
-        Drive.Strings(game, ("DEATH_SEARCH_FREE_USES", "Free searches: {0}"), ("DEATH_SEARCH_COST", "Price: {0}"));
         var born = OpenTemple(game);
 
         Drive.Click(Drive.Button(born, "BORN_SEARCH_PARTY"));

@@ -65,8 +65,6 @@ public class ScreenTests
     public void A_lost_connection_shows_the_reconnect_overlay_with_its_countdown_and_cancel_returns_to_login()
     {
         using var game = new Game();
-        Translate("RECONNECT_DELAY", "Next attempt in {0} s (attempt {1})");
-        Translate("RECONNECT_ATTEMPT_FAILED", "Connection lost: {0}");
         // Bound as GameScreen.BindReconnectUi binds it: shown over the screen while the session reconnects.
         ReconnectOverlay? overlay = null;
         game.Session.ReconnectingChanged += (active, attempt, delay, error) =>

@@ -103,7 +103,6 @@ public class SocialTests
     public void The_guild_tree_shows_the_guilds_with_their_levels_and_gains_a_level()
     {
         using var game = Drive.LoginAt("tester", StandInWorld.GuildHallId);
-        Drive.Strings(game, ("GUILD_INFO_LEVELS", "Level {0}, learned {1}"));
         var tree = game.World.GuildTree;
         // As the enter button does at a guild location.
         Drive.Enter(game);
